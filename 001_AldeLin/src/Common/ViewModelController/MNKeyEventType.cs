@@ -1,0 +1,12 @@
+namespace AldeLin.Common.ViewModelController
+{
+    /// <summary>
+    /// Kind of key event.
+    /// </summary>
+    public enum MNKeyEventType
+    {
+        KeyDown,
+        KeyUp,
+        KeyPress
+    }
+}

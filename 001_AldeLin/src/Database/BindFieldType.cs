@@ -1,0 +1,12 @@
+namespace AldeLin.Database
+{
+    /// <summary>
+    /// How a field takes part in filtering.
+    /// </summary>
+    public enum BindFieldType
+    {
+        Filtering,
+        KeysFiltering,
+        NoFiltering,
+    }
+}

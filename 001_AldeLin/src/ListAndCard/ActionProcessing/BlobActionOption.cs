@@ -1,0 +1,6 @@
+using AldeLin.Model;
+
+namespace AldeLin.ListAndCard.ActionProcessing
+{
+    public enum BlobActionOption { None, UploadByCamera, DownloadAndView, DownloadAndSave, UploadAndDelete }
+}

@@ -1,0 +1,4 @@
+namespace AldeLin.ListAndCard.ActionProcessing
+{
+    public enum FileToDisplayType { Pdf, Excel, Html, Picture }
+}

@@ -1,0 +1,6 @@
+using AldeLin.Model;
+
+namespace AldeLin.ListAndCard.ActionProcessing
+{
+    public enum PageModificationType { NotModified, Modified, Added, Closed}
+}

@@ -1,0 +1,5 @@
+namespace AldeLin.Model.Configuration
+{
+    //BeCareful: Codes saved as int, dont change
+    public enum StageActionType { FinishStage, ResetStage, Finish, Reset }
+}

@@ -1,0 +1,5 @@
+namespace AldeLin.Model.Configuration
+{
+    //Class Fields Changes in workflow///
+    public enum WFFieldVisibility { Visible, ReadOnly, Hidden }
+}

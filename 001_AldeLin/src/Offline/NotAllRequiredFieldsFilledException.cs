@@ -1,0 +1,13 @@
+using System;
+using AldeLin.Exceptions;
+
+namespace AldeLin.Offline
+{
+    public class NotAllRequiredFieldsFilledException : Exception
+    {
+        /// <summary>
+        /// The message is the card title.
+        /// </summary>
+        public NotAllRequiredFieldsFilledException(Card.Card card) : base(Card.CardTitleHelper.GetTitle(card)) { }
+    }
+}

@@ -1,0 +1,10 @@
+namespace AldeLin.Synchronization
+{
+    public interface ICancelable
+    {
+		/// <summary>
+		/// Asks a running operation to stop.
+		/// </summary>
+		void Cancel ();
+    }
+}

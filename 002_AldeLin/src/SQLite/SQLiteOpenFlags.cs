@@ -1,0 +1,26 @@
+using System;
+
+#pragma warning disable 1591 // XML docs
+
+namespace SQLite
+{
+    /// <summary>
+    /// Flags combined with bitwise OR when a database is opened. The Protection values share one
+    /// field at 0x00100000 to 0x00400000 and are used one at a time.
+    /// </summary>
+    [Flags]
+    public enum SQLiteOpenFlags
+    {
+        ReadOnly = 1,
+        ReadWrite = 2,
+        Create = 4,
+        NoMutex = 0x8000,
+        FullMutex = 0x10000,
+        SharedCache = 0x20000,
+        PrivateCache = 0x40000,
+        ProtectionComplete = 0x00100000,
+        ProtectionCompleteUnlessOpen = 0x00200000,
+        ProtectionCompleteUntilFirstUserAuthentication = 0x00300000,
+        ProtectionNone = 0x00400000
+    }
+}
