@@ -10,17 +10,12 @@ using System.IO;
 using System.Xml.Linq;
 using System;
 using System.Text;
-using AldeLin.Interfaces;
-using AldeLin.Card.Controls;
 using AldeLin.Card;
 using AldeLin.Database;
 using AldeLin.Model.AldeLinConfiguration;
 using AldeLin.Resources.Strings;
 using AldeLin.Card.FieldValues;
-using AldeLin.Lookup;
 using AldeLin.Offline;
-using AldeLin.Filters;
-using AldeLin.Card.CardElements;
 using AldeLin.Model;
 using AldeLin.WebService;
 

@@ -3,24 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 using GalaSoft.MvvmLight.Command;
 using AldeLin.Card;
-using AldeLin.DatabaseManagement;
 using AldeLin.Login;
-using AldeLin.Model.Cache;
-using AldeLin.Model.Card;
 using AldeLin.Model.Configuration;
 using AldeLin.Offline;
 using AldeLin.WebService.Parser;
-using AldeLin.WebService.Parser.SpecialData.FormFactor;
-using AldeLin.WebService.Serialization;
 using Card = AldeLin.Card.Card;
 using Field = AldeLin.Model.Configuration.Field;
 using Page = AldeLin.Model.Configuration.Page;
 using AldeLin.Resources.Strings;
-using AldeLin.Entity;
 using AldeLin.Utils;
 using AldeLin.Synchronization;
-using AldeLin.Entity.Configuration.Rtc;
-using AldeLin.Model.Ctx;
 using Strings = AldeLin.Resources.Strings.Strings;
 
 namespace AldeLin

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using AldeLin.Card;
 using AldeLin.Card.FieldValues;
-using AldeLin.CSideIntegration;
 using AldeLin.Database;
 using AldeLin.Login;
 using AldeLin.Model;
@@ -13,7 +12,6 @@ using AldeLin.Offline;
 using AldeLin.Resources.Strings;
 using AldeLin.Synchronization;
 using AldeLin.Utils;
-using AldeLin.Webservice;
 
 namespace AldeLin
 {

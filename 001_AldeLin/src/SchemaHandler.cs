@@ -13,9 +13,9 @@ namespace AldeLin
 {
   public class SchemaHandler
   {
-    private Dictionary<string, Configuration.Page> _Pages;
+    private Dictionary<string, Model.Configuration.Page> _Pages;
 
-    private List<Configuration.Field> _Fields;
+    private List<Model.Configuration.Field> _Fields;
 
     #region Files handling
 
@@ -67,7 +67,7 @@ namespace AldeLin
       }
     }
 
-    public List<Configuration.Page> SaveAndAssemble
+    public List<Model.Configuration.Page> SaveAndAssemble
     (
       XDocument pagesXDoc, XDocument fieldsXDoc, XDocument relationsXDoc,
       XDocument conditionsXDoc, XDocument operationsXDoc, XDocument filtersXDoc,
@@ -98,7 +98,7 @@ namespace AldeLin
     }
     #endregion
 
-    public List<Configuration.Page> Load(CurrentConnectionMode mode)
+    public List<Model.Configuration.Page> Load(CurrentConnectionMode mode)
     {
       var t0 = DateTime.Now;
       List<AldeLinPage> aldeLinPages;
@@ -150,14 +150,14 @@ namespace AldeLin
     /// Parses only Pages.xml and skips assembly, so related pages and fields are not linked. The
     /// Where is deferred, but the pages are already parsed before the reader closes.
     /// </summary>
-    public IEnumerable<Configuration.Page> LoadOfflinePages()
+    public IEnumerable<Model.Configuration.Page> LoadOfflinePages()
     {
       IList<AldeLinPage> aldeLinPages = new List<AldeLinPage>();
       using (var pagesReader = Load("Pages"))
       {
         aldeLinPages = PageParser.Parse(pagesReader);
       }
-      return aldeLinPages.Select(p => new Configuration.Page(p)).Where(p => p.IsOffline);
+      return aldeLinPages.Select(p => new Model.Configuration.Page(p)).Where(p => p.IsOffline);
     }
 
     private void Save(XDocument pagesXDoc, XDocument fieldsXDoc, XDocument relationsXDoc, XDocument conditionsXDoc,
@@ -186,7 +186,7 @@ namespace AldeLin
       }
     }
 
-    private List<Configuration.Page> Assemble(
+    private List<Model.Configuration.Page> Assemble(
         List<AldeLinPage> aldeLinPages,
         List<AldeLinField> aldeLinFields,
         List<AldeLinRelation> aldeLinRelations,
@@ -218,11 +218,11 @@ namespace AldeLin
 
     private void GeneratePages(List<AldeLinPage> aldeLinPages)
     {
-      _Pages = new Dictionary<string, Configuration.Page>();
+      _Pages = new Dictionary<string, Model.Configuration.Page>();
 
       foreach (var aldeLinPage in aldeLinPages)
       {
-        var page = new Configuration.Page(aldeLinPage);
+        var page = new Model.Configuration.Page(aldeLinPage);
         page.WorkflowStageTitles = WorkflowWizardHelper.ParseTitles(aldeLinPage);
         page.WorkflowStageCategoryCodes = WorkflowWizardHelper.ParseCategoryCodes(aldeLinPage);
         _Pages[aldeLinPage.Name] = page;
@@ -231,10 +231,10 @@ namespace AldeLin
 
     private void GenerateFields(List<AldeLinField> aldeLinFields)
     {
-      _Fields = new List<Configuration.Field>();
+      _Fields = new List<Model.Configuration.Field>();
       foreach (var aldeLinField in aldeLinFields)
       {
-        var options = new List<Configuration.Option>();
+        var options = new List<Model.Configuration.Option>();
         if (!string.IsNullOrEmpty(aldeLinField.OptionCaptions))
         {
           string[] optionCaptions = aldeLinField.OptionCaptions.Split(',');
@@ -248,24 +248,24 @@ namespace AldeLin
           }
           for (var i = 0; i < optionCaptions.Length; i++)
           {
-            options.Add(new Configuration.Option { Index = i, Caption = optionCaptions[i], Value = optionValues[i] });
+            options.Add(new Model.Configuration.Option { Index = i, Caption = optionCaptions[i], Value = optionValues[i] });
           }
         }
-        var validationBehavior = string.IsNullOrEmpty(aldeLinField.WorkflowValidationBehavior) ? Configuration.ValidationBehavior.None : (Configuration.ValidationBehavior)Enum.Parse(typeof(Configuration.ValidationBehavior), aldeLinField.WorkflowValidationBehavior, true);
+        var validationBehavior = string.IsNullOrEmpty(aldeLinField.WorkflowValidationBehavior) ? Model.Configuration.ValidationBehavior.None : (Model.Configuration.ValidationBehavior)Enum.Parse(typeof(Model.Configuration.ValidationBehavior), aldeLinField.WorkflowValidationBehavior, true);
         // DecimalPlaces has the form "min:max", for example "2:5" gives 2 and 5. An empty value
         // gives -1 and -1. A value with no colon leaves only one part, and reading the second part
         // then throws IndexOutOfRangeException.
         var decimalPlaces = string.IsNullOrEmpty(aldeLinField.DecimalPlaces) ? new[] { "-1", "-1" } : aldeLinField.DecimalPlaces.Split(':');
         var min = Convert.ToInt16(decimalPlaces[0]);
         var max = Convert.ToInt16(decimalPlaces[1]);
-        var field = new Configuration.Field
+        var field = new Model.Configuration.Field
         {
           Name = aldeLinField.Name,
-          Type = (Configuration.FieldType)Enum.Parse(typeof(Configuration.FieldType), aldeLinField.TypeName.Replace("_", ""), true),
+          Type = (Model.Configuration.FieldType)Enum.Parse(typeof(Model.Configuration.FieldType), aldeLinField.TypeName.Replace("_", ""), true),
           LocalizedName = aldeLinField.LocalizedName,
           Options = options,
-          Class = (Configuration.FieldClass)Enum.Parse(typeof(Configuration.FieldClass), aldeLinField.ClassName.Replace("_", ""), true),
-          FilterType = (Configuration.FilterType)Enum.Parse(typeof(Configuration.FilterType), aldeLinField.FilterTypeName.Replace("_", ""), true),
+          Class = (Model.Configuration.FieldClass)Enum.Parse(typeof(Model.Configuration.FieldClass), aldeLinField.ClassName.Replace("_", ""), true),
+          FilterType = (Model.Configuration.FilterType)Enum.Parse(typeof(Model.Configuration.FilterType), aldeLinField.FilterTypeName.Replace("_", ""), true),
           IsKeyField = aldeLinField.IsKeyField.Value,
           IsDisplayInMenu = aldeLinField.IsDisplayInMenu.Value,
           IsEditable = aldeLinField.IsEditable.Value,
@@ -275,7 +275,7 @@ namespace AldeLin
           CategoryLocalizedName = aldeLinField.CategoryLocalizedName,
           Category = aldeLinField.Category,
           No = aldeLinField.No.Value,
-          AllRelations = new Dictionary<int, Configuration.Relation>(),
+          AllRelations = new Dictionary<int, Model.Configuration.Relation>(),
           MenuPictureVersion = aldeLinField.MenuPictureVersion ?? 0,
           DataLength = aldeLinField.DataLength ?? 0,
           RegEx = aldeLinField.RegEx,
@@ -294,18 +294,18 @@ namespace AldeLin
         // server type does not break loading.
         try
         {
-          field.MobileType = (Configuration.MobileType)Enum.Parse(typeof(Configuration.MobileType), aldeLinField.MobileTypeName.Replace("_", ""),
+          field.MobileType = (Model.Configuration.MobileType)Enum.Parse(typeof(Model.Configuration.MobileType), aldeLinField.MobileTypeName.Replace("_", ""),
                 true);
           // CacheableImage falls back to Image on platforms where cacheable images are turned off.
-          if (!MNPlatform.Inst.PlatformBehavior.CacheableImagesEnabled && field.MobileType == Configuration.MobileType.CacheableImage)
+          if (!MNPlatform.Inst.PlatformBehavior.CacheableImagesEnabled && field.MobileType == Model.Configuration.MobileType.CacheableImage)
           {                          
-              field.MobileType = Configuration.MobileType.Image;
+              field.MobileType = Model.Configuration.MobileType.Image;
           }
         }
         catch (ArgumentException e)
         {
           Trace.LogError(e);
-          field.MobileType = Configuration.MobileType.Unknown;
+          field.MobileType = Model.Configuration.MobileType.Unknown;
         }
 
         _Fields.Add(field);
@@ -383,7 +383,7 @@ namespace AldeLin
       }
     }
 
-    private void AddRelationsToField(Configuration.Field field, AldeLinField aldeLinField, List<AldeLinRelation> aldeLinRelations,
+    private void AddRelationsToField(Model.Configuration.Field field, AldeLinField aldeLinField, List<AldeLinRelation> aldeLinRelations,
                                 List<AldeLinCondition> aldeLinConditions, List<AldeLinOperation> aldeLinOperations, List<AldeLinFilter> aldeLinFilters)
     {
       foreach (var aldeLinRelation in aldeLinRelations)
@@ -393,7 +393,7 @@ namespace AldeLin
         // the earlier one.
         if (aldeLinRelation.PageName != aldeLinField.PageName || aldeLinRelation.FieldName != aldeLinField.Name)
           continue;
-        Configuration.Page relatedPage;
+        Model.Configuration.Page relatedPage;
         try
         {
           relatedPage = _Pages[aldeLinRelation.RelatedPageName];
@@ -402,8 +402,8 @@ namespace AldeLin
         {
           throw new Exception(string.Format("Related Page {0} on field {1} of page {2} was not found in the configuration.", aldeLinRelation.RelatedPageName, aldeLinRelation.FieldName, aldeLinRelation.PageName));
         }
-        Configuration.Field relatedPgCodeField = null;
-        Configuration.Field relatedPgDescField = null;
+        Model.Configuration.Field relatedPgCodeField = null;
+        Model.Configuration.Field relatedPgDescField = null;
         // The indexer above either returns a page or throws, but it can still return a page stored
         // under that key.
         if (relatedPage != null)
@@ -412,16 +412,16 @@ namespace AldeLin
           relatedPgDescField = relatedPage.GetFieldByName(aldeLinRelation.RelatedPageDescField);
         }
 
-        var actualRelation = new Configuration.Relation
+        var actualRelation = new Model.Configuration.Relation
         {
           No = aldeLinRelation.RelationNo.Value,
           RelatedPage = relatedPage,
           RelatedPgCodeField = relatedPgCodeField,
           RelatedPgDescField = relatedPgDescField,
           SkipForJavaScript = aldeLinRelation.SkipForJavaScript ?? false,
-          Conditions = new List<Configuration.Condition>(),
-          Operations = new List<Configuration.Operation>(),
-          Filters = new List<Configuration.Filter>()
+          Conditions = new List<Model.Configuration.Condition>(),
+          Operations = new List<Model.Configuration.Operation>(),
+          Filters = new List<Model.Configuration.Filter>()
         };
 
         foreach (var aldeLinFilter in aldeLinFilters)
@@ -445,7 +445,7 @@ namespace AldeLin
       }
     }
 
-    private Configuration.Field GetFieldByName(string name)
+    private Model.Configuration.Field GetFieldByName(string name)
     {
       foreach (var field in _Fields)
       {
@@ -458,7 +458,7 @@ namespace AldeLin
     }
 
     private void AddOperationsToRelation(AldeLinRelation aldeLinRelation,
-                                         Configuration.Relation actualRelation,
+                                         Model.Configuration.Relation actualRelation,
                                          AldeLinOperation aldeLinOperation)
     {
       if (aldeLinOperation.PageName == aldeLinRelation.PageName
@@ -474,30 +474,30 @@ namespace AldeLin
       }
     }
 
-    private static Configuration.Operation CreateOperationFromAldeLinOperation(AldeLinOperation aldeLinOperation, Configuration.Page pageDest, Configuration.Page pageSource)
+    private static Model.Configuration.Operation CreateOperationFromAldeLinOperation(AldeLinOperation aldeLinOperation, Model.Configuration.Page pageDest, Model.Configuration.Page pageSource)
     {
-      return new Configuration.Operation
+      return new Model.Configuration.Operation
       {
-        Type = (Configuration.OperationType)Enum.Parse(typeof(Configuration.OperationType), aldeLinOperation.OperationType.ToString().Replace("_", ""), true),
+        Type = (Model.Configuration.OperationType)Enum.Parse(typeof(Model.Configuration.OperationType), aldeLinOperation.OperationType.ToString().Replace("_", ""), true),
         SourceField = pageSource.GetFieldByName(aldeLinOperation.SourceFieldName),
         DestField = pageDest.GetFieldByName(aldeLinOperation.DestFieldName),
         Value = aldeLinOperation.FilterValue,
-        FilterType = (Configuration.FilterType)Enum.Parse(typeof(Configuration.FilterType), aldeLinOperation.FilterType.ToString().Replace("_", ""), true),
+        FilterType = (Model.Configuration.FilterType)Enum.Parse(typeof(Model.Configuration.FilterType), aldeLinOperation.FilterType.ToString().Replace("_", ""), true),
       };
     }
 
-    private static Configuration.Filter CreateFilterFromAldeLinFilter(Configuration.Page page, AldeLinFilter aldeLinFilter)
+    private static Model.Configuration.Filter CreateFilterFromAldeLinFilter(Model.Configuration.Page page, AldeLinFilter aldeLinFilter)
     {
-      return new Configuration.Filter
+      return new Model.Configuration.Filter
       {
         SourceField = page.GetFieldByName(aldeLinFilter.SourceFieldName),
         Value = aldeLinFilter.FilterValue,
-        Type = (Configuration.FilterType)Enum.Parse(typeof(Configuration.FilterType), aldeLinFilter.FilterType.ToString().Replace("_", ""), true),
-        ComparisonType = aldeLinFilter.ComparisonType == null ? Configuration.ComparisonType.Equal : (Configuration.ComparisonType)Enum.Parse(typeof(Configuration.ComparisonType), aldeLinFilter.ComparisonType, true),
+        Type = (Model.Configuration.FilterType)Enum.Parse(typeof(Model.Configuration.FilterType), aldeLinFilter.FilterType.ToString().Replace("_", ""), true),
+        ComparisonType = aldeLinFilter.ComparisonType == null ? Model.Configuration.ComparisonType.Equal : (Model.Configuration.ComparisonType)Enum.Parse(typeof(Model.Configuration.ComparisonType), aldeLinFilter.ComparisonType, true),
       };
     }
 
-    private void AddConditionsToRelation(AldeLinRelation aldeLinRelation, Configuration.Relation actualRelation, AldeLinCondition aldeLinCondition)
+    private void AddConditionsToRelation(AldeLinRelation aldeLinRelation, Model.Configuration.Relation actualRelation, AldeLinCondition aldeLinCondition)
     {
       if (aldeLinCondition.PageName == aldeLinRelation.PageName
           && aldeLinCondition.FieldName == aldeLinRelation.FieldName
@@ -505,16 +505,16 @@ namespace AldeLin
       {
         var page = _Pages[aldeLinRelation.PageName];
         actualRelation.Conditions.Add(
-          new Configuration.Condition
+          new Model.Configuration.Condition
           {
             SourceField = page.GetFieldByName(aldeLinCondition.SourceFieldName),
             FilterValue = aldeLinCondition.FilterValue ?? "",
-            FilterType = (Configuration.FilterType)Enum.Parse(typeof(Configuration.FilterType), aldeLinCondition.FilterType.ToString().Replace("_", ""), true),
+            FilterType = (Model.Configuration.FilterType)Enum.Parse(typeof(Model.Configuration.FilterType), aldeLinCondition.FilterType.ToString().Replace("_", ""), true),
           });
       }
     }
 
-    private void AddFiltersToRelation(AldeLinRelation aldeLinRelation, Configuration.Relation actualRelation, AldeLinFilter aldeLinFilter, Configuration.Page relatedPage)
+    private void AddFiltersToRelation(AldeLinRelation aldeLinRelation, Model.Configuration.Relation actualRelation, AldeLinFilter aldeLinFilter, Model.Configuration.Page relatedPage)
     {
       if (aldeLinFilter.PageName == aldeLinRelation.PageName
           && aldeLinFilter.FieldName == aldeLinRelation.FieldName
@@ -526,13 +526,13 @@ namespace AldeLin
         var destField = relatedPage.GetFieldByName(aldeLinFilter.DestFieldName);
         var sourceField = page.GetFieldByName(aldeLinFilter.SourceFieldName);
         actualRelation.Filters.Add(
-          new Configuration.Filter
+          new Model.Configuration.Filter
           {
             SourceField = sourceField,
             DestField = destField,
             Value = aldeLinFilter.FilterValue ?? "",
-            Type = (Configuration.FilterType)Enum.Parse(typeof(Configuration.FilterType), aldeLinFilter.FilterType.ToString().Replace("_", ""), true),
-            ComparisonType = aldeLinFilter.ComparisonType == null ? Configuration.ComparisonType.Equal : (Configuration.ComparisonType)Enum.Parse(typeof(Configuration.ComparisonType), aldeLinFilter.ComparisonType, true),
+            Type = (Model.Configuration.FilterType)Enum.Parse(typeof(Model.Configuration.FilterType), aldeLinFilter.FilterType.ToString().Replace("_", ""), true),
+            ComparisonType = aldeLinFilter.ComparisonType == null ? Model.Configuration.ComparisonType.Equal : (Model.Configuration.ComparisonType)Enum.Parse(typeof(Model.Configuration.ComparisonType), aldeLinFilter.ComparisonType, true),
           });
       }
     }
@@ -579,7 +579,7 @@ namespace AldeLin
                       {
                           relation.Value.Disabled = true;
                       }
-                      if (Configuration.Field.IsFlowField(relation.Value))     // Flow Fields are not supported in offline mode
+                      if (Model.Configuration.Field.IsFlowField(relation.Value))     // Flow Fields are not supported in offline mode
                       {
                           flowField = true;
                       }
@@ -611,7 +611,7 @@ namespace AldeLin
                           }
                       }
                       if (field.DisabledRelations.Count() > 0 && field.Relations.Count == 0
-                          || field.MobileType == Configuration.MobileType.HTMLTemplate)  // Letter Template columns cannot be freely browsed
+                          || field.MobileType == Model.Configuration.MobileType.HTMLTemplate)  // Letter Template columns cannot be freely browsed
                       {
                           if (field.IsDisplayInMenu)
                           {
@@ -644,7 +644,7 @@ namespace AldeLin
       var pagesToRemove = new List<string>();
       foreach (var page in _Pages.Values)
       {
-        if (!page.IsActive && page.Type != Configuration.PageType.Report)
+        if (!page.IsActive && page.Type != Model.Configuration.PageType.Report)
         {
           pagesToRemove.Add(page.Name);
         }
@@ -659,7 +659,7 @@ namespace AldeLin
     /// The IsActive check at the start ends recursion on cycles between pages. The self-reference
     /// test below only skips direct self-links and does not stop cycles by itself.
     /// </summary>
-    private void MarkPageAsActivePage(Configuration.Page page)
+    private void MarkPageAsActivePage(Model.Configuration.Page page)
     {
       if (page.IsActive)
       {
@@ -682,7 +682,7 @@ namespace AldeLin
       }
     }
 
-    private void AddOperationsToFields(Configuration.Field field, AldeLinField aldeLinField, List<AldeLinOperation> aldeLinOperations)
+    private void AddOperationsToFields(Model.Configuration.Field field, AldeLinField aldeLinField, List<AldeLinOperation> aldeLinOperations)
     {
         foreach (var aldeLinOperation in aldeLinOperations)
         {

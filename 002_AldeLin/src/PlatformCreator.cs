@@ -11,7 +11,6 @@ using AldeLin.Diagnostics.Utils.ModalMenu;
 using AldeLin.GPSTracking;
 using AldeLin.Login;
 using AldeLin.Offline;
-using AldeLin.Reflection;
 using AldeLin.Utils;
 using AldeLin.Utils.Modal;
 using AldeLin.Utils.ModalMenu;
@@ -182,7 +181,7 @@ new FileHelper(fileHelper);
                 return null;
             };
 
-            var about = new About()
+            var about = new Common.Utils.About()
             {
                 Platform = "Diagnostics",
                 ClientVersion = GetApplicationVersion()

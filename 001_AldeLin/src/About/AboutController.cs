@@ -2,7 +2,6 @@ using System;
 using AldeLin.Resources.Strings;
 using AldeLin.Utils;
 using AldeLin.Utils.Modal;
-using AldeLin.Utils.ViewFactory;
 using AldeLin.ViewModelController;
 
 namespace AldeLin.About

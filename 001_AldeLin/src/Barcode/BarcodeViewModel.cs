@@ -3,7 +3,7 @@ using AldeLin.Common.ViewModelController;
 
 namespace AldeLin.Barcode
 {
-	public class BarcodeViewModel : MNViewModelBase, ViewModelController.IViewBase
+	public class BarcodeViewModel : MNViewModelBase, IViewBase
 	{
 		public void Stop()
 		{

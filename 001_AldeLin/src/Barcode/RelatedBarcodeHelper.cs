@@ -1,7 +1,6 @@
 using AldeLin.Barcode.Exceptions;
 using AldeLin.Card;
 using AldeLin.Card.FieldValues;
-using AldeLin.Dal.Connection;
 using AldeLin.List;
 using AldeLin.List.Filter;
 using AldeLin.ListAndCard.ActionProcessing;

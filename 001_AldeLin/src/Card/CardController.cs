@@ -2,13 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AldeLin.Barcode;
-using AldeLin.Card.ActionProcessing;
 using AldeLin.Card.Contact;
 using AldeLin.Card.FieldValues;
-using AldeLin.Card.FunctionResult;
 using AldeLin.Controls.CheckList;
-using AldeLin.Controls.Dropdown;
-using AldeLin.Controls.PDF;
 using AldeLin.Favorite;
 using AldeLin.Help;
 using AldeLin.List;
@@ -205,7 +201,7 @@ namespace AldeLin.Card
         /// Overload for the sync-repair screen of a failed change. Navigation and favorites are
         /// turned off, and the parent hierarchy comes from the failed item.
         /// </summary>
-        public CardController(ICardView view, object frame, IProgressView progressView, string tagName, int pageIndex, Card card, VisibleChangeLogItem failedChangeLogItem, ICardActionListener actionListener, ISyncRepairActionListener synchActionListener, IList<FilterCriteria> predefinedFilters, bool restored) : this(view, frame, progressView, tagName, pageIndex, card, failedChangeLogItem.ParentHierarchy, CardControllerType.SyncFailed, failedChangeLogItem, FavoriteMenu.No, null, actionListener, false, predefinedFilters, restored, false)
+        public CardController(ICardView view, object frame, IProgressView progressView, string tagName, int pageIndex, Card card, Synchronization.VisibleChangeLogItem failedChangeLogItem, ICardActionListener actionListener, ISyncRepairActionListener synchActionListener, IList<FilterCriteria> predefinedFilters, bool restored) : this(view, frame, progressView, tagName, pageIndex, card, failedChangeLogItem.ParentHierarchy, CardControllerType.SyncFailed, failedChangeLogItem, FavoriteMenu.No, null, actionListener, false, predefinedFilters, restored, false)
         {
             _SyncRepairActionListener = synchActionListener;
         }

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AldeLin.ViewModelController;
-using AldeLin.Utilities;
 
 namespace AldeLin.Card
 {

@@ -1,7 +1,5 @@
-using AldeLin.Base;
 using AldeLin.Pages;
 using AldeLin.Model.Configuration;
-using AldeLin.Sqlite;
 using AldeLin.Utils;
 
 namespace AldeLin.Card

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System;
 using AldeLin.ViewModelController;
 using AldeLin.State;
-using AldeLin.ViewModel.ListAndCard;
 
 namespace AldeLin.Card
 {

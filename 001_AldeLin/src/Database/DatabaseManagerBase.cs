@@ -16,7 +16,7 @@ namespace AldeLin.Database
     /// Base of the offline store. It wraps the per-area managers, serialises all access through one
     /// process-wide lock, and runs schema upgrades keyed by version settings.
     /// </summary>
-    public abstract class DatabaseManagerBase<T> : IDatabaseManager, IDisposable
+    public abstract class DatabaseManagerBase<T> : IDatabaseManager, IDisposable where T : class
     {
         /// <summary>
         /// Static, so it is one lock for every instance in the process: Live, Live2 and Backup

@@ -1,4 +1,3 @@
-using AldeLin.DBAccess;
 using System;
 using System.Runtime.CompilerServices;
 

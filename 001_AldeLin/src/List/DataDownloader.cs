@@ -236,7 +236,7 @@ namespace AldeLin.List
             if (changeLogItems.Count == 0) return false;
 
             var changeLogItem = changeLogItems[0];
-            if (changeLogItem.Type == CLType.Creation && (!changeLogItem.IsStatusSynchronized)) return true;
+            if (changeLogItem.Type == Offline.CLType.Creation && (!changeLogItem.IsStatusSynchronized)) return true;
             return false;
         }
     }

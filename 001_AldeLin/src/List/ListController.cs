@@ -7,7 +7,6 @@ using AldeLin.Card;
 using AldeLin.Card.FieldValues;
 using AldeLin.Controls.CheckList;
 using AldeLin.Database;
-using AldeLin.FlowField;
 using AldeLin.Help;
 using AldeLin.Model;
 using AldeLin.Model.Configuration;

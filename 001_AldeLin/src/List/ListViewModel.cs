@@ -8,18 +8,11 @@ using GalaSoft.MvvmLight.Command;
 using System.Linq;
 using AldeLin.Card;
 using AldeLin.Controls.CheckList;
-using AldeLin.Model.Test;
-using AldeLin.Model.Localization;
 using AldeLin.Model;
 using AldeLin.ViewModelController;
 using AldeLin.Model.Configuration;
-using AldeLin.Model.NAVTypeHandler;
-using AldeLin.Card.Field;
 using System.Diagnostics.CodeAnalysis;
 using AldeLin.ListAndCard;
-using AldeLin.ListCardHandler;
-using AldeLin.DatabaseHandler;
-using AldeLin.Navigation;
 using AldeLin.Model.Sort;
 
 namespace AldeLin.List

@@ -4,20 +4,16 @@ using System.Linq;
 using GalaSoft.MvvmLight.Messaging;
 using AldeLin.Barcode;
 using AldeLin.Card;
-using AldeLin.Constants;
 using AldeLin.Favorite;
-using AldeLin.Filter;
 using AldeLin.List.Filter;
 using AldeLin.ListAndCard.ActionProcessing;
 using AldeLin.Model;
 using AldeLin.Model.Configuration;
 using AldeLin.Resources.Strings;
 using AldeLin.Shortcut;
-using AldeLin.Table;
 using AldeLin.Utils;
 using AldeLin.Utils.Modal;
 using AldeLin.ViewModelController;
-using AldeLin.Attributes;
 using AldeLin.Controls;
 
 namespace AldeLin.ListAndCard
@@ -263,7 +259,7 @@ namespace AldeLin.ListAndCard
 			if (id == "MENU_SHORTCUT")
 			{
                 // Any help type other than List maps to a Card shortcut.
-                ShortcutPageType pageType = _HelpType == HelpType.List ? ShortcutPageType.List : ShortcutPageType.Card;
+                ShortcutPageType pageType = _HelpType == Help.HelpType.List ? ShortcutPageType.List : ShortcutPageType.Card;
                 ShowShortcut(pageType, Page);
                 return;
 			}

@@ -1,4 +1,3 @@
-using AldeLin.Localization;
 using AldeLin.Model.Configuration;
 using AldeLin.Utils;
 using System;

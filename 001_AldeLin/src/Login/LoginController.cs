@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using AldeLin.Controls;
-using AldeLin.Controls.LoginConfigurationList;
 using AldeLin.Database;
 using AldeLin.Resources.Strings;
 using AldeLin.Synchronization;
@@ -10,7 +9,7 @@ using AldeLin.Utils.BackgroundWorkHelper;
 using AldeLin.Utils.Modal;
 using AldeLin.ViewModelController;
 using AldeLin.WebService;
-using AldeLin.WebService.Caller.AldeLinServiceCaller;
+using AldeLin.WebService.Caller;
 using AldeLin.WebService.Exceptions;
 
 namespace AldeLin.Login

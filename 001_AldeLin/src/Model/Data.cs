@@ -6,7 +6,6 @@ using AldeLin.Card;
 using AldeLin.Card.FieldValues;
 using AldeLin.Model.Configuration;
 using AldeLin.Resources.Strings;
-using AldeLin.Utilities;
 using AldeLin.WebService.Exceptions;
 
 namespace AldeLin.Model

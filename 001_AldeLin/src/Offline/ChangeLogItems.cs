@@ -23,7 +23,7 @@ namespace AldeLin.Offline
             Add(card, null, null, type, hierachyItem, initChange, fieldControlCaptions, fromFieldControl);
         }
 
-        public ChangeLogItems(Card.Card card, Configuration.Field functionField, IList<Configuration.Field> functionParamFields, bool initChange, ChangeLogHierarchyItem hierachyItem, Dictionary<string, string> fieldControlCaptions, bool fromFieldControl) : this()
+        public ChangeLogItems(Card.Card card, Model.Configuration.Field functionField, IList<Model.Configuration.Field> functionParamFields, bool initChange, ChangeLogHierarchyItem hierachyItem, Dictionary<string, string> fieldControlCaptions, bool fromFieldControl) : this()
         {
             Add(card, functionField, functionParamFields, CLType.FunctionCall, hierachyItem, initChange, fieldControlCaptions, fromFieldControl);
         }
@@ -33,7 +33,7 @@ namespace AldeLin.Offline
             Add(card, null, null, type, null, initChange, null, fromFieldControl);
         }
 
-        private void Add(Card.Card card, Configuration.Field functionField, IList<Configuration.Field> functionParamFields,
+        private void Add(Card.Card card, Model.Configuration.Field functionField, IList<Model.Configuration.Field> functionParamFields,
                          CLType type, ChangeLogHierarchyItem hierachyItem, bool initChange, Dictionary<string, string> fieldControlCaptions, bool fromFieldControl)
         {
             // For a function call started from a field control the function field decides the
@@ -373,7 +373,7 @@ namespace AldeLin.Offline
             var value =  new ChangeLogModifiedValueScript
             {
                 FieldName = cardItem.Field.Name,
-                IsUploadNeeded = (initial || cardItem.Field.UploadOperationResult) && cardItem.Field.MobileType != Configuration.MobileType.FieldControl &&
+                IsUploadNeeded = (initial || cardItem.Field.UploadOperationResult) && cardItem.Field.MobileType != Model.Configuration.MobileType.FieldControl &&
 				                 !cardItem.ValueModified.IsNull,
                 OriginalValue = cardItem.ValueOriginal.GetRealNullable(),
                 OriginalVisibleValue = cardItem.GetOriginalVisibleValue(),

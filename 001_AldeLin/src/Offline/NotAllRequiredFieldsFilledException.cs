@@ -1,5 +1,4 @@
 using System;
-using AldeLin.Exceptions;
 
 namespace AldeLin.Offline
 {

@@ -1,5 +1,4 @@
 using System.IO;
-using AldeLin.Extensions;
 using AldeLin.Utils;
 
 namespace AldeLin.Offline

@@ -7,7 +7,6 @@ namespace AldeLin.Offline
     using AldeLin.Card.FieldValues;
     using AldeLin.Database;
     using AldeLin.Model.Configuration;
-    using AldeLin.Service.Parser;
     using AldeLin.Utils;
     using AldeLin.WebService.Parser;
 

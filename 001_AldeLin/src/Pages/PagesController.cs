@@ -23,10 +23,10 @@ using AldeLin.WebService.Parser;
 using AldeLin.Barcode;
 using AldeLin.Login;
 using AldeLin.Model.Configuration;
-using AldeLin.Database.Extensions;
 
 namespace AldeLin.Pages
 {
+    using Card = AldeLin.Card.Card;
     /// <summary>
     /// Owns the ordered list of page controllers. Index 0 is always the home page, and higher
     /// indices are pages opened further to the right. The view's page indices are kept equal to the

@@ -1,10 +1,7 @@
 using System;
 using AldeLin.Common.ViewModelController;
-using AldeLin.Common.ViewModelController.MNCommands;
-using AldeLin.Common.ViewModelController.SuggestList;
 using AldeLin.ViewModelController;
 using AldeLin.Utils;
-using AldeLin.Common.Controls;
 using GalaSoft.MvvmLight;
 namespace AldeLin.Settings
 {

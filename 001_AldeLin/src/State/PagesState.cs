@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using AldeLin.Common.Utils;
 using System.Xml.Serialization;
-using AldeLin.Utils.Configuration;
 
 namespace AldeLin.State
 {

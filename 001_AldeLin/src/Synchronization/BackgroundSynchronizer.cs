@@ -4,14 +4,9 @@ using System.Linq;
 using System.Threading;
 using AldeLin.Common;
 using AldeLin.Database;
-using AldeLin.Datafields;
-using AldeLin.Exceptions;
-using AldeLin.Extensibility;
 using AldeLin.Login;
 using AldeLin.Resources.Strings;
 using AldeLin.Utils;
-using AldeLin.Utils.Collections;
-using AldeLin.Utils.Multithreading;
 using AldeLin.Utils.Modal;
 using AldeLin.WebService;
 using AldeLin.WebService.Exceptions;
@@ -934,12 +929,12 @@ namespace AldeLin.Synchronization
             throw new Exception(text);
         }
 
-        void IViewBase.SetOnKeyEventOccured(Func<ViewModelController.MNKeyEventData, bool> onKeyEventOccured)
+        void IViewBase.SetOnKeyEventOccured(Func<Common.ViewModelController.MNKeyEventData, bool> onKeyEventOccured)
         {
             // nothing
         }
 
-        bool IViewBase.HandleKeyEvent(ViewModelController.MNKeyEventData keyEventData)
+        bool IViewBase.HandleKeyEvent(Common.ViewModelController.MNKeyEventData keyEventData)
         {
             return false;
         }

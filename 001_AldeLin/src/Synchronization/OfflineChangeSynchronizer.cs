@@ -8,9 +8,7 @@ using AldeLin.List.Filter;
 using AldeLin.Model;
 using AldeLin.Model.Configuration;
 using AldeLin.Offline;
-using AldeLin.Offline.OfflineFileHelpers;
 using AldeLin.Resources.Strings;
-using AldeLin.Synchronization.ChangeLogSpreader;
 using AldeLin.Utils;
 using AldeLin.WebService.Exceptions;
 
@@ -56,7 +54,7 @@ namespace AldeLin.Synchronization
                 return;
             }
 
-            BackgroundWorkHelper.BackgroundWorkStarter.Start(_ProgressView,
+            Utils.BackgroundWorkHelper.BackgroundWorkStarter.Start(_ProgressView,
                 p =>
                 {
                     ThreadSync(p, null, null, null, isManual, isPromptSync);
@@ -71,7 +69,7 @@ namespace AldeLin.Synchronization
         /// <param name="changeLogItem">The log item to revert</param>
         public void RevertChangeLogItems(ChangeLogItem changeLogItem, bool allOfTheCard, bool callRefreshAfterFinished)
         {
-            BackgroundWorkHelper.BackgroundWorkStarter.Start(_ProgressView,
+            Utils.BackgroundWorkHelper.BackgroundWorkStarter.Start(_ProgressView,
                 p =>
                 {
                     ThreadRevert(p, changeLogItem, allOfTheCard, callRefreshAfterFinished);
@@ -85,7 +83,7 @@ namespace AldeLin.Synchronization
 
         public void Restart(ChangeLogItem changeLogItem, IList<ChangeLogModifiedValue> modifiedValues, string onlineKey)
         {
-            BackgroundWorkHelper.BackgroundWorkStarter.Start(_ProgressView,
+            Utils.BackgroundWorkHelper.BackgroundWorkStarter.Start(_ProgressView,
                 p =>
                 {
                     // A restart carries the user's online key only when the item failed because

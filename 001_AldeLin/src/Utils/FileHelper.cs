@@ -54,7 +54,7 @@ namespace AldeLin.Utils
 
         public string GetCurrentConfigDirectory()
         {
-            return GetCurrentConfigDirectory(AldeLin.MNPlatform.Inst.SystemFileHelper);
+            return GetCurrentConfigDirectory(AldeLin.Utils.MNPlatform.Inst.SystemFileHelper);
         }
 
         /// <summary>
@@ -226,7 +226,7 @@ namespace AldeLin.Utils
         /// </summary>
         private void MoveLoginConfigDependantFilesToLoginConfigDirectory(bool toCurrent, LoginConfiguration config)
         {
-            ISystemFileHelper sfh = AldeLin.MNPlatform.Inst.SystemFileHelper;
+            ISystemFileHelper sfh = AldeLin.Utils.MNPlatform.Inst.SystemFileHelper;
 
             //create directory for configuration if not already there
             if (!toCurrent)

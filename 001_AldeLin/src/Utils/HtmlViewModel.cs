@@ -1,4 +1,3 @@
-using AldeLin.Popup;
 using AldeLin.Common.ViewModelController;
 
 namespace AldeLin.Utils

@@ -24,7 +24,7 @@ namespace AldeLin.Utils
         /// <param name="delimiter">The string delimiting the substrings.</param>
         /// <param name="skipEmpty">true to return only non-empty string segments, false if empty string segments should also be returned.</param>
         /// <returns>An array of the separated substrings.</returns>
-        public static string[] Split(string value, string delimiter, bool skipEmpty)
+        public static string[] Split(this string value, string delimiter, bool skipEmpty)
         {
             int i;
             var toSplit = value;
@@ -86,7 +86,7 @@ namespace AldeLin.Utils
         /// Replace CR/LF with space
         /// </summary>
         /// <param name="value"></param>
-        public static string RemoveNewLine(string value)
+        public static string RemoveNewLine(this string value)
         {
             // CRLF is replaced first, so each line break becomes a single space.
             return value.Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ");
@@ -212,7 +212,7 @@ namespace AldeLin.Utils
             return true;
         }
 
-        public static string ReplaceCharacters(string value, char[] charsToReplace, char newChar)
+        public static string ReplaceCharacters(this string value, char[] charsToReplace, char newChar)
         {
             var sb = new StringBuilder(value);
             foreach (int c in charsToReplace)

@@ -12,7 +12,6 @@ using AldeLin.Settings;
 using AldeLin.Shortcut;
 using AldeLin.Utils;
 using AldeLin.Utils.Modal;
-using AldeLin.Utils.ViewFactory;
 
 namespace AldeLin.ViewModelController
 {

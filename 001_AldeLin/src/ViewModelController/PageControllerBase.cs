@@ -5,7 +5,6 @@ namespace AldeLin.ViewModelController
     using AldeLin.Barcode;
     using AldeLin.Help;
     using AldeLin.Pages;
-    using AldeLin.Reports;
 
     /// <summary>
     /// Base for page controllers: wires the view's main menu, menu-item and close callbacks to this

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AldeLin.Card;
-using AldeLin.Dataset;
-using AldeLin.Device;
 using AldeLin.Model.Configuration;
 using AldeLin.Offline;
-using AldeLin.Service.Interface;
 using SQLite;
 
 namespace AldeLin.Database

@@ -704,7 +704,7 @@ namespace AldeLin.Diagnostics
             try
             {
                 Trace.LogInfo("Reading AldeLin license info... " + wsEntryCU);
-                AldeLinConfiguration.AldeLinLicenseInfo licenseInfo = SessionManager.Instance.SOAPCaller.GetLicenseInfo();
+                Model.AldeLinConfiguration.AldeLinLicenseInfo licenseInfo = SessionManager.Instance.SOAPCaller.GetLicenseInfo();
                 AddToStatistics("Reading AldeLin license info... SUCCESS - NAV version: " + licenseInfo.NAVVersion +
                                 " - Add-on version: " + licenseInfo.AddonVersion +
                                 " - Serial No: " + licenseInfo.SerialNo +

@@ -1,7 +1,6 @@
 using System;
 using GalaSoft.MvvmLight.Command;
 using AldeLin.Common.ViewModelController;
-using AldeLin.Localization;
 using AldeLin.ViewModelController;
 using AldeLin.Utils;
 

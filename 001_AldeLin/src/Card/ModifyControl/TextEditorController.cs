@@ -1,5 +1,4 @@
 using AldeLin.Barcode;
-using AldeLin.Localization;
 
 namespace AldeLin.Card.ModifyControl
 {

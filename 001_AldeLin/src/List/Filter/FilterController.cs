@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using AldeLin.Barcode;
 using AldeLin.Card;
-using AldeLin.Card.CardItemModifyHelper;
+using static AldeLin.Card.CardItemModifyHelper;
 using AldeLin.Card.FieldValues;
 using AldeLin.ListAndCard.ActionProcessing;
 using AldeLin.Model;

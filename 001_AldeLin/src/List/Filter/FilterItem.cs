@@ -1,6 +1,5 @@
 using AldeLin.Barcode;
 using AldeLin.Card.FieldValues;
-using AldeLin.Localization;
 using AldeLin.Model;
 using AldeLin.Model.Configuration;
 using AldeLin.Utils.Modal;
@@ -161,7 +160,7 @@ namespace AldeLin.List.Filter
             // With a non-Equal search type only =, & and | operators may appear; for example
             // "10..20" fails when a range operator is parsed, while "A|B" passes.
             if (this.Filter.FieldValue.ExpressionProcessed.Any(part => 
-                part.Type == AldeLin.Card.FieldValues.FieldValue.ExpressionPartType.Operator && 
+                part.Type == AldeLin.Card.FieldValues.ExpressionPartType.Operator && 
                 part.OperatorType != OperatorType.Equal && 
                 part.OperatorType != OperatorType.And &&
                 part.OperatorType != OperatorType.Or

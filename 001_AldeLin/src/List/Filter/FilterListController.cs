@@ -4,7 +4,6 @@ using AldeLin.Model.Configuration;
 using AldeLin.List.Filter;
 using AldeLin.Resources.Strings;
 using AldeLin.Utils;
-using AldeLin.Utils.Helpers;
 using AldeLin.Utils.Modal;
 using AldeLin.ViewModelController;
 using System;

@@ -1,4 +1,3 @@
-using AldeLin.Model.Common;
 using AldeLin.Model.Configuration;
 using AldeLin.Model.Sort;
 using System;

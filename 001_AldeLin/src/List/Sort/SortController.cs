@@ -1,5 +1,4 @@
 using AldeLin.Controls.CheckList;
-using AldeLin.Model.Common;
 using AldeLin.Model.Configuration;
 using AldeLin.Model.Sort;
 using System;

@@ -138,7 +138,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             IList<string> modifiedByOtherUsers = clonedCard.FinishUpdate(newCard);
             cardPageInfo.SetCard(
                 clonedCard,
-                AldeLin.TagNameHelper.GetCardTagNameByCard(clonedCard));
+                AldeLin.ListAndCard.TagNameHelper.GetCardTagNameByCard(clonedCard));
             cardPageInfo.SetModificationTypeToModified(editedByBarcodeScan);
 
 
@@ -467,7 +467,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
 
         protected bool IsCardOpened(Card.Card card, int? lastPageIndex)
         {
-            int index = PageInfosManager.GetOpenedIndex(AldeLin.TagNameHelper.GetCardTagNameByCard(card));
+            int index = PageInfosManager.GetOpenedIndex(AldeLin.ListAndCard.TagNameHelper.GetCardTagNameByCard(card));
 
             // An index of 0 or less means not opened. lastPageIndex is an inclusive upper bound.
             return index > 0 && (!lastPageIndex.HasValue || index <= lastPageIndex.Value);

@@ -4,7 +4,6 @@ using AldeLin.Card.FieldValues;
 using AldeLin.Utils;
 using AldeLin.Model;
 using AldeLin.Model.Configuration;
-using AldeLin.Model.Configuration.FieldDependency;
 using AldeLin.ViewModelController;
 using AldeLin.Offline;
 using System;

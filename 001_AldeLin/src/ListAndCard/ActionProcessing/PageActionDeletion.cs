@@ -5,7 +5,6 @@ using AldeLin.Database;
 using AldeLin.Offline;
 using AldeLin.Resources.Strings;
 using System;
-using AldeLin.Model.Configuration.FieldDependency;
 using AldeLin.Utils;
 using AldeLin.WebService.Exceptions;
 

@@ -1,5 +1,4 @@
 using AldeLin.Card;
-using AldeLin.Java.Extension;
 using AldeLin.List;
 using AldeLin.List.Filter;
 using AldeLin.Model;

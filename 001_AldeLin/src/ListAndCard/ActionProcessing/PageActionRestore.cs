@@ -15,7 +15,6 @@ using AldeLin.Offline;
 using AldeLin.Utils;
 using AldeLin.ViewModelController;
 using AldeLin.Resources.Strings;
-using AldeLin.Card.WorkflowWizardHelper;
 using AldeLin.ListAndCard.ActionProcessing;
 using AldeLin;
 

@@ -548,7 +548,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                 pageAction.IsStartedInConnectedOfflineMode = ConnectionStateManager.Inst.IsConnectedOffline;
                 if (showProgress)
                 {
-                    BackgroundWorkHelper.BackgroundWorkStarter.StartWithRet(_ProgressView, p => ExcutePageAction(pageAction, startFunction),
+                    Utils.BackgroundWorkHelper.BackgroundWorkStarter.StartWithRet(_ProgressView, p => ExcutePageAction(pageAction, startFunction),
                         (ex, res) =>
                         {
                             CallResultListener(ex, (() =>

@@ -6,11 +6,8 @@ using AldeLin.Model.Configuration;
 using AldeLin.Offline;
 using AldeLin.Resources.Strings;
 using AldeLin.ViewModelController;
-using AldeLin.Model.Configuration.FieldDependency;
-using AldeLin.JSEvents;
 using AldeLin.Utils;
 
-using AldeLin.Navigation.Types;
 using AldeLin.Favorite;
 
 namespace AldeLin.ListAndCard.ActionProcessing

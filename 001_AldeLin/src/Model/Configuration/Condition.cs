@@ -1,4 +1,3 @@
-using AldeLin.Utils.Attribute;
 
 namespace AldeLin.Model.Configuration
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using AldeLin.Utils;
-using AldeLin.Utils.Attribute;
 
 namespace AldeLin.Model.Configuration
 {

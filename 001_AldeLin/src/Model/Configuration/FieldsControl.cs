@@ -5,6 +5,7 @@ using AldeLin.List;
 
 namespace AldeLin.Model.Configuration
 {
+#if FIELDSCONTROL_FCITEMTYPE // left out: FCItemType.cs is the copy every use matches
     /// <summary>
     /// Instructions the server sends per field, telling the screen how to react after a command.
     /// </summary>
@@ -18,6 +19,7 @@ namespace AldeLin.Model.Configuration
         ReLogin,
         MSValidateOK
     }
+#endif
 
     /// <summary>
     /// One instruction for one field; Value is used only by types that carry data, such as

@@ -1,5 +1,4 @@
 using System.Text;
-using AldeLin.Utils.Attribute;
 
 namespace AldeLin.Model.Configuration
 {

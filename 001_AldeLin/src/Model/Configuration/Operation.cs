@@ -1,4 +1,3 @@
-using AldeLin.Utils.Attribute;
 using System;
 
 namespace AldeLin.Model.Configuration

@@ -1,4 +1,3 @@
-using AldeLin.ConfigurationCache;
 using System;
 
 namespace AldeLin.Model.Configuration

@@ -1,4 +1,3 @@
-using AldeLin.Resources.Translations;
 
 namespace AldeLin.Model.Sort
 {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using AldeLin.Resources.Translations;
-using AldeLin.ClientConfiguration;
 
 namespace AldeLin.Model.Sort
 {

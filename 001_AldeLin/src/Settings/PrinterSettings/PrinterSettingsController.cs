@@ -7,7 +7,6 @@ using AldeLin.Resources.Strings;
 using AldeLin.Utils;
 using AldeLin.Utils.Modal;
 using AldeLin;
-using AldeLin.UserInterface;
 using AldeLin.ViewModelController;
 namespace AldeLin.Settings.PrinterSettings
 {

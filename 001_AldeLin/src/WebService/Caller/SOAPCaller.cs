@@ -1,11 +1,9 @@
-using AldeLin.CardItem;
 using AldeLin.Database;
 using AldeLin.Model;
 using AldeLin.Model.Configuration;
 using AldeLin.Utils;
 using AldeLin.WebService.Caller;
 using AldeLin.WebService.Parser;
-using AldeLin.WebService.Model;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -305,7 +303,7 @@ namespace AldeLin.WebService.Caller
 
         #region LicenseService
 
-        internal void ValidateLicenseInfo(AldeLinConfiguration.LicenseInfo licenseInfo)
+        internal void ValidateLicenseInfo(Model.AldeLinConfiguration.LicenseInfo licenseInfo)
         {
             // The licence service uses its own namespace and a plain envelope rather than the ERP
             // codeunit format, and the request is sent through LicenseServiceCaller instead of
@@ -332,7 +330,7 @@ namespace AldeLin.WebService.Caller
             LicenseServiceCaller.ValidateLicense(envelope.ToString());
         }
 
-        public AldeLinConfiguration.AldeLinLicenseInfo GetLicenseInfo()
+        public Model.AldeLinConfiguration.AldeLinLicenseInfo GetLicenseInfo()
         {
             string functionName = "GetLicenseInfo";
             StringBuilder envelope = new StringBuilder(CreateEnvelopeBegining("AldeLinFunctions", functionName, false));

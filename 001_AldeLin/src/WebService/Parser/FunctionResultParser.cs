@@ -2,8 +2,6 @@ namespace AldeLin.WebService.Parser
 {
     using AldeLin.Card;
     using AldeLin.Card.Exceptions;
-    using AldeLin.Model.Forms.ControlModels;
-    using AldeLin.Model.Forms.DataModels;
     using AldeLin.Utils;
     using AldeLin.WebService.Exceptions;
     using System;
