@@ -13,7 +13,8 @@ namespace AldeLin
     Nothing,
     InProgress,
     Warning,
-    Error
+    Error,
+    Offline
   }
   /// <summary>
   /// Kinds of background sync error. Other covers anything not listed.

@@ -511,7 +511,7 @@ namespace AldeLin
 
                 deletables.AddRange(parsedResult);
 
-                downloadedDataCount += parsedResult.Count;
+                downloadedDataCount += parsedResult.Length;
 
                 Trace.LogInfo("Downloaded {0} record count : {1} / {2}", page.Name, downloadedDataCount.ToString(), !recordCount.HasValue ? String.Empty : recordCount.Value.ToString());
 
@@ -519,7 +519,7 @@ namespace AldeLin
                     _ProgressView.ProgressMessage = String.Format(progressFormat, Math.Min(downloadedDataCount, recordCount.Value));
 
                 // The key paging stops the same way as the data download.
-                if (parsedResult.Count < page.ChunkSize)
+                if (parsedResult.Length < page.ChunkSize)
                     break;
 
                 bookmarkKey = parsedResult.Last().Key;

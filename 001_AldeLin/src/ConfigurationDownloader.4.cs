@@ -360,7 +360,7 @@ namespace AldeLin
                     if(!isCacheLoaded)
                     {
                         serverCalled = true;
-                        if (loginInfo.Goal == LoginGoal.LoginOffline || loginInfo.Goal == LoginGoal.Login || loginInfo.Goal == LoginGoal.GoOffline || loginInfo.Goal == LoginGoal.GoOnline)
+                        if (loginInfo.Goal == LoginGoal.LoginOffline || loginInfo.Goal == LoginGoal.LoginOnline || loginInfo.Goal == LoginGoal.GoOffline || loginInfo.Goal == LoginGoal.GoOnline)
                         {
                             // Statuses of pending offline changes are refreshed before SynchDown,
                             // so that data pulled down does not conflict with changes already

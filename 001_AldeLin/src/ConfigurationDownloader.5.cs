@@ -137,7 +137,7 @@ namespace AldeLin
         {
             if (config.LogoVersions == null) return;
             DownloadNewLogo(config.LogoVersions.Small, LogoSize.Small);
-            if (MNPlatform.Inst.PlatformType != PlatformType.Phone) DownloadNewLogo(config.LogoVersions.Large, LogoSize.Large);
+            if (MNPlatform.Inst.PlatformType != MNPlatformType.WP) DownloadNewLogo(config.LogoVersions.Large, LogoSize.Large);
         }
 
         /// <summary>
@@ -357,7 +357,7 @@ namespace AldeLin
             // stream is disposed even if saving fails.
             _Cancellation.CallSoap(() =>
             {
-                using (var stream = SessionManager.Instance.SOAPCaller.GetBlobImages(requestedBlobsString))
+                using (var stream = SessionManager.Instance.SOAPCaller.GetConfigBlobs(requestedBlobsString))
                     MultipleFileDataParser.SaveOptimizedFiles(stream);
             });
         }
@@ -463,7 +463,7 @@ namespace AldeLin
             if (ai[LogoSize.Small] == DownloadNeeded.Yes)
                 requestedImages += "S";
             // Phones never show the large logo, so it is not requested there.
-            if (ai[LogoSize.Large] == DownloadNeeded.Yes && MNPlatform.Inst.PlatformType != PlatformType.Phone)
+            if (ai[LogoSize.Large] == DownloadNeeded.Yes && MNPlatform.Inst.PlatformType != MNPlatformType.WP)
             {
                 if (!string.IsNullOrEmpty(requestedImages))
                     requestedImages += ",";
@@ -479,7 +479,7 @@ namespace AldeLin
 
             _Cancellation.CallSoap(() =>
             {
-                using (var stream = SessionManager.Instance.SOAPCaller.GetPictures(requestedImages))
+                using (var stream = SessionManager.Instance.SOAPCaller.GetAppImages(requestedImages))
                     MultipleFileDataParser.SaveOptimizedFiles(stream);
             });
 

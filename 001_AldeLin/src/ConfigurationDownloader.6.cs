@@ -307,5 +307,201 @@ namespace AldeLin
                 i += 100;
             }
         }
+
+        /// <summary>
+        /// Works like CopyChangedFlowFilters for the change log of the active database: the first
+        /// pass takes every entry, later passes only the entries changed since the last replay
+        /// time. An entry already written by an earlier pass only gets its new status; the others
+        /// are replayed. The lock is released only when there is work, and true means work was done.
+        /// </summary>
+        private bool ReplayChangeLogs(IDatabaseManager notActiveLiveDbManager, bool isFirst, List<UnifiedCardId> lastIdAccessCollection, List<ChangeLogItem> changedLogs, ref bool isDbLocked)
+        {
+            Trace.LogInfo("ReplayChangeLogs: called");
+            // The copied entries keep their ids, so new ids after the switch must continue after them.
+            notActiveLiveDbManager.SetLastChangeLogIds(SessionManager.Instance.DatabaseManager.GetLastChangeLogIds());
+            ulong lastReplayTime = isFirst ? 0 : notActiveLiveDbManager.LoadSettingULong("ChangeLogLastReplayTime");
+            IList<KeyValuePair<ChangeLogItem, ChangeLogHierarchyItem>> changedChangeLogItems =
+                SessionManager.Instance.DatabaseManager.GetChangeLogItemsWithHierarchy(lastReplayTime, true);
+            if (changedChangeLogItems.Count == 0)
+                return false;
+
+            if (isDbLocked)
+            {
+                SessionManager.Instance.DatabaseManager.ReleaseLock(true);
+                isDbLocked = false;
+                Trace.LogInfo("ReplayChangeLogs: unlocked for replaying");
+            }
+
+            ulong? newLastReplayTime = null;
+            modifiedChangeLogItems = new List<KeyValuePair<ChangeLogItem, ChangeLogHierarchyItem>>();
+            foreach (var changeLogEntry in changedChangeLogItems)
+            {
+                ChangeLogItem changeLogItem = changeLogEntry.Key;
+                SetNewLastReplayTime(ref newLastReplayTime, changeLogItem);
+                if (changedLogs.Any(cl => cl.Id == changeLogItem.Id) && notActiveLiveDbManager.GetChangeLogItem(changeLogItem.Id, false) != null)
+                    notActiveLiveDbManager.ModifyChangeLogState(changeLogItem.Id, changeLogItem.Status, changeLogItem.ErrorType, changeLogItem.ErrorText, changeLogItem.CardKey);
+                else
+                    modifiedChangeLogItems.Add(changeLogEntry);
+            }
+
+            ReplayChangeLogs(notActiveLiveDbManager);
+            changedLogs.AddRange(modifiedChangeLogItems.Select(changeLogEntry => changeLogEntry.Key));
+            notActiveLiveDbManager.SaveSetting("ChangeLogLastReplayTime", newLastReplayTime.Value);
+            return true;
+        }
+
+        /// <summary>
+        /// Each card is looked up once. The server card is read from the downloaded data only when
+        /// the card has a server key, so a card never uploaded stays NotLoaded; Loaded without a
+        /// card means the downloaded data does not hold it.
+        /// </summary>
+        private static LoadedCards LoadServerCard(IDatabaseManager notActiveLiveDbManager, Dictionary<UnifiedCardId, LoadedCards> cards, ChangeLogItem changeLogItem, UnifiedCardId uniCardId)
+        {
+            LoadedCards loadedCards;
+            if (!cards.TryGetValue(uniCardId, out loadedCards))
+                cards[uniCardId] = loadedCards = new LoadedCards();
+
+            if (loadedCards.ServerCardState == ServerCardState.NotLoaded && !string.IsNullOrEmpty(changeLogItem.CardKey))
+            {
+                loadedCards.ServerCard = LoadCardByCardId(changeLogItem, true, notActiveLiveDbManager);
+                loadedCards.ServerCardState = ServerCardState.Loaded;
+            }
+            LoadClientCard(changeLogItem, loadedCards);
+            return loadedCards;
+        }
+
+        private static void SetNewLastReplayTime(ref ulong? newLastReplayTime, ChangeLogItem changeLogItem)
+        {
+            if (newLastReplayTime == null || changeLogItem.ModifiedTime > newLastReplayTime.Value)
+                newLastReplayTime = changeLogItem.ModifiedTime;
+        }
+
+        /// <summary>
+        /// Empty display lines are built from the server card, else from the live card, as the
+        /// synchronization list does; without any card they stay as they are.
+        /// </summary>
+        private static void FillFirstAndSecondLine(ChangeLogItem changeLogItem, ChangeLogHierarchyItem hierarchyRecord, LoadedCards loadedCards)
+        {
+            Card.Card card = loadedCards.ServerCard ?? loadedCards.ActiveLiveCard ?? loadedCards.DeletedActiveLiveCard;
+            if (card == null || (!string.IsNullOrEmpty(changeLogItem.FirstLine) && !string.IsNullOrEmpty(changeLogItem.SecondLine)))
+                return;
+
+            changeLogItem.FirstLine = ChangeLogItemLoader.CreateFirstLine(card, hierarchyRecord, changeLogItem.Type);
+            changeLogItem.SecondLine = ChangeLogItemLoader.CreateSecondLine(card.Page, changeLogItem.ModifiedValues, changeLogItem.Type);
+        }
+
+        /// <summary>
+        /// The entry is kept only as history: its display lines are filled while its hierarchy
+        /// and cards are at hand, then it is detached from its hierarchy record.
+        /// </summary>
+        private static void CleanupChangeLogItem(ChangeLogItem changeLogItem, ChangeLogHierarchyItem hierarchyRecord, LoadedCards loadedCards, bool saveModifiedCardToLiveDB)
+        {
+            FillFirstAndSecondLine(changeLogItem, hierarchyRecord, loadedCards);
+            changeLogItem.HierarchyId = -1;
+        }
+
+        /// <summary>
+        /// Hierarchy records shared by several entries are inserted once. A chain is always
+        /// inserted whole, so an already inserted record ends the walk up the chain.
+        /// </summary>
+        private static void CollectChangeLogForInsert(ChangeLogItem changeLogItem, ChangeLogHierarchyItem hierarchyItem, Dictionary<int, int> insertedHierarchyIds,
+            List<KeyValuePair<ChangeLogItem, IList<ChangeLogHierarchyItem>>> changeLogItemsForInsert)
+        {
+            var hierarchyItems = new List<ChangeLogHierarchyItem>();
+            for (var item = hierarchyItem; item != null && !insertedHierarchyIds.ContainsKey(item.Id); item = item.ParentHierarchy)
+            {
+                insertedHierarchyIds[item.Id] = item.Id;
+                hierarchyItems.Add(item);
+            }
+            changeLogItemsForInsert.Add(new KeyValuePair<ChangeLogItem, IList<ChangeLogHierarchyItem>>(changeLogItem, hierarchyItems));
+        }
+
+        /// <summary>
+        /// The entry is kept and its change applied to the card: creations and deletions at once,
+        /// the other types merged per card (a later value of a field wins) and applied by
+        /// ReplayAggregateChangeLogItems at the end of the batch. A card fetched from the server is
+        /// stored first; a card that has a server key but is in neither the download nor the
+        /// replay gets no change.
+        /// </summary>
+        private static void ReplayOrAggregateChangeLog(IDatabaseManager notActiveLiveDbManager, ChangeLogItem changeLogItem, ChangeLogHierarchyItem hierarchyRecord,
+            LoadedCards loadedCards, List<UnifiedCardId> replayCreatedCardIds, IList<ChangeLogItem> currentChangeLogItems,
+            List<KeyValuePair<ChangeLogItem, IList<ChangeLogHierarchyItem>>> changeLogItemsForInsert,
+            Dictionary<int, Dictionary<OfflineCardId, KeyValuePair<ChangeLogItem, ChangeLogHierarchyItem>>> aggregateChangeLogItems,
+            Dictionary<int, int> insertedHierarchyIds)
+        {
+            CollectChangeLogForInsert(changeLogItem, hierarchyRecord, insertedHierarchyIds, changeLogItemsForInsert);
+
+            var uniCardId = new UnifiedCardId(changeLogItem);
+            // A downloaded server card has no offline card id yet.
+            if (loadedCards.ServerCard != null && loadedCards.ServerCard.OfflineCardId == null)
+            {
+                notActiveLiveDbManager.CreateCard(loadedCards.ServerCard, new VisibleChangeLogItem(changeLogItem) { ParentHierarchy = hierarchyRecord });
+                loadedCards.ServerCard = LoadCardByCardId(changeLogItem, true, notActiveLiveDbManager);
+            }
+            if (changeLogItem.Type != CLType.Creation && loadedCards.ServerCardState == ServerCardState.Loaded &&
+                loadedCards.ServerCard == null && !replayCreatedCardIds.Contains(uniCardId))
+                return;
+
+            if (!changeLogItem.IsAggregatable)
+            {
+                notActiveLiveDbManager.ReplayChangeLog(changeLogItem, hierarchyRecord,
+                    changeLogItem.Type == CLType.Creation && loadedCards.ServerCard != null, SessionManager.Instance.DatabaseManager);
+                if (changeLogItem.Type == CLType.Creation)
+                    replayCreatedCardIds.Add(uniCardId);
+                return;
+            }
+
+            Page page = SessionManager.Instance.Configuration.GetPageByName(changeLogItem.PageName);
+            int pageIndex = SessionManager.Instance.Configuration.Pages.IndexOf(page);
+            Dictionary<OfflineCardId, KeyValuePair<ChangeLogItem, ChangeLogHierarchyItem>> pageChangeLogItems;
+            if (!aggregateChangeLogItems.TryGetValue(pageIndex, out pageChangeLogItems))
+                aggregateChangeLogItems[pageIndex] = pageChangeLogItems = new Dictionary<OfflineCardId, KeyValuePair<ChangeLogItem, ChangeLogHierarchyItem>>();
+
+            KeyValuePair<ChangeLogItem, ChangeLogHierarchyItem> aggregated;
+            if (!pageChangeLogItems.TryGetValue(changeLogItem.CardId, out aggregated))
+            {
+                aggregated = new KeyValuePair<ChangeLogItem, ChangeLogHierarchyItem>(
+                    new ChangeLogItem { PageName = changeLogItem.PageName, CardId = changeLogItem.CardId, Type = CLType.Update }, hierarchyRecord);
+                pageChangeLogItems[changeLogItem.CardId] = aggregated;
+            }
+            if (!string.IsNullOrEmpty(changeLogItem.CardKey))
+                aggregated.Key.CardKey = changeLogItem.CardKey;
+            foreach (ChangeLogModifiedValue modifiedValue in changeLogItem.ModifiedValues)
+            {
+                ChangeLogModifiedValue earlierValue = aggregated.Key.ModifiedValues.FirstOrDefault(mv => mv.FieldName == modifiedValue.FieldName);
+                if (earlierValue != null)
+                    aggregated.Key.ModifiedValues.Remove(earlierValue);
+                aggregated.Key.ModifiedValues.Add(modifiedValue);
+            }
+        }
+
+        private static void ReplayAggregateChangeLogItems(Dictionary<int, Dictionary<OfflineCardId, KeyValuePair<ChangeLogItem, ChangeLogHierarchyItem>>> aggregateChangeLogItems,
+            IDatabaseManager notActiveLiveDbManager)
+        {
+            foreach (var pageChangeLogItems in aggregateChangeLogItems.Values)
+                foreach (var changeLogEntry in pageChangeLogItems.Values)
+                    notActiveLiveDbManager.ReplayChangeLog(changeLogEntry.Key, changeLogEntry.Value, false, SessionManager.Instance.DatabaseManager);
+        }
+
+        /// <summary>
+        /// Fetches the card from the server by its key fields. No match means the card is gone, so
+        /// CardNotFoundException is thrown.
+        /// </summary>
+        private Card.Card DownloadCard(Card.Card card)
+        {
+            Card.Card serverCard = DownloadCard(card.Page, card.GetFilters());
+            if (serverCard == null)
+                throw new CardNotFoundException(card.Page.Name, card.OfflineCardId, null);
+            return serverCard;
+        }
+
+        /// <summary>
+        /// Fetches the card from the server by the change log entry's key.
+        /// </summary>
+        private Card.Card DownloadCard(ChangeLogItem changeLogItem)
+        {
+            Page page = SessionManager.Instance.Configuration.GetPageByName(changeLogItem.PageName);
+            return _Cancellation.CallSoap(() => new CardDownloader().Download(page, changeLogItem.CardKey));
+        }
     }
 }

@@ -107,7 +107,7 @@ namespace AldeLin
         if (loginInfo.Type != LoginType.Refresh)
         {
           LoginConfigRestoreType configRestoreType = HandleLoginConfigurations();
-          if (configRestoreType == LoginConfigRestoreType.Cancelled)
+          if (configRestoreType == LoginConfigRestoreType.Canceled)
           {
             /*setting changed, but user refused to login*/
             isCancelled = false;
@@ -154,7 +154,7 @@ namespace AldeLin
                 {
                   dbReplayedWaitNeeded = Download(loginInfo, configResult);
                 }
-                else if (refreshMessageAnswerStored == AnswerStored.ASK_ME)
+                else if (refreshMessageAnswerStored == AnswerStored.NOT_SET)
                 {
                   if (_ProgressView.ShowQuestionWithCheckbox(
                     Strings.OFFLINE_DOWNLOAD_DATA_MESSAGE_TITLE,

@@ -527,7 +527,7 @@ namespace AldeLin
                 IsO365AuthError = true;
 
                 SessionManager.Instance.DatabaseManager.SaveSetting("BGSyncLastError", ex.Message);
-                SessionManager.Instance.DatabaseManager.SaveSetting("BGSyncLastErrorType", (int)BackgroundSyncErrorType.O365AuthenticationFailed);
+                SessionManager.Instance.DatabaseManager.SaveSetting("BGSyncLastErrorType", (int)BackgroundSyncErrorType.O365AuthFailed);
             }
             else if (IsConnected)
             {

@@ -41,7 +41,7 @@ new SystemFileHelper();
 
             MNPlatformType platformType = MNPlatformType.Diagnostics;
             var platformBehavior = new MNPlatformBehavior(() => false,
-                true, false, true, true, true, PagingType.SkipPaging, "QUERY_ID", BarcodeScannerMode.Normal, true, true, true, false, false);
+                true, false, true, true, true, PagingType.SkipPaging, "QUERY_ID", BarcodeScannerMode.Off, true, true, true, false, false);
             Func<DatabaseType, LoginConfiguration, IDatabaseManager> databaseManager =
             (DatabaseType forSynch, LoginConfiguration loginConfig) =>
             {

@@ -88,8 +88,8 @@ namespace AldeLin.Barcode
       var isCharacterModeEnabled = settings.BarcodeScannerMode == BarcodeScannerMode.CharacterMode;
       // Character mode needs a postfix on every platform, and also a prefix on Android. Without
       // them only NFC is started.
-      var isCharacterModeNotConfigured = (MNPlatform.Inst.PlatformType == Platform.Android && (settings.BarcodePrefix.Count == 0 || settings.BarcodePostfix.Count == 0)) ||
-                                         (MNPlatform.Inst.PlatformType != Platform.Android && settings.BarcodePostfix.Count == 0);
+      var isCharacterModeNotConfigured = (MNPlatform.Inst.PlatformType == MNPlatformType.Android && (settings.BarcodePrefix.Count == 0 || settings.BarcodePostfix.Count == 0)) ||
+                                         (MNPlatform.Inst.PlatformType != MNPlatformType.Android && settings.BarcodePostfix.Count == 0);
       if (isCharacterModeEnabled && isCharacterModeNotConfigured)
       {
         MNPlatform.Inst.MessageBoxHelper.ShowWarning(Strings.BARCODE_CHARACTER_MODE_NOT_CONFIGURED);

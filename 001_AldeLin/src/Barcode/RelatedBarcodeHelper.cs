@@ -26,8 +26,8 @@ namespace AldeLin.Barcode
         private Action _RelatedListDownloadFailedCallback;
         private List<FilterCriteria> _ListPredefinedFilters;
 
-        public RelatedBarcodeHelper(IProgressView progressView, Action<IList<MNMenuItem>, MNRect, Action<String>, object> showMenuCallback, object owner,
-            List<FilterCriteria> listPredefinedFilters)
+        public RelatedBarcodeHelper(IProgressView progressView, Action<IList<MNMenuItem>, MNRect, Action<String>, object> showMenuCallback, object owner = null,
+            List<FilterCriteria> listPredefinedFilters = null)
         {
             _ProgressView = progressView;
             _ShowMenuCallback = showMenuCallback;
@@ -36,7 +36,7 @@ namespace AldeLin.Barcode
         }
 
         public void HandleFieldSelection(MNRect menuRect, object owner, IList<BarcodeFieldInfo> fieldInfos, string barcode, Action<BarcodeFieldInfo, string, string> fieldSelectedCallback,
-            IList<FilterCriteria> predefinedFilters)
+            IList<FilterCriteria> predefinedFilters = null)
         {
             _FieldSelectedCallback = fieldSelectedCallback;
             ShowMenuIfNeeded(menuRect, owner, fieldInfos, barcode, predefinedFilters);

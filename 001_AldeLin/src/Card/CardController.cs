@@ -144,7 +144,7 @@ namespace AldeLin.Card
             // continues at the saved stage and keeps its per-field validation states.
             _WorkflowWizardHelper = new WorkflowWizardHelper(card, this, workFlowFieldStates, workFlowCurrentStage, workFlowPreviousClickedCount, workFlowStageRestarted);
 
-            if (type == CardControllerType.Card)
+            if (type == CardControllerType.Normal)
             {
                 // By selection, new, filter, choose from favorites main menu: WF wizard start
                 _WorkflowWizardHelper.Start();
@@ -192,7 +192,7 @@ namespace AldeLin.Card
 
         public CardController(ICardView view, object frame, IProgressView progressView, string tagName, int pageIndex, Card card, ChangeLogHierarchyItem parentHierarchyItem, bool isReport, FavoriteMenu hasFavoriteMenu, FavoriteId favoriteId, ICardActionListener actionListener, bool navigationPossible, bool restored, bool justCreated, int selectedCacheableImageIndex, Dictionary<string, Dictionary<uint, WorkflowWizardHelper.FieldState>> workFlowFieldStates, uint workFlowCurrentStage, int workFlowPreviousClickedCount, int workFlowStageRestarted, IBarcodeFocusSetter barcodeFocusSetter, bool openedByDefaultDrillDown)
 
-            : this(view, frame, progressView, tagName, pageIndex, card, parentHierarchyItem, isReport ? CardControllerType.Report : CardControllerType.Card, null, hasFavoriteMenu, favoriteId, actionListener, navigationPossible, null, restored, justCreated, selectedCacheableImageIndex, workFlowFieldStates, workFlowCurrentStage, workFlowPreviousClickedCount, workFlowStageRestarted, barcodeFocusSetter, openedByDefaultDrillDown)
+            : this(view, frame, progressView, tagName, pageIndex, card, parentHierarchyItem, isReport ? CardControllerType.Report : CardControllerType.Normal, null, hasFavoriteMenu, favoriteId, actionListener, navigationPossible, null, restored, justCreated, selectedCacheableImageIndex, workFlowFieldStates, workFlowCurrentStage, workFlowPreviousClickedCount, workFlowStageRestarted, barcodeFocusSetter, openedByDefaultDrillDown)
 
         {
         }
@@ -847,7 +847,7 @@ namespace AldeLin.Card
 
                         cardItemRow.NameColor = new MNColor(nameColorType);
                     }
-                    else if (item.Field.WorkflowValidationBehavior != ValidationBehavior.Initial && _WorkflowWizardHelper.IsInProgress)
+                    else if (item.Field.WorkflowValidationBehavior != ValidationBehavior.None && _WorkflowWizardHelper.IsInProgress)
                     {
                         cardItemRow.NameColor = new MNColor(_WorkflowWizardHelper.IsFieldValidated(item.Field) ? MNColorType.WorkflowValidated : MNColorType.WorkflowNotValidated);
                     }
@@ -1877,7 +1877,7 @@ namespace AldeLin.Card
                     this.MoveBarcodeFocusToNext(true);
                 }
             }
-            else if (Type == CardControllerType.Card)
+            else if (Type == CardControllerType.Normal)
             {
                 // One update at a time: edits made while an update runs are not sent now.
                 foreach (CardItem item in items)
@@ -3263,7 +3263,7 @@ namespace AldeLin.Card
                     return false;
                 }
 
-                if (globalShortcut == GlobalShortcut.Enter)
+                if (globalShortcut == GlobalShortcut.Ok)
                 {
                     if (_FocusedRowIndex < 0)
                     {

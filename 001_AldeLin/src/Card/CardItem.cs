@@ -320,7 +320,7 @@ namespace AldeLin.Card
                 && (Field.IsEditable || (isWorkFlowInProgress && Field.IsWorkflowScanningOnly) || (isWorkFlowInProgress && Field.WorkflowValidationBehavior == ValidationBehavior.MandatoryToValidate));
         }
 
-        public void SetRelation(Relation rel, Relation relOri, IFieldValue relatedValue)
+        public void SetRelation(Relation rel, Relation relOri, IFieldValue relatedValue = null)
         {
             Relation = rel;
             RelationOriginal = relOri;
@@ -402,7 +402,7 @@ namespace AldeLin.Card
         {
             // Reading Options at the index throws when the index is out of range, before any
             // assignment happens.
-            OptionString option = Field.Options[index];
+            Option option = Field.Options[index];
             var typedValue = (OptionFieldValue)ValueModified;
             if (!typedValue.IsNull)
             {

@@ -40,7 +40,7 @@ namespace AldeLin.Card {
             ProgressView = progressView;
             _CardItem = cardItem;
         }
-        public void ShowLookupListEditor(Model.Configuration.Page page, CardItem cardItem, IList<ListItem> listItems, ListFilter filter, ChangeLogHierarchyItem filterHierarchyItem, bool onRelatedPage, bool forceDownload, IList<ListFilterCriteria> configuredFilters, bool setToEmpty, string itemCaption) {
+        public void ShowLookupListEditor(Model.Configuration.Page page, CardItem cardItem, IList<ListItem> listItems, ListFilter filter, ChangeLogHierarchyItem filterHierarchyItem, bool onRelatedPage, bool forceDownload, IList<ListFilterCriteria> configuredFilters, bool setToEmpty, string itemCaption = null) {
             _CardItem = cardItem;
             IListView view = MNPlatform.Inst.ViewFactory.CreateLookupListView();
             view.Init(new MNThickness(1, 0, 1, 1), 450);
@@ -282,7 +282,7 @@ namespace AldeLin.Card {
                                   }
                               };
             Action resetAction = () => ResetModifiedValue();
-            ShowModal(caption, okAction, _CardItem.IsModified ? resetAction : null, controller, MNPlatform.Inst.PlatformBehavior.PagingType != PagingType.MultiMoreVisible ? ModalDialogSize.Normal : ModalDialogSize.Tall);
+            ShowModal(caption, okAction, _CardItem.IsModified ? resetAction : null, controller, MNPlatform.Inst.PlatformBehavior.PagingType != PagingType.MultiMoreVisible ? ModalDialogSize.Normal : ModalDialogSize.FullHeight);
         }
         private void ModifyBoolean(string caption) {
             IBooleanEditorView booleanEditorViewModel = MNPlatform.Inst.ViewFactory.CreateBooleanEditorView();
@@ -322,7 +322,7 @@ namespace AldeLin.Card {
                 options[0].Checked = true;
             }
             ICheckListView viewModel = MNPlatform.Inst.ViewFactory.CreateCheckListView();
-            var controller = new CheckListController(viewModel, false, options, computeCheckedText: true, maximumOneChecked: false);
+            var controller = new CheckListController(viewModel, false, options, handleKeys: true, isSort: false);
             Action okAction = () => OnOptionSelected(controller.CheckedItems);
             Action resetAction = () => _EditedListener.OnCardItemReset(_CardItem);
             // OK is refused while nothing is checked, so OnOptionSelected normally receives at

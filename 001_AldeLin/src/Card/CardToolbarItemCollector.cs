@@ -121,7 +121,7 @@ namespace AldeLin.Card
             // function items it added.
             var addedGroupItemsThatCanBeDisplayedOnOwnInMenu = CollectFieldToolbarItems(list, hiddenfieldNames);
 
-            if (type == CardControllerType.View)
+            if (type == CardControllerType.Normal)
             {
                 if (!_Card.Page.HideCardRefresh) { list.Add(new MNMenuItem(MENU_ID_REFRESH, Strings.MENU_REFRESH, ResourceHelper.CreateImageId("refresh"))); }
                 if (_Card.Page.DeleteAllowed) { list.Add(new MNMenuItem(MENU_ID_DELETE, Strings.MENU_DELETE_CARD, ResourceHelper.CreateImageId("delete"))); }
@@ -198,7 +198,7 @@ namespace AldeLin.Card
         /// <param name="menuItems">menu items to add the field items to</param>
         /// <param name="hiddenfieldNames">names of fields hidden by the user</param>
         /// <returns>whether any function toolbar item was hidden</returns>
-        public bool CollectFieldToolbarItems(List<MNMenuItem> menuItems, string[] hiddenfieldNames)
+        public bool CollectFieldToolbarItems(List<MNMenuItem> menuItems, string[] hiddenfieldNames = null)
         {
             var cacheableImageFieldHidden = false;
             var addedGroupItemsThatCanBeDisplayedOnOwnInMenu = false;

@@ -174,7 +174,7 @@ namespace AldeLin.Card
                 PageName = changeLogItem.PageName,
                 Id = changeLogItem.CardId,
                 Key = key,
-                Type = deletion ? CLType.FileOrImageDeleted : CLType.FileOrImageModified,
+                Type = deletion ? CLType.BlobDeletion : CLType.BlobUpload,
                 Status = uploadedState,
                 Parameters = deletion
                                  ? new[] { new ChangeLogModifiedValue { FieldName = functionField.Name } }

@@ -34,7 +34,7 @@ namespace AldeLin.Card
             private set;
         }
 
-        public UnifiedCardId(string pageName, OfflineCardId cardId, string key, bool isOffline)
+        public UnifiedCardId(string pageName, OfflineCardId cardId, string key, bool isOffline = false)
         {
             CardId = cardId;
             PageName = pageName;

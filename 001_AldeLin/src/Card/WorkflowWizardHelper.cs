@@ -730,7 +730,7 @@ namespace AldeLin.Card
                     {
                         // A stage is complete when every shown or editable field that needs
                         // validation was validated in that stage or earlier.
-                        if (field.WorkflowValidationBehavior != ValidationBehavior.NoValidation && !IsFieldValidated(field, stage))
+                        if (field.WorkflowValidationBehavior != ValidationBehavior.None && !IsFieldValidated(field, stage))
                         {
                             return false;
                         }
@@ -816,7 +816,7 @@ namespace AldeLin.Card
                     {
                         // Only fields that are fully Visible in the target stage are changed.
                         // Read-only and hidden fields are left alone.
-                        if (field.WorkflowValidationBehavior != ValidationBehavior.NoValidation && IsFieldVisibleInStage(field, newStage, false))
+                        if (field.WorkflowValidationBehavior != ValidationBehavior.None && IsFieldVisibleInStage(field, newStage, false))
                         {
                             if (setToValidate)
                             {
@@ -998,7 +998,7 @@ namespace AldeLin.Card
 
             foreach (var field in page.Fields)
             {
-                if (field.WorkflowValidationBehavior != ValidationBehavior.NoValidation)
+                if (field.WorkflowValidationBehavior != ValidationBehavior.None)
                 {
                     Trace.LogInfo("Workflow: Page = {0}, Field = {1}, validation behavior = {2}", page.Name, field.Name, field.WorkflowValidationBehavior.ToString());
                 }

@@ -5,8 +5,8 @@ namespace AldeLin.Database
     /// </summary>
     public enum BindFieldType
     {
-        Filtering,
-        KeysFiltering,
-        NoFiltering,
+        ForValue,
+        ForFiltering,
+        ForWhere,
     }
 }

@@ -97,7 +97,7 @@ namespace AldeLin.Database
         {
             switch (searchType)
             {
-                case FilterSearchType.BeginWith:
+                case FilterSearchType.BeginMatch:
                     return String.Format("{0}%%", criteria.Replace(@"_", @"\_").Replace(@"%", @"\%"));                    
                 case FilterSearchType.AnyMatch:
                     return String.Format("%%{0}%%", criteria.Replace(@"_", @"\_").Replace(@"%", @"\%"));

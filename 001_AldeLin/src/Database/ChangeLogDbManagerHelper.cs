@@ -145,7 +145,7 @@ namespace AldeLin.Database
 
             var modifiedTime = CreateModifiedTime();
             int changeLogItemId = _ChangeLogDbManager.InsertChangeLog(null, cardId, page.Name, CLStatus.NotSynchronized,
-                delete ? CLType.Delete : CLType.Add,
+                delete ? CLType.BlobDeletion : CLType.BlobUpload,
                                                          null, CLErrorType.NoError, hierarchyId, ConvertTimetoUtc(creationTime), uploadNeeded, key, modifiedTime, string.Empty, string.Empty,
                                                           groupId, null, null, null);
 
@@ -300,7 +300,7 @@ namespace AldeLin.Database
         /// them, or the lookup throws. With given items, values of other entries are skipped.
         /// Modified values are appended to any list the items already hold.
         /// </summary>
-        public IList<KeyValuePair<ChangeLogItem, ChangeLogHierarchyItem>> GetChangeLogItemsWithHierarchy(IEnumerable<ChangeLogItem> changeLogItems, bool optimizeHierarchyItems)
+        public IList<KeyValuePair<ChangeLogItem, ChangeLogHierarchyItem>> GetChangeLogItemsWithHierarchy(IEnumerable<ChangeLogItem> changeLogItems, bool optimizeHierarchyItems = true)
         {
             var changeLogItemsAndHierarchyItems = new List<KeyValuePair<ChangeLogItem, ChangeLogHierarchyItem>>();
             bool onlySendItemsFilteredByModifiedTime = true;
@@ -526,9 +526,9 @@ namespace AldeLin.Database
         /// </summary>
         public void ModifyChangesLogStateToDismissed(string sqlBase)
         {
-            string sql = string.Format(sqlBase, (int)CLStatus.NotSynchronizedDismissed, GetNotUploadedPendingOfflineChangesCondition());
+            string sql = string.Format(sqlBase, (int)CLStatus.SynchDismissed, GetNotUploadedPendingOfflineChangesCondition());
             _ChangeLogDbManager.ExecuteNonQuery(sql);
-            sql = string.Format(sqlBase, (int)CLStatus.NotSynchronizedServerDismissed, GetUploadedPendingOfflineChangesCondition());
+            sql = string.Format(sqlBase, (int)CLStatus.SynchDismissedServer, GetUploadedPendingOfflineChangesCondition());
             _ChangeLogDbManager.ExecuteNonQuery(sql);
         }
 

@@ -7,6 +7,7 @@ namespace AldeLin.Database
     {
         Filter,
         NoFilter,
-        Set
+        Set,
+        DoesNotMatchSpecified
     }
 }

@@ -152,7 +152,7 @@ namespace AldeLin.Database
                     {
                         return "backup";
                     }
-                case DatabaseType.Live:
+                case DatabaseType.Live1:
                 default:
                     {
                         return "1";
@@ -605,7 +605,7 @@ namespace AldeLin.Database
             try
             {
                 // this seems to be needed to calculate new card ids offline since page numbers are not cached
-                return _CardDBManager.GetNextCardId(page, autoIncrement: true);
+                return _CardDBManager.GetNextCardId(page, fillIfDoesNotExist: true);
             }
             finally
             {
@@ -1030,6 +1030,52 @@ namespace AldeLin.Database
                     }
                 }
                 _CardDBManager.DeleteCard(page, filterCriterias);
+            }
+        }
+
+        /// <summary>
+        /// One chunk of the page's records after the bookmark. A record whose key a pending
+        /// creation or deletion holds keeps that change's local card id, so it lands on that card.
+        /// </summary>
+        public Data DownloadData(Page page, string bookmarkKey, bool isTableLastModifiedSyncType, IList<FilterCriteriaCommon> filters, IEnumerable<ChangeLogItem> notDownloadedCreation, IEnumerable<ChangeLogItem> notDownloadedDeletion)
+        {
+            Data data = new DataDownloader().DownloadData(page, filters, page.ChunkSize, bookmarkKey);
+            var pending = notDownloadedCreation.Concat(notDownloadedDeletion).Where(cli => cli.PageName == page.Name).ToList();
+            foreach (DataItem item in data.Items)
+            {
+                var cli = pending.FirstOrDefault(c => Card.Card.RemoveVersionFromKey(c.CardKey) == Card.Card.RemoveVersionFromKey(item.Key));
+                if (cli != null)
+                    item.OfflineCardId = cli.CardId;
+            }
+            return data;
+        }
+
+        /// <summary>
+        /// Updates the records that exist and inserts the others; each one is kept by a later
+        /// DeleteMarkedCards.
+        /// </summary>
+        public void InsertOrUpdateData(Data data, Page page)
+        {
+            foreach (DataItem item in data.Items)
+            {
+                bool updated = item.OfflineCardId != null ? UpdateDataItem(item, item.OfflineCardId, page) : UpdateDataItem(item, page, false);
+                if (!updated)
+                    _CardDBManager.InsertDataItem(page, item, null);
+                UnmarkCardForDelete(page, item);
+            }
+        }
+
+        public string DownloadDeletedCards(Page page, IList<FilterCriteriaCommon> filters, string bookmarkKey)
+        {
+            return SessionManager.Instance.SOAPCaller.GetReadMultiple(WebService.Parser.DeletedCardsParser.TAG_DC_PAGE, page.ChunkSize, bookmarkKey, filters);
+        }
+
+        public void DeleteDeletedCards(IList<DeletedCard> cards, int startIndex, int count)
+        {
+            foreach (var group in cards.Skip(startIndex).Take(count).GroupBy(c => c.ObjectId))
+            {
+                foreach (Page page in SessionManager.Instance.Configuration.Pages.Where(p => p.ObjectID.ToString() == group.Key && (p.IsOffline || p.OfflineUsedInOnline)))
+                    DeleteCards(page, group.ToList());
             }
         }
 

@@ -171,7 +171,7 @@ namespace AldeLin.Database
             if (removeSpaces == SpaceRemovingType.ReplaceAll) return exp.Replace(" ", string.Empty);
             if (removeSpaces == SpaceRemovingType.Trim) return exp.Trim();
 
-            if (removeSpaces == SpaceRemovingType.NoReplace)
+            if (removeSpaces == SpaceRemovingType.TrimIfApostrophed)
             {
                 IList<KeyValuePair<int, int>> apostrophes = GetApostrophes(exp, removeSpaces);
                 if (apostrophes.Count > 0)
@@ -199,7 +199,7 @@ namespace AldeLin.Database
         {
             IList<KeyValuePair<int, int>> result = new List<KeyValuePair<int, int>>();
 
-            if (removeSpaces != SpaceRemovingType.NoReplace) return result;
+            if (removeSpaces != SpaceRemovingType.TrimIfApostrophed) return result;
 
             int opIndex = -1;
             int? start = null;
@@ -264,7 +264,7 @@ namespace AldeLin.Database
         /// </summary>
         public static string RemoveAposthropes(string value, SpaceRemovingType removeSpaces)
         {
-            if (removeSpaces != SpaceRemovingType.NoReplace) return value;
+            if (removeSpaces != SpaceRemovingType.TrimIfApostrophed) return value;
 
             if (value.Length == 0) return value;
 

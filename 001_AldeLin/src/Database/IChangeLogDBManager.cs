@@ -13,7 +13,7 @@ namespace AldeLin.Database
     public interface IChangeLogDBManager<T> : ITransactionDBManager<T>
         where T : class
     {
-        string[] GetCreateSQLs(string dbTypePostFix);
+        string[] GetCreateSQLs(string dbTypePostFix = null);
         string[] GetTableNames(string dbTypePostFix);
         void AddCreationTimeColumnToChangeLog();
         void AddFieldCaptionColumnToChangeLogModifiedValue();

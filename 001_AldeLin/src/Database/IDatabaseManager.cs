@@ -101,6 +101,10 @@ namespace AldeLin.Database
         void UpdateCard(Card.Card serverCard, OfflineCardId cardId);
         void CreateCard(Card.Card serverCard, VisibleChangeLogItem changeLogItem);
         void DeleteCards(Page page, IList<DeletedCard> deletedCards);
+        Model.Data DownloadData(Page page, string bookmarkKey, bool isTableLastModifiedSyncType, IList<FilterCriteriaCommon> filters, IEnumerable<ChangeLogItem> notDownloadedCreation, IEnumerable<ChangeLogItem> notDownloadedDeletion);
+        void InsertOrUpdateData(Model.Data data, Page page);
+        string DownloadDeletedCards(Page page, IList<FilterCriteriaCommon> filters, string bookmarkKey);
+        void DeleteDeletedCards(IList<DeletedCard> cards, int startIndex, int count);
 
         bool AnyCardExists(Page page);
         void MarkAllCardForDelete(Page page);

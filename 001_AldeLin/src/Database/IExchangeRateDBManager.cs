@@ -8,7 +8,7 @@ namespace AldeLin.Database
     public interface IExchangeRateDBManager<T> : ITransactionDBManager<T>
         where T : class
     {
-        string[] GetCreateSQLs(string dbTypePostFix);
+        string[] GetCreateSQLs(string dbTypePostFix = null);
         string[] GetTableNames(string dbTypePostFix);
         /// <summary>
         /// Rates are passed as a map keyed by currency code.

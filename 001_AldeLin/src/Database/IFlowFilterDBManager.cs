@@ -9,7 +9,7 @@ namespace AldeLin.Database
     public interface IFlowFilterDBManager<T> : ITransactionDBManager<T>
         where T : class
     {
-        string[] GetCreateSQLs(string dbTypePostFix);
+        string[] GetCreateSQLs(string dbTypePostFix = null);
         string[] GetTableNames(string dbTypePostFix);
         /// <summary>
         /// Schema migration that adds the modified-time column to existing databases.

@@ -11,7 +11,7 @@ namespace AldeLin.Database
         where T : class
     {
         // Creation related operations.
-        string[] GetCreateSQLs(string dbTypePostFix);
+        string[] GetCreateSQLs(string dbTypePostFix = null);
         void InsertPosition(GPSTrackingPosition position);
         IList<GPSTrackingPosition> GetPositions(DateTime to);
         /// <summary>

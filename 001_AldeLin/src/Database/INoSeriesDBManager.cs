@@ -14,7 +14,7 @@ namespace AldeLin.Database
         /// Returns the statements that create this manager's tables; the postfix picks the database
         /// flavour the SQL is written for.
         /// </summary>
-        string[] GetCreateSQLs(string dbTypePostFix);
+        string[] GetCreateSQLs(string dbTypePostFix = null);
         string[] GetTableNames(string dbTypePostFix);
         /// <summary>
         /// Keyed by page name, matching the single-page overload of Get below.

@@ -11,7 +11,7 @@ namespace AldeLin.Database
         /// <summary>
         /// Create statements for the user info table, chosen by the database type postfix.
         /// </summary>
-        string[] GetCreateSQLs(string dbTypePostFix);
+        string[] GetCreateSQLs(string dbTypePostFix = null);
         string[] GetTableNames(string dbTypePostFix);
 
 

@@ -10,7 +10,7 @@ namespace AldeLin.Database
     /// </summary>
     public interface IUserKeySelectionDBManager<T>: ITransactionDBManager<T>, IDisposable
     {
-        string[] GetCreateSQLs(string dbTypePostFix);
+        string[] GetCreateSQLs(string dbTypePostFix = null);
         string[] GetTableNames(string dbTypePostFix);
 
         IList<UserKeySelection> Get(string customerNo, CustomerNoFiltering filterType);

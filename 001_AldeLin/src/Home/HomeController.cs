@@ -383,7 +383,7 @@ namespace AldeLin.Home
                 return;
             }
 
-            if (setting == AnswerStored.NOT_STORED)
+            if (setting == AnswerStored.NOT_SET)
             {
                 MNPlatform.Inst.MessageBoxHelper.ShowQuestionWithCheckbox(
                     Strings.WARNING_TITLE,
@@ -498,7 +498,7 @@ namespace AldeLin.Home
 
                 switch (globalShortcut)
                 {
-                    case GlobalShortcut.Enter:
+                    case GlobalShortcut.Ok:
                         var item = this._View.SelectedItem;
                         if (MNPlatform.Inst.PlatformType == MNPlatformType.Win8)
                         {

@@ -105,7 +105,7 @@ namespace AldeLin.List
             return SessionManager.Instance.DatabaseManager.GetData(page, predefinedFilters, configFilters, !allField, 1000, aldeLinKeys, onlineOnly);
         }
 
-        public static string GetServerFilter(Page page, FilterCriteria filter, bool replaceOptionWithIndex, bool predefined)
+        public static string GetServerFilter(Page page, FilterCriteria filter, bool replaceOptionWithIndex, bool predefined = false)
         {
             return GetServerFilter(page, filter.Field, filter.FieldValue, filter.SearchType, filter.IsFieldFilter, replaceOptionWithIndex, predefined);
         }

@@ -176,6 +176,19 @@ namespace AldeLin.List
         }
 
         public ListController(IListView view, IProgressView progressView, Page page, string tagName, int pageIndex,
+            IList<ListItem> listItems, ListFilter filter, ChangeLogHierarchyItem parentHierarchyItem, ChangeLogHierarchyItem filterHierarchyItem,
+            bool onRelatedPage, FavoriteMenu hasFavoriteMenu, Favorite.FavoriteId favoriteId, Card.Card parentCard,
+            IListActionListener listActionListener, bool readOnly, IBarcodeFocusSetter barcodeFocusSetter, string parentFieldCaption, bool openedByDefaultDrillDown)
+            : base(view, hasFavoriteMenu, favoriteId, page, tagName, pageIndex, listActionListener, parentHierarchyItem, barcodeFocusSetter, openedByDefaultDrillDown)
+        {
+            _ParentCard = parentCard;
+            _ParentFieldCaption = parentFieldCaption;
+            Init(view, listItems, filter, filterHierarchyItem, onRelatedPage, null, listActionListener, progressView, readOnly, false);
+            _View.SetTitle(GetTitle());
+            UpdateList(_Items, null, init: true, selectionChanged: false);
+        }
+
+        public ListController(IListView view, IProgressView progressView, Page page, string tagName, int pageIndex,
             IList<ListItem> listItems, ListFilter filter, ChangeLogHierarchyItem filterHierarchyItem,
             bool onRelatedPage, ParentInfo lookupParentInfo, string selectedValue, int selectedValueFieldIndex, int selectedVisibleValueFieldIndex,
             bool addEmptyItem, FavoriteMenu hasFavoriteMenu, Favorite.FavoriteId favoriteId,
@@ -1618,7 +1631,7 @@ namespace AldeLin.List
             _HasBarcodeFocus = true;
             // The focus flag is set even when the focus mode is None. Only the toolbar icon is
             // left unchanged in that case.
-            if (BarcodeManager.FocusMode == BarcodeFocusMode.None) return;
+            if (BarcodeManager.FocusMode == BarcodeFocusMode.NoFocus) return;
 
             SetBarcodeIconState(true);
         }

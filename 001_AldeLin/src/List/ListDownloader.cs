@@ -49,7 +49,7 @@ namespace AldeLin.List
         {
             DownloadingMode mode = GetDownloadingMode(param.Page, param.ForceDownload, param.IsConnectedOffline);
             Data data;
-            if (mode == DownloadingMode.Connected || mode == DownloadingMode.ConnectedOffline)
+            if (mode == DownloadingMode.Offline || mode == DownloadingMode.ConnectedOffline)
             {
                 // Filters from the user key
                 var aldeLinKeyFiltersOff = CollectAldeLinKeyFilters(param);

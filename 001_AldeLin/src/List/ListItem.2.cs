@@ -129,7 +129,7 @@ namespace AldeLin.List
         }
 
         public OfflineCardId OfflineCardId { get; private set; }
-        public ListItemRow(int index, string firstLine, string secondLine, IList<ListItemField> values, string imagePath, OfflineCardId cardId, ListItemStyle listItemStyle, bool isOpen)
+        public ListItemRow(int index, string firstLine, string secondLine, IList<ListItemField> values, string imagePath, OfflineCardId cardId, ListItemStyle listItemStyle, bool isOpen = false)
         {
             this.Index = index;
             this.FirstLine = firstLine;

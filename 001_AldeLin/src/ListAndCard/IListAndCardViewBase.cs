@@ -7,7 +7,7 @@ namespace AldeLin.ListAndCard
 {
     public interface IListAndCardViewBase: IPageView, IViewBase
     {
-        void ShowToolbarContextMenu(IList<MNMenuItem> items, MNRect rect, object owner);
+        void ShowToolbarContextMenu(IList<MNMenuItem> items, MNRect rect, object owner = null);
         void ShowContextMenu(IList<MNMenuItem> items, MNRect rect, Action<string> menuSelectedCallback, object owner);
         void SetToolBarItems(IList<MNMenuItem> items);
         void SetToolBarClicked(Action<string, MNRect, bool?> del);

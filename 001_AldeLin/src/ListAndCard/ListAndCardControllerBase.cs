@@ -52,7 +52,7 @@ namespace AldeLin.ListAndCard
 		protected int _PageIndex;
 		protected bool _HasBarcodeFocus;
 
-		public	ListAndCardControllerBase(IListAndCardViewBase view, FavoriteMenu hasFavoriteMenu, FavoriteId favoriteId, Page page, String tagName, int pageIndex, IListAndCardActionListener actionListener, ChangeLogHierarchyItem parentHierarchyItem, IBarcodeFocusSetter barcodeFocusSetter, bool openedByDefaultDrillDown)
+		public	ListAndCardControllerBase(IListAndCardViewBase view, FavoriteMenu hasFavoriteMenu, FavoriteId favoriteId, Page page, String tagName, int pageIndex, IListAndCardActionListener actionListener, ChangeLogHierarchyItem parentHierarchyItem = null, IBarcodeFocusSetter barcodeFocusSetter = null, bool openedByDefaultDrillDown = false)
 			: base(view)
         {
 			_View = view;
@@ -315,7 +315,7 @@ namespace AldeLin.ListAndCard
 			_View.OnDeselected();
         }
 
-		protected void ShowFlowFiltersDialog(object owner, Page[] pages, List<FilterCriteria> listPredefinedFilters)
+		protected void ShowFlowFiltersDialog(object owner, Page[] pages, List<FilterCriteria> listPredefinedFilters = null)
 		{
 			IFilterView plainView = MNPlatform.Inst.ViewFactory.CreateFilterView();
 			FilterController controller = null;

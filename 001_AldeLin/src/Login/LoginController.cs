@@ -168,7 +168,7 @@ namespace AldeLin.Login
                     lastLoginConfigCopy.Server = "10.168.1.136:7047"; 
                 }
 
-                var loginConfig = LoginConfigurationManager.Instance.Get(lastLoginConfigCopy);
+                var loginConfig = LoginConfigurationManager.Instance.Get(lastLoginConfigCopy.ConfigurationName);
                 if (loginConfig == null){
                     loginConfig = lastLoginConfigCopy;
                     loginConfig.ConfigurationName = (lastLoginConfigCopy.IsConnectedToDemo) ? LoginConfigurationHelper.DemoServerLoginConfigName 
@@ -367,7 +367,7 @@ namespace AldeLin.Login
             CurrentConnectionMode newCurrentConnectionMode;
             bool buttonClickedDuringLogin;
             var pages = new ConfigurationDownloader(progressView, _LoginConfiguration, o365AuthResult).
-                Login(new LoginInfo(currentConnectionMode == CurrentConnectionMode.Online ? LoginGoal.Go_Online : LoginGoal.Stay_Offline, 
+                Login(new LoginInfo(currentConnectionMode == CurrentConnectionMode.Online ? LoginGoal.LoginOnline : LoginGoal.LoginOffline, 
                 currentConnectionMode, sameConfig, connectionMode, forceCurrentConnectionMode, forceOfflineWithoutO365Login), 
                 out newCurrentConnectionMode, out buttonClickedDuringLogin);
 #pragma warning restore 168

@@ -133,7 +133,7 @@ namespace AldeLin.Model
         /// <param name="setDefaultToModified"></param>
         /// <param name="fillRelatedVisibleValues">True: fill related visible values (requires lookup web service call)</param>
         /// <returns></returns>
-        public Card.Card CreateCard(DataItem dataItem, Page page, Page listPage, IDictionary<string, string> defaultValues, bool setDefaultToModified, bool fillRelatedVisibleValues)
+        public Card.Card CreateCard(DataItem dataItem, Page page, Page listPage = null, IDictionary<string, string> defaultValues = null, bool setDefaultToModified = false, bool fillRelatedVisibleValues = true)
         {
             try {
                 var cardItems = new List<CardItem>();

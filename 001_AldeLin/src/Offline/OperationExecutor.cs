@@ -288,7 +288,7 @@ namespace AldeLin.Offline
 
                 string relatedValue = null;
 
-                if (op.FilterType == OperationFilterType.TransferFromField)
+                if (op.FilterType == FilterType.Field)
                 {
                     // The parent card is loaded once, the first time it is needed, and shared by
                     // every transfer-from-field operation.
@@ -390,7 +390,7 @@ namespace AldeLin.Offline
                         newValue = null;
                 }
 
-                else if (operation.FilterType == OperationFilterType.TransferFromField)
+                else if (operation.FilterType == FilterType.Field)
                 {
                     Field destField = relatedPage.GetFieldByName(operation.DestField.Name);
                     CardItem destItem = relatedCard.Items[destField.Index];
@@ -462,7 +462,7 @@ namespace AldeLin.Offline
                         continue;
                     }
 
-                    if (operation.Type != OperationType.TransferFieldsPositive && operation.Type != OperationType.NegAdjmt)
+                    if (operation.Type != OperationType.PosAdjmt && operation.Type != OperationType.NegAdjmt)
                         continue;
 
                     if (modifiedItem.Field.Name != operation.SourceField.Name)
@@ -501,7 +501,7 @@ namespace AldeLin.Offline
 
                             double? curRelatedValue = relatedItem.GetDouble();
 
-                            if (operation.Type == OperationType.TransferFieldsPositive)
+                            if (operation.Type == OperationType.PosAdjmt)
                                 curRelatedValue = SubtractNullableDoubles(curRelatedValue, resAdjusment);
                             else
                                 curRelatedValue = AddNullableDoubles(curRelatedValue, resAdjusment);
@@ -548,7 +548,7 @@ namespace AldeLin.Offline
             {
                 // Only positive and negative transfers are considered, and the type check comes
                 // before the cursor check, so the cursor only ever moves over those operations.
-                if (operation.Type != OperationType.TransferFieldsPositive && operation.Type != OperationType.NegAdjmt)
+                if (operation.Type != OperationType.PosAdjmt && operation.Type != OperationType.NegAdjmt)
                     continue;
 
                 if (lastOperation != null && !reachLast)
@@ -596,7 +596,7 @@ namespace AldeLin.Offline
 
                     double? destValue = destItem.GetDouble();
 
-                    if (operation.Type == OperationType.TransferFieldsPositive)
+                    if (operation.Type == OperationType.PosAdjmt)
                         destValue = SubtractNullableDoubles(destValue, sourceValue);
                     else
                         destValue = AddNullableDoubles(destValue, sourceValue);
@@ -622,7 +622,7 @@ namespace AldeLin.Offline
 
                     double? destValue = destItem.GetDouble();
 
-                    if (operation.Type == OperationType.TransferFieldsPositive)
+                    if (operation.Type == OperationType.PosAdjmt)
                         destValue = AddNullableDoubles(destValue, sourceValue);
                     else
                         destValue = SubtractNullableDoubles(destValue, sourceValue);
@@ -664,7 +664,7 @@ namespace AldeLin.Offline
 
                 foreach (Operation operation in relation.Operations)
                 {
-                    if (operation.Type != OperationType.TransferFieldsPositive && operation.Type != OperationType.NegAdjmt)
+                    if (operation.Type != OperationType.PosAdjmt && operation.Type != OperationType.NegAdjmt)
                         continue;
 
                     Card.Card newAdjustableCard = GetRelatedCard(card, relation, card.Items[page.Index].ValueModified);
@@ -684,7 +684,7 @@ namespace AldeLin.Offline
                     // Deleting reverses the transfer: a positive transfer subtracts the source
                     // amount, a negative one adds it back.
                     double? sourceValueToAdd;
-                    if (operation.Type == OperationType.TransferFieldsPositive)
+                    if (operation.Type == OperationType.PosAdjmt)
                         sourceValueToAdd = MultipleNullableDoubles(sourceValue, -1);
                     else
                         sourceValueToAdd = sourceValue;
@@ -802,7 +802,7 @@ namespace AldeLin.Offline
 
                 foreach (Operation op in relation.GetOperationsByType(OperationType.TransferFieldsLookup))
                 {
-                    if (op.FilterType != OperationFilterType.TransferFromField)
+                    if (op.FilterType != FilterType.Field)
                         continue;
 
                     if (op.SourceField.Name != sourceField.Name)
@@ -822,7 +822,7 @@ namespace AldeLin.Offline
             {
                 foreach (Operation op in card.Page.GetPageOperations(new List<OperationType> { OperationType.TransferFieldsLookup }))
                 {
-                    if (op.FilterType != OperationFilterType.TransferFromField)
+                    if (op.FilterType != FilterType.Field)
                         continue;
 
                     if (op.SourceField.Name != sourceField.Name)
@@ -1367,7 +1367,7 @@ namespace AldeLin.Offline
             if (!cardItem.SetTextReal(value))
                 return false;
 
-            cardItem.ModificationType = cardItem.Field.UploadOperationResult ? CardItemModificationType.ByOperationWithDirectUpdate : CardItemModificationType.ByOperation;
+            cardItem.ModificationType = cardItem.Field.UploadOperationResult ? CardItemModificationType.ByOperationButUploadResult : CardItemModificationType.ByOperation;
 
             Trace.LogInfo("Item modified: {0} = {1}", cardItem.Field.Name, cardItem.ValueModified.GetRealNullable() ?? "null");
 
@@ -1428,7 +1428,7 @@ namespace AldeLin.Offline
 
         private string GetRelatedStringValue(Operation operation, Card.Card relatedCard)
         {
-            if (operation.FilterType == OperationFilterType.TransferFromField)
+            if (operation.FilterType == FilterType.Field)
             {
                 if (relatedCard == null)
                     return null;
@@ -1538,7 +1538,7 @@ namespace AldeLin.Offline
             foreach (Operation operation in operations)
             {
                 CardItem sourceItem = card.GetCardItemByField(operation.SourceField.Name);
-                if (operation.FilterType == OperationFilterType.TransferFromField)
+                if (operation.FilterType == FilterType.Field)
                 {
                     CardItem destItem = card.GetCardItemByField(operation.DestField.Name);
 

@@ -420,8 +420,8 @@ namespace AldeLin.Pages
                         return;
                     }
 
-                    var readyEvent = BackgroundSynchronizer.Instance.Stop(sendChangelogItems: false,
-                        wasWorkOnline: !ConnectionStateManager.Inst.IsOnlineCallPossible);
+                    var readyEvent = BackgroundSynchronizer.Instance.Stop(wait: false,
+                        logoutNeeded: !ConnectionStateManager.Inst.IsOnlineCallPossible);
                     if (!MNPlatform.Inst.WaitOne(readyEvent, 0))
                     {
                         // CloseAll also runs when the wait ends with an exception, so logout
@@ -961,8 +961,8 @@ namespace AldeLin.Pages
             _View.ProgressMessage = Strings.PLEASE_WAIT;
 
             IList<Page> pages = null;
-            BackgroundSynchronizer.Instance.Stop(sendChangelogItems: true,
-                wasWorkOnline: ConnectionStateManager.Inst.IsOnlineCallPossible);
+            BackgroundSynchronizer.Instance.Stop(wait: true,
+                logoutNeeded: ConnectionStateManager.Inst.IsOnlineCallPossible);
             ConnectionStateMonitor.Instance.Stop();
 
             if (MNPlatform.Inst.PlatformBehavior.IsGPSSupported)
@@ -972,7 +972,7 @@ namespace AldeLin.Pages
 
             _View.ProgressMessage = Strings.LOGIN_AUTHENTICATION;
 
-            LoginInfo li = new LoginInfo(online ? LoginGoal.GoOnline : LoginGoal.GoOffline, online ? CurrentConnectionMode.FirstOnLoginOk : CurrentConnectionMode.FirstOffLoginOK, true, SessionManager.Instance.GeneralSetting.ConnectionMode);
+            LoginInfo li = new LoginInfo(online ? LoginGoal.GoOnline : LoginGoal.GoOffline, online ? CurrentConnectionMode.Online : CurrentConnectionMode.Offline, true, SessionManager.Instance.GeneralSetting.ConnectionMode);
             try
             {
                 bool isOnlineLoginSuccesful;
@@ -1054,7 +1054,7 @@ namespace AldeLin.Pages
 
         private static void SaveCurrentConnectionMode(bool online)
         {
-            ConnectionStateManager.Inst.SetCurrentConnectionMode(online ? CurrentConnectionMode.FirstOnLoginOk : CurrentConnectionMode.FirstOffLoginOK);
+            ConnectionStateManager.Inst.SetCurrentConnectionMode(online ? CurrentConnectionMode.Online : CurrentConnectionMode.Offline);
             SessionManager.Instance.SettingsByLogin.SaveSetting("CurrentConnectionMode", (int)ConnectionStateManager.Inst.CurrentConnectionMode);
         }
 
@@ -1064,7 +1064,7 @@ namespace AldeLin.Pages
         /// </summary>
         private static IList<Page> RecreateSessionManagerIfSwitchOnlineOfflineFailed(bool online)
         {
-            Configuration oldConfiguration = new Configuration(new SchemaHandler().Load(online ? CurrentConnectionMode.FirstOnLoginOk : CurrentConnectionMode.FirstOffLoginOK));
+            Configuration oldConfiguration = new Configuration(new SchemaHandler().Load(online ? CurrentConnectionMode.Online : CurrentConnectionMode.Offline));
             var oldUserInfo = SessionManager.Instance.SettingsByLogin.GetUserInfo();
             DatabaseType activeDbType = DatabaseManagerCommon.GetActiveLiveDbType();
 
@@ -1216,7 +1216,7 @@ namespace AldeLin.Pages
             // When the connection comes back in automatic mode with offline changes made,
             // synchronization starts right away.
             if (online && ConnectionStateManager.Inst.IsAutoOnlineOfflineMode &&
-                ConnectionStateManager.Inst.OfflineChangeStatus != OfflineChangeStatus.Unchanged)
+                ConnectionStateManager.Inst.OfflineChangeStatus != OfflineChangeLogStatus.Synchronized)
             {
                 BackgroundSynchronizer.Instance.StartNow();
             }
@@ -2058,17 +2058,17 @@ namespace AldeLin.Pages
                 return;
             }
 
-            if (type == BarcodeFocusSetType.Set && _CurrentBarcodeFocusPageIndex != -1)
+            if (type == BarcodeFocusSetType.SetWithFocus && _CurrentBarcodeFocusPageIndex != -1)
             {
                 _Controllers[_CurrentBarcodeFocusPageIndex].RemoveBarcodeFocus();
             }
 
-            if (type == BarcodeFocusSetType.SetWithoutFocus || type == BarcodeFocusSetType.Set)
+            if (type == BarcodeFocusSetType.SetWithoutFocus || type == BarcodeFocusSetType.SetWithFocus)
             {
                 _CurrentBarcodeFocusPageIndex = index;
                 _LastUserSetBarcodeFocusPageIndex = index;
 
-                if (type == BarcodeFocusSetType.Set)
+                if (type == BarcodeFocusSetType.SetWithFocus)
                 {
                     _Controllers[index].SetBarcodeFocus();
                 }

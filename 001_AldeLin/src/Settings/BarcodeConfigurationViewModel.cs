@@ -63,6 +63,8 @@ namespace AldeLin.Settings
             set { _BarcodeText = value; RaisePropertyChanged("BarcodeText"); }
         }
 
+        public SerialSettings SerialSettings { get; set; }
+
         public string ButtonText
         {
             get { return _ButtonText; }

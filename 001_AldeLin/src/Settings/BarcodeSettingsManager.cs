@@ -46,7 +46,7 @@ namespace AldeLin.Settings
             {
                 //We need to convert the old setting to the new one
                 var barcodeFocusOld = SessionManager.Instance.AppSettings.LoadSettingBool("SettingNextFieldAfterScan");
-                Settings.FocusBehavior = barcodeFocusOld ? BarcodeFocusBehavior.NextFieldAfterDataScan : BarcodeFocusBehavior.CurrentField;
+                Settings.FocusBehavior = barcodeFocusOld ? BarcodeFocusBehavior.NextFieldAfterScan : BarcodeFocusBehavior.Off;
             }
             else
             {

@@ -305,7 +305,7 @@ namespace AldeLin.Settings
                         }
                     }
                 }
-                SessionManager.Instance.DatabaseManager.UpdateFlowFilters(dbRowWithData);
+                SessionManager.Instance.DatabaseManager.UpdateFlowFilters(new[] { dbRowWithData });
             }
         }
 
@@ -898,7 +898,7 @@ namespace AldeLin.Settings
                 // Leaving auto mode stores whichever of online or offline is current at the moment
                 // of saving.
                 CurrentConnectionMode ccm = selectedConnMode
-                                                ? CurrentConnectionMode.OnlineOffline
+                                                ? CurrentConnectionMode.AutoOnlineOffline
                                                 : (ConnectionStateManager.Inst.IsOffline
                                                        ? CurrentConnectionMode.Offline
                                                        : CurrentConnectionMode.Online);

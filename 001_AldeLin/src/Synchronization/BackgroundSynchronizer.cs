@@ -639,11 +639,11 @@ namespace AldeLin.Synchronization
                     HandleCancellation();
                     _ConfigDownloader.Login(new LoginInfo(
                         goal: ConnectionStateManager.Inst.IsOffline 
-                            ? LoginGoal.SynchronizeOffline 
-                            : LoginGoal.LoginOnlineSynchMode,
-                        connectionMode: ConnectionStateManager.Inst.CurrentConnectionMode,
-                        isBackgroundSync: true,
-                        onlineMode: SessionManager.Instance.GeneralSetting.ConnectionMode));
+                            ? LoginGoal.RefreshOfflineBackground 
+                            : LoginGoal.RefreshOnlineBackground,
+                        currentConnMode: ConnectionStateManager.Inst.CurrentConnectionMode,
+                        sameUser: true,
+                        connectionMode: SessionManager.Instance.GeneralSetting.ConnectionMode));
                 }
                 catch (Exception)
                 {
@@ -1001,7 +1001,7 @@ namespace AldeLin.Synchronization
             {
                 new ConfigurationDownloader(this, SessionManager.Instance.LoginConfiguration,
                     SessionManager.Instance.O365AuthResult).
-                    CheckConfiguration(withWorkDateCheck: false);
+                    CheckConfiguration(offlineOnly: false);
                 return CheckConfigResult.Success;
             }
             catch (ConfigChangedException)

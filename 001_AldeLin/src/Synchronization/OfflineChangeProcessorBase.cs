@@ -222,7 +222,7 @@ namespace AldeLin.Synchronization
         /// without its version.
         /// </summary>
         protected void SpreadCardKeyToChangeLogs(UnifiedCardId unifiedCardId, string oldKey, string newKey,
-            IList<VisibleChangeLogItem> changeLogItems, IList<CLStatus> statuses, bool deferredSave, int startIndex)
+            IList<VisibleChangeLogItem> changeLogItems, IList<CLStatus> statuses, bool deferredSave = false, int startIndex = 0)
         {
             bool updateIfRootCardChanged = false;
             bool updateIfParentCardChanged = false;

@@ -386,7 +386,7 @@ namespace AldeLin.Synchronization
             string currentKey = GetCurrentKey(onlineKey, changeLogItem, serverCard, clientCard);
 
             new FunctionExecuter().
-                ExecuteBlob(page.Name, field, currentKey, deleting ? FunctionExecuter.BlobFunctionMode.Delete : FunctionExecuter.BlobFunctionMode.Upload,
+                ExecuteBlob(page.Name, field, currentKey, deleting ? FunctionExecuter.BlobFunctionMode.DEL : FunctionExecuter.BlobFunctionMode.IMP,
                 filePath, fileName, null);
 
             if (field.IsCacheableImage && !deleting)
@@ -1082,7 +1082,7 @@ namespace AldeLin.Synchronization
 
         private static void ModifyChangeLogStateToSynchronized(VisibleChangeLogItem changeLogItem, string cardKey)
         {
-            ModifyChangeLogState(changeLogItem, changeLogItem.IsUploaded ? CLStatus.SynchedServer : CLStatus.Synched, CLErrorType.NoError, string.Empty, cardKey);
+            ModifyChangeLogState(changeLogItem, changeLogItem.IsUploaded ? CLStatus.SynchronizedServer : CLStatus.Synchronized, CLErrorType.NoError, string.Empty, cardKey);
         }
 
         protected static void ModifyChangeLogStateToError(VisibleChangeLogItem changeLogItem, Card.Card card, Exception ex)

@@ -385,7 +385,7 @@ namespace AldeLin.Synchronization
             // cut and "..." appended, e.g. a 400-character server error shows 150 characters plus
             // the ellipsis.
             int LIMIT = 150;
-            if (MNPlatform.Inst.PlatformType == PlatformType.Windows && changeLogItem.ErrorText.Length > LIMIT)
+            if (MNPlatform.Inst.PlatformType == MNPlatformType.Win8 && changeLogItem.ErrorText.Length > LIMIT)
             {
                 exMessage = StringHelper.Truncate(changeLogItem.ErrorText, LIMIT) + "...";
             }
@@ -801,7 +801,7 @@ namespace AldeLin.Synchronization
             ConfigurationDownloader confDownloader = new ConfigurationDownloader(progressView, SessionManager.Instance.LoginConfiguration, SessionManager.Instance.O365AuthResult);
             // Offline sessions log in with the after-sync goal, online sessions with the
             // after-refresh goal; either way the login returns the page configuration used below.
-            IList<Page> pages = confDownloader.Login(new LoginInfo(ConnectionStateManager.Inst.IsOffline ? LoginGoal.LoginAfterSynch : LoginGoal.LoginAfterRefresh,
+            IList<Page> pages = confDownloader.Login(new LoginInfo(ConnectionStateManager.Inst.IsOffline ? LoginGoal.RefreshOffline : LoginGoal.RefreshOnline,
                 ConnectionStateManager.Inst.CurrentConnectionMode, true, SessionManager.Instance.GeneralSetting.ConnectionMode));
 
             DatabaseType activeLiveDbType = DatabaseManagerCommon.GetActiveLiveDbType();
@@ -1082,7 +1082,7 @@ namespace AldeLin.Synchronization
             // The question is skipped when background sync is already on or is not handled by the
             // mobile client, and also when the user ticked "don't ask".
             if (SessionManager.Instance.SettingsByLogin.LoadSettingBool("BGSyncEnabled", false)
-                || SessionManager.Instance.GeneralSetting.BackgroundSyncClientType != BackgroundSyncClientType.MobileClient)
+                || SessionManager.Instance.GeneralSetting.BackgroundSyncClientType != BackgroundSyncClientType.ByClient)
             {
                 return;
             }

@@ -38,9 +38,9 @@ namespace AldeLin.Utils
 		public static void SaveSetting(string rememberId, bool isOk)
 		{
 			if (isOk)
-				SessionManager.Instance.SettingsByLogin.SaveSetting(rememberId, (int)AnswerStored.Remembered_Ok);
+				SessionManager.Instance.SettingsByLogin.SaveSetting(rememberId, (int)AnswerStored.YES);
 			else
-				SessionManager.Instance.SettingsByLogin.SaveSetting(rememberId, (int)AnswerStored.Remembered_NOk);
+				SessionManager.Instance.SettingsByLogin.SaveSetting(rememberId, (int)AnswerStored.NO);
 		}
 
 		public static AnswerStored LoadSetting(Id rememberId)
@@ -51,7 +51,7 @@ namespace AldeLin.Utils
 		public static AnswerStored LoadSetting(string rememberId)
 		{
 			// Settings that were never saved read as NotRemembered.
-			return (AnswerStored)SessionManager.Instance.SettingsByLogin.LoadSettingInt(rememberId, (int)AnswerStored.NotRemembered);
+			return (AnswerStored)SessionManager.Instance.SettingsByLogin.LoadSettingInt(rememberId, (int)AnswerStored.NOT_SET);
 		}
 
 		public static void ClearPreferences()

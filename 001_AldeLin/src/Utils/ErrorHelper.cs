@@ -39,7 +39,7 @@ namespace AldeLin.Utils
             ShowError(ex, finishedAction, null);
         }
 
-        public static void ShowError(Exception ex, Action finishedAction, object owner)
+        public static void ShowError(Exception ex, Action finishedAction = null, object owner = null)
         {
             ShowError(ex, false, finishedAction, owner);
         }

@@ -9,20 +9,20 @@ namespace AldeLin.Utils
     /// </summary>
     public interface IMessageBoxHelper
     {
-        void ShowError (string error, System.Action finishedAction);
+        void ShowError (string error, System.Action finishedAction = null);
         /// <summary>
         /// Overloads that take an owner let the platform anchor the dialog to a given window or
         /// frame.
         /// </summary>
         void ShowError (string error, System.Action finishedAction, object owner);
-        void ShowWarning (string warning, System.Action finishedAction);
+        void ShowWarning (string warning, System.Action finishedAction = null);
         void ShowWarning (string warning, System.Action finishedAction, object owner);
         /// <summary>
         /// The bool passed to the callback is the checkbox state.
         /// </summary>
         void ShowWarningWithCheckBox (string warning, string checkBoxText, System.Action<bool> finishedAction);
         void ShowWarningWithCheckBox (string warning, string checkBoxText, System.Action<bool> finishedAction, object owner);
-        void Show (string title, string text, System.Action finishedAction);
+        void Show (string title, string text, System.Action finishedAction = null);
         void Show (string title, string text, System.Action finishedAction, object owner);
         /// <summary>
         /// The bool passed to the callback is the user's yes or no answer.

@@ -8,5 +8,6 @@ namespace AldeLin.Utils
         Normal,                 // For example 50x50 pixels
         Double,                 // For example 100x100 pixels
         Triple,                 // For example 150x150 pixels
+        Large
     }
 }

@@ -164,7 +164,7 @@ namespace AldeLin.Utils
         /// <param name="frame"></param>
         /// <param name="type"></param>
         /// <param name="param"></param>
-        public void Navigate(object frame, NavigationViewType type, object param)
+        public void Navigate(object frame, NavigationViewType type, object param = null)
         {
             // The parameter is stored before navigating, so the target view can read it during its
             // own setup. Swapping these two lines would make it see the previous parameter.

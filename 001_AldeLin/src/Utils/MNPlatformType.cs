@@ -8,6 +8,9 @@ namespace AldeLin.Utils
         WinCE,
         WP,
         Win8,
-        Portal
+        Portal,
+        Diagnostics,
+        WPF,
+        Android
     }
 }

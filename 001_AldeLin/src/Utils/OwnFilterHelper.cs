@@ -14,7 +14,7 @@ namespace AldeLin.Utils
         /// Add a predefined criteria if not a predefiend filter criteria already exist for user info in possible fields
         /// </summary>
         public static void AddOwnCriteria(
-            IList<ListFilterCriteria> filters, Page page, bool forceReplace, ListFilterType type)
+            IList<ListFilterCriteria> filters, Page page, bool forceReplace, ListFilterType type = ListFilterType.ConfiguredSingle)
         {
             // Does nothing when the page has no field that can take user information.
             Field ownField;
@@ -53,7 +53,7 @@ namespace AldeLin.Utils
         /// <summary>
         /// Add a predefined criteria if not a predefiend filter criteria already exist for user info in possible fields
         /// </summary>
-        public static void AddOwnCriteria(ListFilter filter, Page page, ListFilterType type)
+        public static void AddOwnCriteria(ListFilter filter, Page page, ListFilterType type = ListFilterType.ConfiguredSingle)
         {
             Field ownField = null;
             IFieldValue ownValue = null;

@@ -10,6 +10,7 @@ namespace AldeLin.Utils
         /// <summary>
         /// Only Single has no tab navigation.
         /// </summary>
-        Single                  // Single Paging. No tab navigation.
+        Single,                 // Single Paging. No tab navigation.
+        SkipPaging
     }
 }

@@ -49,7 +49,7 @@ namespace AldeLin.Utils
 
 				// The first write creates the file and later writes append to it; the lock keeps
 				// concurrent callers from interleaving lines.
-				using (var stream = MNPlatform.Inst.SystemFileHelper.OpenFile(__TraceFilePath, create ? MNFileAccess.Create : MNFileAccess.Append))
+				using (var stream = MNPlatform.Inst.SystemFileHelper.OpenFile(__TraceFilePath, create ? MNFileAccess.WriteNew : MNFileAccess.WriteAppend))
 				{
 					var writer = new StreamWriter(stream, Encoding.UTF8);
 					writer.WriteLine(GetTimePrefix() + text);

@@ -247,7 +247,7 @@ namespace AldeLin.ViewModelController
                 GlobalShortcut? shortcut = SessionManager.Instance.ShortcutSettingsManager.GetGlobal(key);
                 if (shortcut != null) 
                 {
-                    if (shortcut == GlobalShortcut.OK)
+                    if (shortcut == GlobalShortcut.Ok)
                         return MNPlatform.Inst.ModalDialogHandler.CloseTopMostDialog(this, true);
                     if (shortcut == GlobalShortcut.Cancel)
                         return MNPlatform.Inst.ModalDialogHandler.CloseTopMostDialog(this, false);

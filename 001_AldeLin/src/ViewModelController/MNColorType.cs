@@ -15,6 +15,15 @@ namespace AldeLin.ViewModelController
         White,
         Dark,
         LightBlue,
-        AldeLinBlue
+        AldeLinBlue,
+        BlueLinks,
+        DarkBlue,
+        LightFirstLine,
+        MainBackground,
+        MNMenuItemFocusedBackgroundColor,
+        MNMenuItemFocusedTextColor,
+        MNMenuItemNormalTextColor,
+        NavigationToolbarBackground,
+        SecondaryFontColor
     }
 }

@@ -982,13 +982,13 @@ namespace AldeLin.Database
 		public bool ArePendingOfflineChanges()
 		{
 			// This is true when any row in a pending status exists, regardless of the upload flag.
-			string sql = ChangeLogDbManagerHelper.GetSelectSql("SELECT Id FROM ChangeLog WHERE 1=1 {0}", uploadNeededType: UploadNeededType.Any, pendingOnly: true);
+			string sql = ChangeLogDbManagerHelper.GetSelectSql("SELECT Id FROM ChangeLog WHERE 1=1 {0}", ChangeLogDbManagerHelper.GetPendingOfflineChangesWhere(), UploadNeededType.All, false);
 			return _Connection.CreateCommand(sql).ExecuteQuery<ChangeLogModifiedValueRow>().Count() > 0;
 		}
 		public ChangeLogItem GetErrorOrWarningChangeLog()
 		{
 			// This returns one pending row with an error or warning, or null when there is none.
-			string sql = ChangeLogDbManagerHelper.GetSelectSql("SELECT * FROM ChangeLog WHERE 1=1 {0}", uploadNeededType: UploadNeededType.ErrorAndWarning, pendingOnly: true);
+			string sql = ChangeLogDbManagerHelper.GetSelectSql("SELECT * FROM ChangeLog WHERE 1=1 {0}", UploadNeededType.UploadedNeededErrorOrWarning);
 			var changeLogRows = _Connection.CreateCommand(sql).ExecuteQuery<ChangeLogRow>();
 			if (changeLogRows.Count() == 0)
 			{
@@ -1001,7 +1001,7 @@ namespace AldeLin.Database
 			// This narrows the pending rows to those still flagged for upload, plus the extra
 			// condition from the helper.
 			string sql = ChangeLogDbManagerHelper.GetSelectSql("SELECT Id FROM ChangeLog WHERE 1=1 {0}",
-				whereFormat: ChangeLogDbManagerHelper.GetNotUploadedPendingOfflineChangesWhere(), uploadNeededType: UploadNeededType.UploadNeeded, pendingOnly: true);
+				ChangeLogDbManagerHelper.GetNotUploadedPendingOfflineChangesWhere(), UploadNeededType.UploadedNeeded, false);
 			return _Connection.CreateCommand(sql).ExecuteQuery<ChangeLogModifiedValueRow>().Count() > 0;
 		}
 

@@ -706,7 +706,7 @@ namespace AldeLin.Database
 		{
 			// Only Contains searches ignore case; other filter types keep SQLite's default
 			// case-sensitive comparison.
-			if (filterSearchType == FilterSearchType.Contains)
+			if (filterSearchType == FilterSearchType.AnyMatch)
 			{
 				sql.Append(" COLLATE NOCASE");
 			}

@@ -58,7 +58,7 @@ namespace AldeLin.Database
                 // relies on to find upgraded rows.
                 helper.RunSql("ALTER TABLE UserKeySelection ADD COLUMN ModifiedTime INT64 NULL;");
                 // At upgraded device to mark all existing user configurations as modified
-                helper.RunSql( $"UPDATE UserKeySelection SET ModifiedTime = 1 WHERE ModifiedTime IS NULL AND (Status = {(int)UserKeySelection.State.Changed} OR Status = {(int)UserKeySelection.State.New});");
+                helper.RunSql( $"UPDATE UserKeySelection SET ModifiedTime = 1 WHERE ModifiedTime IS NULL AND (Status = {(int)UserKeySelection.State.Modified} OR Status = {(int)UserKeySelection.State.New});");
             }
         }
 
@@ -109,7 +109,7 @@ namespace AldeLin.Database
         public IList<UserKeySelection> GetModified()
         {
             // Every state other than Unchanged counts, so both New and Changed rows are returned.
-            return (Get().Where(uks => uks.Status != UserKeySelection.State.Unchanged).ToList());
+            return (Get().Where(uks => uks.Status != UserKeySelection.State.NotModified).ToList());
         }
 
         public void DeleteAll()

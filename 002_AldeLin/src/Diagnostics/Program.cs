@@ -409,7 +409,7 @@ namespace AldeLin.Diagnostics
             using (ISettingDBManager settingDBManager = MNPlatform.Inst.CreateSettingDBManager())
                 settingDBManager.SaveSetting("LoginConfigSelectedName", "Diagnostics");
 
-            ConnectionMode connMode = ConnectionMode.SetByClient;
+            ConnectionMode connMode = ConnectionMode.OnlineOffline;
 
             CurrentConnectionMode currentConnMode = CurrentConnectionMode.Online;
 
@@ -589,7 +589,7 @@ namespace AldeLin.Diagnostics
                     Trace.LogInfo("Testing page " + page.Name + " ");
 
                     string lastKey = null;
-                    int downloadAmount = page.Type == PageType.Card || page.Type == PageType.Document ? 1 : 1000;
+                    int downloadAmount = page.Type == PageType.Card || page.Type == PageType.OfflineCard ? 1 : 1000;
                     int downloadedAmount = 0;
                     while (true)
                     {

@@ -9,7 +9,7 @@ namespace AldeLin.Utils
     {
         public void Decompress(Stream inputStream, Stream outputStream, CompressionMethod method)
         {
-            if (method == CompressionMethod.Gzip)
+            if (method == CompressionMethod.GZip)
             {
                 using (GZipStream gZipStream = new GZipStream(inputStream, CompressionMode.Decompress))
                 {

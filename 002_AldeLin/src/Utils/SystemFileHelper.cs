@@ -271,13 +271,13 @@ namespace AldeLin.Utils
             string fullPath = GetFullPath(fileName);
             switch (access)
             {
-                case MNFileAccess.READ:
+                case MNFileAccess.Read:
                     return new FileStream(fullPath, FileMode.Open);
-                case MNFileAccess.WRITE:
+                case MNFileAccess.WriteNew:
                     // WRITE truncates an existing file, APPEND creates the file if it is missing,
                     // and READ requires the file to exist.
                     return new FileStream(fullPath, FileMode.Create);
-                case MNFileAccess.APPEND:
+                case MNFileAccess.WriteAppend:
                     return new FileStream(fullPath, FileMode.Append);
                 default:
                     throw new InvalidOperationException("Invalid MNFileAccess enum value!");

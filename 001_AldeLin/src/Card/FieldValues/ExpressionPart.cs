@@ -12,7 +12,8 @@ namespace AldeLin.Card.FieldValues
         public ExpressionPartType Type { get; private set; }
         public OperatorType OperatorType { get; private set; }
         public string OriginalOperator { get; private set; }
-        public IFieldValue FieldValue { get; private set; }
+        public FieldValueBase<T> FieldValue { get; private set; }
+        IFieldValue IExpressionPart.FieldValue { get { return FieldValue; } }
 
         #region Constructors
 
@@ -57,7 +58,7 @@ namespace AldeLin.Card.FieldValues
                 Type = this.Type,
                 OperatorType = this.OperatorType,
                 OriginalOperator = this.OriginalOperator,
-                FieldValue = this.FieldValue == null ? null : this.FieldValue.Clone()
+                FieldValue = this.FieldValue == null ? null : (FieldValueBase<T>)this.FieldValue.Clone()
             };
         }
 

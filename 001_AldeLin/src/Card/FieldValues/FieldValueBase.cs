@@ -210,7 +210,7 @@ namespace AldeLin.Card.FieldValues
                         // spaces during parsing, or when the value is apostrophed, so the text
                         // parses back the same way. For example an operator followed by 'A B'
                         // gives "<operator> 'A B'" with a space.
-                        isSpaceRemovingNeeded = this.SpaceRemovingNeededDuringOperationParsing != SpaceRemovingType.None
+                        isSpaceRemovingNeeded = this.SpaceRemovingNeededDuringOperationParsing != SpaceRemovingType.TrimIfApostrophed
                                                 || ExpressionParser.IsSourroundedWithApostrophes(value);
 
                         if (lastPartType.HasValue && lastPartType.Value == ExpressionPartType.Operator && isSpaceRemovingNeeded)

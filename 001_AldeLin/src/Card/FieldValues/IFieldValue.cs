@@ -39,11 +39,11 @@ namespace AldeLin.Card.FieldValues
         /// <summary>
         /// isFilter selects filter parsing instead of a plain value.
         /// </summary>
-        void SetReal(string realValue,bool isFilter);
+        void SetReal(string realValue,bool isFilter = false);
         void SetServerFilter(string serverFilterValue);
 
         string GetEditable();
-        void SetEditable(string editableValue,bool isFilter);
+        void SetEditable(string editableValue,bool isFilter = false);
 
         /// <summary>
         /// Sets the value to its minimum, which IsMinValue then reports.

@@ -49,7 +49,7 @@ namespace AldeLin.Card.FieldValues
             this._Options = options;
             // If any caption has leading or trailing spaces, operator parsing strips only left
             // spaces so those captions can still be matched exactly.
-            this._SpaceRemovingType = _Options.Any(a => a.Caption.Trim().Length != a.Caption.Length) ? SpaceRemovingType.Left : SpaceRemovingType.No;
+            this._SpaceRemovingType = _Options.Any(a => a.Caption.Trim().Length != a.Caption.Length) ? SpaceRemovingType.TrimIfApostrophed : SpaceRemovingType.Trim;
         }
 
         public OptionFieldValue(int? realObject, IList<Option> options)

@@ -178,7 +178,7 @@ namespace AldeLin.Card.FieldValues
             }
             else if(realValue == NAV_MIN_VALUE)
             {
-                return new DateOrTimeRealObjectInfo<long?>(0);
+                return new DateOrTimeRealObjectInfo<long?>((long?)0);
             }
             else
             {
@@ -199,7 +199,7 @@ namespace AldeLin.Card.FieldValues
             }
             else if (editableValue == NAV_MIN_VALUE)
             {
-                return new DateOrTimeRealObjectInfo<long?>(0);
+                return new DateOrTimeRealObjectInfo<long?>((long?)0);
             }
             editableValue = ExtendTimeString(editableValue);
 

@@ -130,7 +130,7 @@ namespace AldeLin.Controls.CheckList
 
             if (fittingGlobalShortcut != null)
             {
-                if (fittingGlobalShortcut == GlobalShortcut.CloseModal)
+                if (fittingGlobalShortcut == GlobalShortcut.Ok)
                 {
                     // With a pending callback, the key counts as handled even when there is
                     // nothing to select.

@@ -102,7 +102,7 @@ namespace AldeLin.List.Filter
 			_View.SetFocus(_FocusedField);
 			// When the initially focused field is a barcode field and focus mode is not single
 			// focus, barcode focus goes to the first item, not to the focused one.
-			if (_FocusedField.IsBarcode && BarcodeManager.FocusMode != BarcodeFocusMode.OnlyOneFocus)
+			if (_FocusedField.IsBarcode && BarcodeManager.FocusMode != BarcodeFocusMode.SingleFocus)
 			{
 				SetBarcodeFocus(_Items[0]);
 			}

@@ -91,7 +91,7 @@ namespace AldeLin.List.Filter
 
         public IList<MNMenuItem> LookupMenuItems { get; set; }
 
-        public FilterItem(Page page, Field field, FilterCriteria filter, bool isBarcodingEnabled, IList<BarcodeFieldInfo> barcodeFieldInfos, IList<FilterCriteria> relPagePredefinedFilters)
+        public FilterItem(Page page, Field field, FilterCriteria filter, bool isBarcodingEnabled, IList<BarcodeFieldInfo> barcodeFieldInfos, IList<FilterCriteria> relPagePredefinedFilters = null)
         {
             this.Page = page;
             this.Field = field;

@@ -77,8 +77,8 @@ namespace AldeLin.List.Filter
             // not from the one selected here.
             FilterHelper.ApplyLastUsedSearchType(_SavedFilter, filterItems, activatedKeys);
 
-            filterController = new FilterController(filterView, filterItems, activatedKeys, OnlyPredefinedFilters: false, 
-                applyAction: (applied) => 
+            filterController = new FilterController(filterView, filterItems, activatedKeys, isReportFilter: false, 
+                filterAppliedAction: (applied) => 
                 {
                     if (applied)
                     {
@@ -91,7 +91,7 @@ namespace AldeLin.List.Filter
                         LoadFilters();
                     }
                 }, 
-                closeAction: (closeList) =>
+                closeNeededAction: (closeList) =>
                 {
                     // filterDialog is assigned only after this controller is built; the callback
                     // relies on the dialog being shown before any close happens.
@@ -102,11 +102,11 @@ namespace AldeLin.List.Filter
                     }
                     filterController.Destroy();
                 },
-                page: savedPage, configuredFilters: configuredFilters, 
-                parentPageInfo: savedFilter.ParentPageName != null ? new ChangeLogHierarchyItem { PageName = savedFilter.ParentPageName, FieldName = savedFilter.ParentFieldName } : null,
+                page: savedPage, configuredSingleFilters: configuredFilters, 
+                filterHierarchyItem: savedFilter.ParentPageName != null ? new ChangeLogHierarchyItem { PageName = savedFilter.ParentPageName, FieldName = savedFilter.ParentFieldName } : null,
                 onRelatedPage: savedFilter.OnRelatedPage, favoriteName: savedFilter.FavoriteName, 
-                tempName: savedFilter.Name, isDefault: savedFilter.IsDefault,
-                editable: true, listPredefinedFilters: _ListPredefinedFilters);
+                filterName: savedFilter.Name, isDefault: savedFilter.IsDefault,
+                savingEnabled: true, listPredefinedFilters: _ListPredefinedFilters);
 
             filterDialog = MNPlatform.Inst.ModalDialogHandler.ShowModalDialog(this, 
                 String.Format("{0}: {1}", Strings.TITLE_FILTERING, savedFilter.Name), filterController, filterController.GetButtons(), 

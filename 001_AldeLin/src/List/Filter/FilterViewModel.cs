@@ -155,7 +155,7 @@ namespace AldeLin.List.Filter {
 
         public void ShowContextMenu (IList<MNMenuItem> menuItems, MNRect rect, Action<string> onMenuClicked, object owner)
         {
-            MNPlatform.Inst.ModalMenuHandler.Show (menuItems, onMenuClicked: s => onMenuClicked (s), owner: owner, sourceRect: rect);
+            MNPlatform.Inst.ModalMenuHandler.Show (menuItems, menuButtonPressed: s => onMenuClicked (s), owner: owner, rect: rect);
         }
 
         public void SetSearchType (Field field, FilterSearchType searchType)

@@ -55,7 +55,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
 
         public CardPageInfo(int index, string tagName, CardControllerType type, Card.Card card, ChangeLogHierarchyItem hierarchyItem, string title,
             AddType addType, bool isDefaultDrillDown, bool isReplaceNeeded, FlowFieldListOpenType? openType,
-            ListAndCardControllerBase.FavoriteMenu hasFavoriteMenu, FavoriteId favoriteId, bool isNavigationPossible, int selectedCacheableIndex)
+            ListAndCardControllerBase.FavoriteMenu hasFavoriteMenu, FavoriteId favoriteId, bool isNavigationPossible, int selectedCacheableIndex = 0)
             : this(index, tagName, type, card, hierarchyItem, title, addType, isDefaultDrillDown, isReplaceNeeded, openType,
             hasFavoriteMenu, favoriteId, isNavigationPossible, selectedCacheableIndex, (FieldsControl)null)
         {
@@ -190,7 +190,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
         /// </summary>
         /// <param name="listPageInfo"></param>
         /// <param name="listCloningNeeded"></param>
-        public ListItemsManager(ListPageInfo listPageInfo, bool listCloningNeeded)
+        public ListItemsManager(ListPageInfo listPageInfo, bool listCloningNeeded = false)
             : this(listPageInfo.Page, listPageInfo.ListItems, listCloningNeeded)
         {
         }
@@ -202,7 +202,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
         /// <param name="page"></param>
         /// <param name="items"></param>
         /// <param name="listCloningNeeded"></param>
-        public ListItemsManager(Page page, IList<ListItem> items, bool listCloningNeeded)
+        public ListItemsManager(Page page, IList<ListItem> items, bool listCloningNeeded = false)
         {
             if (listCloningNeeded)
             {
@@ -257,7 +257,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             return ListItemAddResult.Added;
         }
 
-        public bool ModifyItem(Card.Card card, string oldTagName)
+        public bool ModifyItem(Card.Card card, string oldTagName = null)
         {
             FoundItem foundItem;
 
@@ -516,11 +516,11 @@ namespace AldeLin.ListAndCard.ActionProcessing
 
         public string ParentFieldCaption { get; private set; }
 
-        public ListPageInfo(int index, string tagName, Page page, IList<ListItem> listItems, ListFilter filter, ListFilter filterBeforeBarcoding,
-            IList<FilterCriteria> creationFilters, ChangeLogHierarchyItem hierarchyItem,
-            bool added, bool isDefaultDrillDown, bool isReplaceNeeded,
-            FlowFieldListOpenType? openType, AldeLin.ListAndCard.ListAndCardControllerBase.FavoriteMenu hasFavoriteMenu, FavoriteId favoriteId, 
-            string parentFieldCaption)
+        public ListPageInfo(int index, string tagName, Page page, IList<ListItem> listItems, ListFilter filter, ListFilter filterBeforeBarcoding = null,
+            IList<FilterCriteria> creationFilters = null, ChangeLogHierarchyItem hierarchyItem = null,
+            bool added = true, bool isDefaultDrillDown = false, bool isReplaceNeeded = false,
+            FlowFieldListOpenType? openType = null, AldeLin.ListAndCard.ListAndCardControllerBase.FavoriteMenu hasFavoriteMenu = AldeLin.ListAndCard.ListAndCardControllerBase.FavoriteMenu.Add, FavoriteId favoriteId = null, 
+            string parentFieldCaption = null)
             : base(index, tagName, page, hierarchyItem, added, isDefaultDrillDown, isReplaceNeeded, openType, hasFavoriteMenu, favoriteId)
         {
             this.ListItems = listItems;
@@ -823,12 +823,12 @@ namespace AldeLin.ListAndCard.ActionProcessing
 
         public override bool IsAction { get { return true; } }
 
-        public FileToDisplayResultItem(CardPageInfo cardPageInfo, FileToDisplayType type, string path, bool isGenerated)
+        public FileToDisplayResultItem(CardPageInfo cardPageInfo, FileToDisplayType type, string path, bool isGenerated = false)
             : this(cardPageInfo, type, path, null, isGenerated)
         {
         }
 
-        public FileToDisplayResultItem(CardPageInfo cardPageInfo, FileToDisplayType type, string path, string title, bool isGenerated)
+        public FileToDisplayResultItem(CardPageInfo cardPageInfo, FileToDisplayType type, string path, string title, bool isGenerated = false)
             : base(cardPageInfo)
         {
             this.Type = type;

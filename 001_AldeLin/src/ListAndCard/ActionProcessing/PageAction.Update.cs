@@ -205,9 +205,9 @@ namespace AldeLin.ListAndCard.ActionProcessing
             {
                 MergeModifiedCard(cardPageInfo, modRes.Current.Card, editedByBarcodeScan, out conflictingMessage, out modificationMessage);
 
-                if (cardPageInfo.Type == PageType.Card)
+                if (cardPageInfo.Type == CardControllerType.Normal)
                 {
-                    if (cardPageInfo.Card.KeyFilled && cardPageInfo.HasFavoriteMenu == ListAndCardControllerBase.FavoriteMenu.None)
+                    if (cardPageInfo.Card.KeyFilled && cardPageInfo.HasFavoriteMenu == ListAndCardControllerBase.FavoriteMenu.No)
                     {
                         cardPageInfo.HasFavoriteMenu = ListAndCardControllerBase.FavoriteMenu.Add;
                     }

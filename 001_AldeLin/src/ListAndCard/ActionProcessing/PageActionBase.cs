@@ -118,7 +118,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             };
         }
 
-        protected void MergeModifiedCard(CardPageInfo cardPageInfo, Card.Card newCard, bool editedByBarcodeScan)
+        protected void MergeModifiedCard(CardPageInfo cardPageInfo, Card.Card newCard, bool editedByBarcodeScan = false)
         {
             string oldTagName;
             string oldKey;
@@ -181,7 +181,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
         
         #region other cards
 
-        public void SpreadModificationResult(Offline.ModificationResult modRes, int? lastIndex)
+        public void SpreadModificationResult(Offline.ModificationResult modRes, int? lastIndex = null)
         {
             if (modRes == null) return;
             if (modRes.Others.Count == 0) return;
@@ -247,7 +247,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                             }
                             else if (otherMod.Types.Any(t => t == CardModificationType.Creation))
                             {
-                                if (listItems.AddItem(otherMod.Card) == ListItemsManager.AddResult.Added)
+                                if (listItems.AddItem(otherMod.Card) == ListItemAddResult.Added)
                                 {
                                     listPageInfo.SetModificationTypeToModified();
                                 }
@@ -383,7 +383,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                 return;
             }
 
-            if (new ListItemsManager(listPageInfo).AddItem(card) == ListItemsManager.AddResult.Added)
+            if (new ListItemsManager(listPageInfo).AddItem(card) == ListItemAddResult.Added)
             {
                 listPageInfo.SetModificationTypeToModified();
             }
@@ -412,12 +412,12 @@ namespace AldeLin.ListAndCard.ActionProcessing
             ChangeLogHierarchyItem hierarchyItem, 
             string title,
             AddType addType,
-            bool isDefaultDrillDown,
-            bool isReplaceNeeded,
-            FlowFieldListOpenType? openType,
-            ListAndCardControllerBase.FavoriteMenu hasFavoriteMenu,
-            FavoriteItem favoritItem,
-            bool isNavigationPossible)
+            bool isDefaultDrillDown = false,
+            bool isReplaceNeeded = false,
+            FlowFieldListOpenType? openType = null,
+            ListAndCardControllerBase.FavoriteMenu hasFavoriteMenu = ListAndCardControllerBase.FavoriteMenu.Add,
+            FavoriteItem favoritItem = null,
+            bool isNavigationPossible = false)
         {
             var cardPageInfo = new CardPageInfo(
                 cardPageIndex,  
@@ -515,7 +515,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             if (!ConnectionStateManager.Inst.IsAutoOnlineOfflineMode) return;
 
             // With no pending local changes and a live connection there is nothing to ask.
-            if (ConnectionStateManager.Inst.OfflineChangeStatus == OfflineChangeStatus.NoChanges &&
+            if (ConnectionStateManager.Inst.OfflineChangeStatus == OfflineChangeLogStatus.Synchronized &&
                 ConnectionStateManager.Inst.IsConnected)
             {
                 return;

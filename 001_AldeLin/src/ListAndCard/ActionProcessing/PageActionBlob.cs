@@ -434,7 +434,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                 bool isPdf = field.IsCacheablePDF || field.IsPDF;
                 if (option == BlobActionOption.DownloadAndView || option == BlobActionOption.None)
                 {
-                    Result.Items.Add(new FileToDisplayResultItem(cardPageInfo, isPdf ? FileToDisplayType.PDF : FileToDisplayType.Excel, path));
+                    Result.Items.Add(new FileToDisplayResultItem(cardPageInfo, isPdf ? FileToDisplayType.Pdf : FileToDisplayType.Excel, path));
                 }
                 else if (option == BlobActionOption.DownloadAndSave)
                 {

@@ -235,7 +235,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                     // handled by the same failure path as the call itself.
                     CheckOnlineCall(DontAskOrRememberHelper.MakeSettingsId(DontAskOrRememberHelper.Id.OnlineCallCloseCard, cardPageInfo.Page));
 
-                    var card = new FunctionExecuter().Execute(cardPageInfo.Page.Name,
+                    new FunctionExecuter().Execute(cardPageInfo.Page.Name,
                         cardPageInfo.Page.OnCloseFunctionName, cardPageInfo.Card.Key);
                 }
             }

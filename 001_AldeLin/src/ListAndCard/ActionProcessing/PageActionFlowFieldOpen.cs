@@ -59,7 +59,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
 			return false;
 		}
 
-		public void OpenFlowFieldCard(int cardPageIndex, CardItem cardItem, FlowFieldListOpenType openType, bool isDefaultDrillDown)
+		public void OpenFlowFieldCard(int cardPageIndex, CardItem cardItem, FlowFieldListOpenType openType, bool isDefaultDrillDown = false)
 		{
 			_ProgressView.ProgressMessage = Strings.PLEASE_WAIT;
 
@@ -105,7 +105,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
 
 			var hierarchyItem = HierarchyItemHelper.CreateCardHierarchyItem(cardPageInfo.Card, cardItem.Relation, cardItem.Field, cardPageInfo.HierarchyItem);
 			AddCardPage(PageInfosManager.GetOpenedCount(), TagNameHelper.GetCardTagNameByCard(flowFieldCard), CardControllerType.Normal, flowFieldCard, hierarchyItem, null, AddType.AddedExisting, isDefaultDrillDown,
-				flowFieldListOpenType: openType);
+				openType: openType);
 
 			// Applies any update the offline logic made to the source card once the new page is in
 			// place.
@@ -116,7 +116,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
 			if (!isDefaultDrillDown) new PageActionFieldControl(InitParams).Execute();
 		}
 
-		public void OpenFlowFieldReport(int cardPageIndex, CardItem cardItem, FlowFieldListOpenType openType, bool isDefaultDrillDown)
+		public void OpenFlowFieldReport(int cardPageIndex, CardItem cardItem, FlowFieldListOpenType openType, bool isDefaultDrillDown = false)
 		{
 			_ProgressView.ProgressMessage = Strings.PLEASE_WAIT;
 
@@ -166,7 +166,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
 			}
 
 			AddCardPage(PageInfosManager.GetOpenedCount(), TagNameHelper.GetCardTagNameByCard(flowFieldReport), CardControllerType.Report, flowFieldReport, null, null, AddType.AddedExisting, isDefaultDrillDown,
-				flowFieldListOpenType: openType);
+				openType: openType);
 
 			// modificationResult is never assigned on this path, so this always receives null.
 			HandleRefreshedCurrentCard(cardPageInfo, modificationResult);
@@ -174,7 +174,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
 			if (!isDefaultDrillDown) new PageActionFieldControl(InitParams).Execute();
 		}
 
-		public void OpenFlowFieldList(int cardPageIndex, CardItem cardItem, FlowFieldListOpenType openType, bool executeOnPressedScriptOrOperation, bool isDefaultDrillDown)
+		public void OpenFlowFieldList(int cardPageIndex, CardItem cardItem, FlowFieldListOpenType openType, bool executeOnPressedScriptOrOperation, bool isDefaultDrillDown = false)
 		{
 			var cardPageInfo = PageInfosManager.GetOpenedCard(cardPageIndex);
 

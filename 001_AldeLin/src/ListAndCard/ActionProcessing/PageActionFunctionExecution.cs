@@ -42,7 +42,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
 			}
 		}
 
-		public string Execute(int cardPageIndex, CardItem cardItem, bool initial, bool fromFieldControl)
+		public string Execute(int cardPageIndex, CardItem cardItem, bool initial = true, bool fromFieldControl = false)
 		{
 			var cardPageInfo = PageInfosManager.GetOpenedCard(cardPageIndex);
 
@@ -202,7 +202,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
 			return new OfflineLogicExecutor(_ProgressView).HandleButtonPressed(cardPageInfo.Card, GetParentCards(cardPageInfo.Index, cardPageInfo.HierarchyItem), cardPageInfo.HierarchyItem, field, fromFieldControl);
 		}
 
-		public void ExecuteOnPressedScriptOrOperation(int cardPageIndex, Field field, bool isFunctionCall, bool initial, bool fromFieldControl)
+		public void ExecuteOnPressedScriptOrOperation(int cardPageIndex, Field field, bool isFunctionCall, bool initial = true, bool fromFieldControl = false)
 		{
 			var cardPageInfo = PageInfosManager.GetOpenedCard(cardPageIndex);
 			var modificationResult = ExecuteOnPressedScriptOrOperation(cardPageInfo, field, isFunctionCall, fromFieldControl);

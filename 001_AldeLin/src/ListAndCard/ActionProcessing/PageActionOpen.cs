@@ -82,7 +82,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             }
 
             // Add it to the stack and repaint
-            AddCardPage(listPageIndex + 1, TagNameHelper.GetCardTagNameByCard(result.Current.Card), listPage.IsReportPage ? CardControllerType.Report : CardControllerType.Normal, result.Current.Card, cardHierarchyItem, CardTitleHelper.GetTitle(result.Current.Card), AddType.AddedExisting, list: false, initial: true, listOpenType: FlowFieldListOpenType.WithScrollOrReplace, favoriteMenu: ListAndCardControllerBase.FavoriteMenu.Add, useFlexibleState: !listPage.IsReportPage);
+            AddCardPage(listPageIndex + 1, TagNameHelper.GetCardTagNameByCard(result.Current.Card), listPage.IsReportPage ? CardControllerType.Report : CardControllerType.Normal, result.Current.Card, cardHierarchyItem, CardTitleHelper.GetTitle(result.Current.Card), AddType.AddedExisting, openType: FlowFieldListOpenType.WithScrollOrReplace, hasFavoriteMenu: ListAndCardControllerBase.FavoriteMenu.Add, isNavigationPossible: !listPage.IsReportPage);
 
             // Process the results of the download
             SpreadModificationResult(result, listPageIndex - 1);
@@ -311,7 +311,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                 FilterHelper.AddPagePredefinedFilters(page, ownFilterWithDefault);
                 ListFilter filter;
                 var listItems = DownloadListWithRetry(page, predefinedFilter, ownFilterWithDefault, null, out filter);
-                PageInfosManager.Add(new ListPageInfo(1, TagNameHelper.GetListTagNameByFavoriteId(favoriteId), page, listItems, filter, creationFilters: GetCreationFilters(page, filter), favoriteMenu: ListAndCardControllerBase.FavoriteMenu.Remove, favoriteId: favoriteId));
+                PageInfosManager.Add(new ListPageInfo(1, TagNameHelper.GetListTagNameByFavoriteId(favoriteId), page, listItems, filter, creationFilters: GetCreationFilters(page, filter), hasFavoriteMenu: ListAndCardControllerBase.FavoriteMenu.Remove, favoriteId: favoriteId));
             }
             else
             {
@@ -343,7 +343,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                             throw;
                         }
                     }
-                    AddCardPage(1, null, CardControllerType.Normal, card, null, favorite.Name, AddType.AddedExisting, favoriteMenu: ListAndCardControllerBase.FavoriteMenu.Remove, favorite: favorite);
+                    AddCardPage(1, null, CardControllerType.Normal, card, null, favorite.Name, AddType.AddedExisting, hasFavoriteMenu: ListAndCardControllerBase.FavoriteMenu.Remove, favoritItem: favorite);
                     new PageActionFieldControl(InitParams).Execute();
                 }
                 else if (favorite.Type == FavoriteItem.FavoriteType.Report)
@@ -360,7 +360,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                         CallOnOpenFunction = true,
                         IsConnectedOffline = IsStartedInConnectedOfflineMode
                     }).Current.Card;
-                    AddCardPage(1, null, CardControllerType.Report, card, null, favorite.Name, AddType.AddedExisting, favoriteMenu: ListAndCardControllerBase.FavoriteMenu.Remove, favorite: favorite);
+                    AddCardPage(1, null, CardControllerType.Report, card, null, favorite.Name, AddType.AddedExisting, hasFavoriteMenu: ListAndCardControllerBase.FavoriteMenu.Remove, favoritItem: favorite);
                     new PageActionFieldControl(InitParams).Execute();
                 }
             }
@@ -440,7 +440,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             }
 
             // Add it to the stack and repaint
-            AddCardPage(1, TagNameHelper.GetCardTagNameByCard(result.Current.Card), CardControllerType.Normal, result.Current.Card, null, CardTitleHelper.GetTitle(result.Current.Card), AddType.AddedExisting, favoriteMenu: ListAndCardControllerBase.FavoriteMenu.No);
+            AddCardPage(1, TagNameHelper.GetCardTagNameByCard(result.Current.Card), CardControllerType.Normal, result.Current.Card, null, CardTitleHelper.GetTitle(result.Current.Card), AddType.AddedExisting, hasFavoriteMenu: ListAndCardControllerBase.FavoriteMenu.No);
             new PageActionFieldControl(InitParams).Execute();
         }
 

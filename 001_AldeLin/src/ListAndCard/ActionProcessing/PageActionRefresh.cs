@@ -66,7 +66,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             RefreshCard(cardPageIndex, null, initial);
         }
 
-        public void RefreshCard(int cardPageIndex, Action<IProgressView> actionBeforeRefresh, bool initial)
+        public void RefreshCard(int cardPageIndex, Action<IProgressView> actionBeforeRefresh, bool initial = true)
         {
             var cardPageInfo = PageInfosManager.GetOpenedCard(cardPageIndex);
             // Cards still in delayed creation have nothing to refresh yet.

@@ -145,7 +145,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             // The card goes at the end of the stack; only the change log card gets the change log
             // controller.
             var cardPage = AddCardPage(PageInfosManager.GetOpenedCount(), TagNameHelper.GetCardTagNameByCard(card),
-                                       openInfo.IsCurrentItemChangeLog ? CardControllerType.ChangeLog : CardControllerType.Password, card,
+                                       openInfo.IsCurrentItemChangeLog ? CardControllerType.SyncFailed : CardControllerType.SyncFailedParent, card,
                                        (openInfo.IsCurrentItemChangeLog) ? openInfo.CurrentChangLogItem.ParentHierarchy : openInfo.CurrentHierarchyItem.ParentHierarchy,
                                        CardTitleHelper.GetTitle(card), AddType.AddedExisting, false, false, null, ListAndCardControllerBase.FavoriteMenu.No, null, false);
 

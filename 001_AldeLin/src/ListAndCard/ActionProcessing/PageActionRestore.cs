@@ -114,7 +114,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                                                      null, GetCreationFilters(page, filter),
                                                      currentParentHierarchyItem, true, 
                                                      state.OpenedByDefaultDrillDown, false, null,
-                                                     (state.FavoriteId.HasValue == false ? ListAndCardControllerBase.FavoriteMenu.AddShow : ListAndCardControllerBase.FavoriteMenu.RemoveShow),
+                                                     (state.FavoriteId.HasValue == false ? ListAndCardControllerBase.FavoriteMenu.Add : ListAndCardControllerBase.FavoriteMenu.Remove),
                                                      (state.FavoriteId.HasValue == false ? null : new FavoriteId(state.FavoriteId.Value)),
                                                      state.ParentFieldCaption);
             pageInfo.ReadOnly = state.ReadOnly;
@@ -310,7 +310,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             AldeLin.Card.Card card;
             // A Document card on an offline page with no saved offline id was an unsaved new
             // record, so it is created again instead of loaded.
-            if (state.Type == CardControllerType.Document)
+            if (state.Type == CardControllerType.Normal)
             {
                 if (page.IsOffline == true)
                 {
@@ -464,7 +464,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                                                      null, AddType.AddedExisting, 
                                                      state.OpenedByDefaultDrillDown, 
                                                      false, null,
-                                                     (state.FavoriteId.HasValue == false ? ListAndCardControllerBase.FavoriteMenu.AddShow : ListAndCardControllerBase.FavoriteMenu.RemoveShow),
+                                                     (state.FavoriteId.HasValue == false ? ListAndCardControllerBase.FavoriteMenu.Add : ListAndCardControllerBase.FavoriteMenu.Remove),
                                                      (state.FavoriteId.HasValue == false ? null : new FavoriteId(state.FavoriteId.Value)),
                                                      state.NavigationPossible,
                                                      state.SelectedCacheableImageIndex,
@@ -501,7 +501,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             PageInfosManager.Add(new SyncPageInfo(
                 _PageIndex,
                 PageModificationType.Added,
-                new ChangeLogItemLoader().LoadChangeLogItems(isPendingOnlySet ? UploadNeededType.UploadOrShowAll : UploadNeededType.UploadOnly), isPendingOnlySet));
+                new ChangeLogItemLoader().LoadChangeLogItems(isPendingOnlySet ? UploadNeededType.UploadedNeededPendingOnly : UploadNeededType.UploadedNeeded), isPendingOnlySet));
 
             // The chain continues with no parent hierarchy item, so the next page does not hang
             // under the synchronisation overview.

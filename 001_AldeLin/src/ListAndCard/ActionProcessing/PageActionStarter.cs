@@ -372,7 +372,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             Close(pageIndex, false, actionAfterClose, true);
         }
 
-        public void Close(int pageIndex, bool byDelete, Action<bool> actionAfterClose)
+        public void Close(int pageIndex, bool byDelete, Action<bool> actionAfterClose = null)
         {
             Close(pageIndex, byDelete, actionAfterClose, false);
         }
@@ -453,7 +453,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
             ExecutePageAction(pageAction, () => { pageAction.Download(cardPageIndex, cardItem, option); });
         }
 
-        public bool UploadBlob(int cardPageIndex, CardItem cardItem, BlobActionOption option, string caption, string existingPath)
+        public bool UploadBlob(int cardPageIndex, CardItem cardItem, BlobActionOption option, string caption, string existingPath = null)
         {
             if (CheckOtherActionRunning())
             {
@@ -663,7 +663,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                             return;
                         }
 
-                        var synch = new OfflineChangeSynchronizer(synchResultListener, _ProgressView, ignoreConfirmationDialog: true);
+                        var synch = new OfflineChangeSynchronizer(synchResultListener, _ProgressView, new OfflineChangeUploader(null, _ProgressView, true), true);
                         synch.SetChangeLogItems(changeLogItems);
                         synch.SynchChangeLogItems(false);
                         // A failure not tied to one item. A disconnect keeps the changes for

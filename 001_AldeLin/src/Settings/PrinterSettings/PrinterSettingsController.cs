@@ -94,7 +94,7 @@ namespace AldeLin.Settings.PrinterSettings
           return;
         }
         // Only on Windows are discovered addresses regrouped into colon form.
-        if ( MNPlatform.Inst.PlatformType != RuntimePlatform.Windows )
+        if ( MNPlatform.Inst.PlatformType != MNPlatformType.Win8 )
           return;
         for ( int i = 0; i < this._DiscoveredBluetoothDevices.Count; i++ )
         {
@@ -136,12 +136,12 @@ namespace AldeLin.Settings.PrinterSettings
         }
         if ( deviceSettings.Type == PrinterSetting.PrinterType.Bluetooth )
         {
-          if ( MNPlatform.Inst.PlatformType != RuntimePlatform.Windows && string.IsNullOrEmpty( deviceSettings.PortName ) )
+          if ( MNPlatform.Inst.PlatformType != MNPlatformType.Win8 && string.IsNullOrEmpty( deviceSettings.PortName ) )
           {
             MNPlatform.Inst.MessageBoxHelper.ShowError( Strings.PRINT_NO_SELECTED_DEVICE );
             return false;
           }
-          if ( MNPlatform.Inst.PlatformType== RuntimePlatform.Windows && !PrinterBase.IsValidMacAddress( deviceSettings.PortName ) )
+          if ( MNPlatform.Inst.PlatformType== MNPlatformType.Win8 && !PrinterBase.IsValidMacAddress( deviceSettings.PortName ) )
           {
             MNPlatform.Inst.MessageBoxHelper.ShowError( Strings.PRINT_INVALID_MAC_ADDRESS );
             return false; 

@@ -175,7 +175,7 @@ namespace AldeLin.Utils.Modal
             _Text = text;
         }
 
-        public ModalDialogButtonText(string text, Action action)
+        public ModalDialogButtonText(string text, Action action = null)
             : this(text, action, null)
         { }
 

@@ -230,7 +230,7 @@ namespace AldeLin.Utils.Modal
         /// <param name="modalDialogStyle">How to draw dialog</param>
         /// <param name="closedCallback">Method that will be called when dialog is closed.</param>
         public ICloseableDialog ShowModalDialog(string title, ControllerBase controller, List<ModalDialogButton> buttons,
-            ModalDialogSize modalDialogSize, ModalDialogStyle modalDialogStyle, Action<bool> closedCallback, bool isMessageBox)
+            ModalDialogSize modalDialogSize = ModalDialogSize.Normal, ModalDialogStyle modalDialogStyle = ModalDialogStyle.AldeLinBlue, Action<bool> closedCallback = null, bool isMessageBox = false)
         {
             return ShowModalDialog(null, title, controller, buttons, modalDialogSize, modalDialogStyle, closedCallback, isMessageBox);
         }
@@ -246,7 +246,7 @@ namespace AldeLin.Utils.Modal
         /// <param name="modalDialogStyle">How to draw dialog</param>
         /// <param name="closedCallback">Method that will be called when dialog is closed.</param>
         public ICloseableDialog ShowModalDialog(object owner, string title, ControllerBase controller, List<ModalDialogButton> buttons, 
-            ModalDialogSize modalDialogSize, ModalDialogStyle modalDialogStyle, Action<bool> closedCallback, bool isMessageBox)
+            ModalDialogSize modalDialogSize, ModalDialogStyle modalDialogStyle, Action<bool> closedCallback = null, bool isMessageBox = false)
         {
             // An owner may have only one dialog at a time, and all null owners share one slot. A
             // refused request returns null, so callers must handle a null result. The owner list

@@ -19,13 +19,13 @@ namespace AldeLin.WebService.Parser
         /// <summary>
         /// With ignoreKey set, each item gets an empty key instead of the Key value.
         /// </summary>
-        public static IList<DataItem> Parse(StreamReader reader, Page page, bool ignoreKey)
+        public static IList<DataItem> Parse(StreamReader reader, Page page, bool ignoreKey = false)
         {
             XElement body = ParserBase.ParseBody(reader);
             return Parse(page, ignoreKey, body);
         }
 
-        public static IList<DataItem> Parse(string soap, Page page, bool ignoreKey)
+        public static IList<DataItem> Parse(string soap, Page page, bool ignoreKey = false)
         {
             XElement body = ParserBase.ParseBody(soap);
             return Parse(page, ignoreKey, body);

@@ -122,7 +122,7 @@ namespace AldeLin.WebService.Parser
                         {
                             // This runs after the background sync setting is read, so a value sent
                             // by the server is kept and only NotSet is filled in.
-                            if (settings.BackgroundSyncClientType == BackgroundSyncClientType.NotSet)
+                            if (settings.BackgroundSyncClientType == BackgroundSyncClientType.ByClient)
                             {
                                 settings.BackgroundSyncClientType = BackgroundSyncClientType.OnByAutoOnlineOffline;
                             }

@@ -1,0 +1,6 @@
+namespace AldeLin.Login
+{
+    public interface ILoginHelp : IViewBase
+    {
+    }
+}
