@@ -47,7 +47,8 @@ namespace SQLite
             DatabasePath = databasePath;
             _StoreDateTimeAsTicks = storeDateTimeAsTicks;
             IntPtr handle;
-            var r = SQLite3.Open(databasePath, out handle, (int)openFlags, IntPtr.Zero);
+            // The native library takes the path as it is: the callers' backslashes become this system's separator.
+            var r = SQLite3.Open(databasePath.Replace('\\', System.IO.Path.DirectorySeparatorChar), out handle, (int)openFlags, IntPtr.Zero);
             Handle = handle;
             if (r != SQLite3.Result.OK)
             {

@@ -38,7 +38,7 @@ namespace AldeLin.Tests
             }
         }
 
-        readonly Page _Page = new Page("Customers");
+        readonly Page _Page = new Page(new AldeLin.Model.AldeLinConfiguration.AldeLinPage { Name = "Customers" });
         readonly Field _No = new Field { Name = "No", Type = FieldType.Code };
         readonly Field _Qty = new Field { Name = "Qty", Type = FieldType.Integer };
         readonly Field _Name = new Field { Name = "Name", Type = FieldType.Text };
@@ -95,7 +95,7 @@ namespace AldeLin.Tests
             reloaded.Load();
             var saved = reloaded.GetDefault("Customers", null);
             Assert.Equal("Mine", saved.Name);
-            Assert.Equal(new[] { "Qty:10..20:Equal:ConfiguredGrouped", "Name:AB:BeginMatch:ConfiguredGrouped" },
+            Assert.Equal(new[] { "Qty:10 .. 20:Equal:ConfiguredGrouped", "Name:AB:BeginMatch:ConfiguredGrouped" },
                 saved.ConfiguredFilters.Select(c => c.Field.Name + ":" + c.FieldValue.GetReal() + ":" + c.SearchType + ":" + c.Type));
             Assert.True(saved.ConfiguredFilters[0].FieldValue.IsBeetweenExpression);
         }

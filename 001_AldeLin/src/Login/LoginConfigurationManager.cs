@@ -181,7 +181,7 @@ namespace AldeLin.Login
             if (!Sfh.IsDirecoryExists(GetDirectoryPath(name)))
                 return;
             Sfh.DeleteDirectory(current);
-            //X
+            Sfh.MoveDirectory(GetDirectoryPath(name), current);
         }
 
         /// <summary>

@@ -339,7 +339,7 @@ namespace AldeLin.Diagnostics
                 // summary file.
                 SessionManager.Destroy();
                 GC.Collect();
-                GC.WaitForFullGCComplete(1000);
+                GC.WaitForPendingFinalizers();
                 System.Threading.Thread.Sleep(1000);
                 Debug.WriteLine(Statistics.ToString());
                 using (StreamWriter w = new StreamWriter(logDirInfo.FullName + summaryFileName))
@@ -466,7 +466,7 @@ namespace AldeLin.Diagnostics
             SessionManager.Destroy();
 
             GC.Collect();
-            GC.WaitForFullGCComplete(1000);
+            GC.WaitForPendingFinalizers();
             LoginConfigDirInfo = new DirectoryInfo(BaseDirInfo.FullName + "\\LoginConfigurations\\__CurrentLoginConfiguration__");
 
             if (LoginConfigDirInfo.Exists)
@@ -647,6 +647,7 @@ namespace AldeLin.Diagnostics
                 AddToStatistics("Reading web services... StatusCode: " + wsServicesResponse2.StatusCode +
                                 " - Contains AldeLinFunctions entry codeunit? " + wsServicesResponse.Contains("Codeunit/AldeLinFunctions"));
                 Trace.LogDebug("Reading web services... Response: " + wsServicesResponse);
+                wsServicesResponse2.Close();
             }
             catch (Exception e)
             {
@@ -681,6 +682,7 @@ namespace AldeLin.Diagnostics
                 AddToStatistics("Reading AldeLin entry codeunit... StatusCode: " + wsEntryCUResponse.StatusCode +
                                 " - Contains InitializeConfiguration method? " + wsEntryCUContent.Contains("InitializeConfiguration"));
                 Trace.LogDebug("Reading AldeLin entry codeunit... Response: " + wsEntryCUContent);
+                wsEntryCUResponse.Close();
             }
             catch (Exception e)
             {
