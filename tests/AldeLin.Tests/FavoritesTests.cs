@@ -30,7 +30,7 @@ namespace AldeLin.Tests
             typeof(MNPlatform).GetProperty("SystemFileHelper").SetValue(platform, files);
             typeof(MNPlatform).GetProperty("FileHelper").SetValue(platform, new FileHelper(files));
             MNPlatform.InstanceHandler.Instance = platform;
-            var page = new Page("Customers");
+            var page = new Page(new AldeLin.Model.AldeLinConfiguration.AldeLinPage { Name = "Customers" });
             var no = new Field { Name = "No", Type = FieldType.Code };
             page.AddField(no);
 

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace AldeLin.Tests
+{
+    /// <summary>
+    /// Runs the built Diagnostics program as a process against the stand-in ERP server, each run in its own
+    /// data folder (XDG_DATA_HOME), and reads back its summary and trace.
+    /// </summary>
+    public sealed class DiagnosticsRun : IDisposable
+    {
+        static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(DiagnosticsRun).Assembly.CodeBase).LocalPath);
+        public readonly string DataHome = Path.Combine(Path.GetTempPath(), "aldelin-" + Guid.NewGuid().ToString("N"));
+        public readonly int Port;
+        Process _Server;
+        readonly List<string> _ServerLog = new List<string>();
+
+        public DiagnosticsRun()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Directory.CreateDirectory(DataHome);
+            StartServer();
+        }
+
+        public string ServerLog { get { lock (_ServerLog) return string.Join("\n", _ServerLog); } }
+
+        public void StartServer()
+        {
+            _Server = Start("ErpServer.exe", Port.ToString());
+            _Server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_ServerLog) _ServerLog.Add(e.Data); };
+            _Server.BeginOutputReadLine();
+            for (int i = 0; i < 100 && !ServerLog.Contains("listening"); i++)
+                Thread.Sleep(100);
+        }
+
+        public void StopServer()
+        {
+            _Server.Kill();
+            _Server.WaitForExit();
+        }
+
+        /// <summary>The 20 arguments of the program; the last four O365 values stay empty.</summary>
+        public string[] Args(string name, string executionType, string password = "diag-pass", bool cleanup = true, string customSettings = "")
+        {
+            return new[] { "\\" + name + "_summary.txt", "diag", password, "aldelin", "False", "127.0.0.1:" + Port, "AldeLin45", "", "CRONUS Ltd.", "ENU",
+                cleanup.ToString(), executionType, "True", "True", customSettings, "False", "", "", "", "" };
+        }
+
+        public Process Start(string exe, params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, exe) + "\" " + string.Join(" ", args.Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")))
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = DataHome
+            };
+            info.EnvironmentVariables["XDG_DATA_HOME"] = DataHome;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        /// <summary>Runs the program to its end and returns its summary.</summary>
+        public string Run(string[] args, int timeoutSeconds = 120)
+        {
+            using (var process = Start("AldeLin.Diagnostics.exe", args))
+            {
+                process.StandardOutput.ReadToEndAsync();
+                if (!process.WaitForExit(timeoutSeconds * 1000))
+                {
+                    process.Kill();
+                    throw new TimeoutException("The Diagnostics run did not end");
+                }
+            }
+            return Summary(args[0]);
+        }
+
+        public string LogFile(string name) { return Path.Combine(DataHome, "AldeLin", "Log", name.TrimStart('\\')); }
+        public string Summary(string name) { return File.ReadAllText(LogFile(name)); }
+        public string Trace(string name) { return File.ReadAllText(LogFile(name.Replace("_summary", ""))); }
+
+        public void Dispose()
+        {
+            if (!_Server.HasExited)
+                StopServer();
+        }
+    }
+}
