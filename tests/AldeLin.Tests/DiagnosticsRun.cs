@@ -85,6 +85,24 @@ namespace AldeLin.Tests
         public string Summary(string name) { return File.ReadAllText(LogFile(name)); }
         public string Trace(string name) { return File.ReadAllText(LogFile(name.Replace("_summary", ""))); }
 
+        /// <summary>The rows of a page table in the current profile's live database (ActiveLiveDb.txt), the columns joined by tabs, in key order.</summary>
+        public string[] LiveRows(string table, string columns)
+        {
+            string dir = Path.Combine(DataHome, "AldeLin", "LoginConfigurations", "__CurrentLoginConfiguration__");
+            string file = File.ReadAllText(Path.Combine(dir, "ActiveLiveDb.txt")).Trim() == "Live2" ? "AldeLin_2.sqlite" : "AldeLin.sqlite";
+            using (var db = new SQLite.SQLiteConnection(Path.Combine(dir, file), SQLite.SQLiteOpenFlags.ReadOnly, Guid.NewGuid()))
+                return db.Query<Row>("SELECT " + columns.Replace(",", "||char(9)||") + " AS Value FROM " + table + " ORDER BY NAVKey").Select(r => r.Value).ToArray();
+        }
+
+        class Row { public string Value { get; set; } }
+
+        /// <summary>The records of a table file of the stand-in's data, the given columns joined by tabs.</summary>
+        public static string[] StandInRows(string file, params string[] columns)
+        {
+            var rows = File.ReadAllLines(Path.Combine(Bin, "data", "tables", file)).Where(l => l.Length > 0 && !l.StartsWith("#")).Select(l => l.Split('\t')).ToList();
+            return rows.Skip(1).Select(r => string.Join("\t", columns.Select(c => r[Array.IndexOf(rows[0], c)]))).ToArray();
+        }
+
         public void Dispose()
         {
             if (!_Server.HasExited)

@@ -105,13 +105,13 @@ namespace AldeLin.Diagnostics
 
                 if (args.Count() > 0)
                 {
-                    // When any argument is given, exactly 20 are required (the message text says
-                    // 16): args[0] is the summary file name, args[1..9] and args[15..19] fill the
+                    // When any argument is given, exactly 20 are required: args[0] is the summary
+                    // file name, args[1..9] and args[15..19] fill the
                     // login configuration, and args[10..14] override the run options.
                     // Boolean.Parse and Enum.Parse throw on bad values, which lands in the outer
                     // catch.
                     if (args.Count() != 20)
-                        throw new ArgumentException("The argument cound should be 16");
+                        throw new ArgumentException("The argument cound should be 20");
 
                     Trace.LogInfo("Loading arguments...");
 
@@ -241,7 +241,7 @@ namespace AldeLin.Diagnostics
                     {
                         try
                         {
-                            SessionManager.Instance.SOAPCaller.CheckConnection(5000);
+                            SessionManager.Instance.SOAPCaller.CheckConnection(ConnectionStateMonitor.TIME_OUT_SEC);
                             Trace.LogInfo("Connection OK");
                         }
                         catch (Exception e)
@@ -308,7 +308,7 @@ namespace AldeLin.Diagnostics
                 // For OnlineOffline the first run is Online, reported as "first". The sequence
                 // that follows is: second online login on the filled cache, cleanup, a first
                 // offline login, then a second offline login.
-                ExecuteLogin(loginConfig, executionType == ExecutionType.OnlineOffline ? ExecutionType.Online : executionType, cleanupDirBeforeStart);
+                ExecuteLogin(loginConfig, executionType == ExecutionType.OnlineOffline ? ExecutionType.Online : executionType, cleanupDirBeforeStart || executionType == ExecutionType.OnlineOffline);
 
                 if (executionType == ExecutionType.OnlineOffline)
                 {
@@ -367,8 +367,8 @@ namespace AldeLin.Diagnostics
 
         /// <summary>
         /// Retries forever: each failure, including "Login failed" from TraceLoginStatistics, is
-        /// logged, the connection monitor is reset if one exists, and the directory is cleaned
-        /// before the next try.
+        /// logged and the directory is cleaned before the next try. No monitor Reset here: its
+        /// listener reads the session database, which the failed login has closed.
         /// </summary>
         private static void DemoServerLogin(LoginConfiguration loginConfig)
         {
@@ -383,8 +383,6 @@ namespace AldeLin.Diagnostics
                 catch (Exception ex)
                 {
                     Trace.LogError(ex);
-                    if (ConnectionStateMonitor.Instance != null)
-                        ConnectionStateMonitor.Instance.Reset();
                     continue;
                 }
             }
@@ -428,10 +426,10 @@ namespace AldeLin.Diagnostics
                     throw new Exception("Invalid ExecutionType: " + executionType.ToString());
             }
 
-            using (var loginSettingDbManager = MNPlatform.Inst.CreateLoginSettingDBManager(loginConfig, true))
+            using (var loginSettingDbManager = LoginConfigurationHelper.GetLoginSettingDatabaseManager(loginConfig))
             {
-                // The client-set flag and CurrentConnectionMode together force the requested mode,
-                // in place of the server's choice.
+                // Written where LoginController reads them (the profile's folder until its first login
+                // moves it to the current one); a server mode that differs still wins.
                 loginSettingDbManager.SaveSetting("GeneralSetting_ConnModeSetByClient", true);
                 loginSettingDbManager.SaveSetting("CurrentConnectionMode", (int)currentConnMode);
                 loginSettingDbManager.SaveSetting("GeneralSetting_ConnMode", (int)connMode);
@@ -532,11 +530,10 @@ namespace AldeLin.Diagnostics
                 AddToStatistics("Port: " + node.Attributes["value"].InnerText, false);
 
                 // With no ":" in the server address, the client is assumed to use port 80. With
-                // one, only the end of the address is compared: port 8080 passes against setting
-                // 80 too, since "…:8080" ends with "80".
+                // one, the port after the ":" is compared.
                 if (loginConfig.Server.Contains(":"))
                 {
-                    if (!loginConfig.Server.EndsWith(node.Attributes["value"].InnerText))
+                    if (!loginConfig.Server.EndsWith(":" + node.Attributes["value"].InnerText))
                         sb.AppendLine(" - The specified port is different than the SOAPServicesPort setting of the service!");
                 }
                 else
