@@ -1060,7 +1060,7 @@ namespace AldeLin.Database
             {
                 bool updated = item.OfflineCardId != null ? UpdateDataItem(item, item.OfflineCardId, page) : UpdateDataItem(item, page, false);
                 if (!updated)
-                    _CardDBManager.InsertDataItem(page, item, null);
+                    _CardDBManager.InsertDataItem(page, item, item.OfflineCardId);
                 UnmarkCardForDelete(page, item);
             }
         }
