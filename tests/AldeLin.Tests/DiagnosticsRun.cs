@@ -23,12 +23,18 @@ namespace AldeLin.Tests
 
         public DiagnosticsRun()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
             Directory.CreateDirectory(DataHome);
             StartServer();
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public string ServerLog { get { lock (_ServerLog) return string.Join("\n", _ServerLog); } }

@@ -13,8 +13,10 @@ using Xunit;
 
 namespace AldeLin.Tests
 {
-    public class FilterTests
+    public class FilterTests : System.IDisposable
     {
+        readonly TestHost _Host = new TestHost();
+
         class Session : SessionManager
         {
             public Session(Page page)
@@ -22,12 +24,6 @@ namespace AldeLin.Tests
                 Configuration = new AldeLin.Configuration(new List<Page> { page });
                 UserInfos = new Dictionary<string, string>();
             }
-        }
-
-        class TempFileHelper : SystemFileHelper
-        {
-            public string Root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            public override string LocalFolder { get { return Root; } }
         }
 
         class Generator : SQLScriptGenerator
@@ -49,11 +45,11 @@ namespace AldeLin.Tests
             _Page.AddField(_Qty);
             _Page.AddField(_Name);
             SessionManager.InstanceHandler.Instance = new Session(_Page);
-            var platform = (MNPlatform)FormatterServices.GetUninitializedObject(typeof(MNPlatform));
-            var files = new TempFileHelper();
-            typeof(MNPlatform).GetProperty("SystemFileHelper").SetValue(platform, files);
-            typeof(MNPlatform).GetProperty("FileHelper").SetValue(platform, new FileHelper(files));
-            MNPlatform.InstanceHandler.Instance = platform;
+        }
+
+        public void Dispose()
+        {
+            _Host.Dispose();
         }
 
         ListFilter CreateFilter()

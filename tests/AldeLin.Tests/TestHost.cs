@@ -45,10 +45,7 @@ namespace AldeLin.Tests
         /// <summary>Answers each request with reply(url, body): the HTTP status and the reply text.</summary>
         public void Serve(Func<string, string, Tuple<int, string>> reply)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = DiagnosticsRun.FreePort();
             _Listener = new HttpListener();
             _Listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
             _Listener.Start();
