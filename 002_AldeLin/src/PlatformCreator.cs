@@ -1,5 +1,6 @@
 using AldeLin.Barcode;
 using AldeLin.Card;
+using AldeLin.Card.Contact;
 using AldeLin.Card.Signature;
 using AldeLin.Common.Utils;
 using AldeLin.Database;
@@ -27,8 +28,24 @@ using System.Threading.Tasks;
 
 namespace AldeLin
 {
-    class PlatformCreator
+    public class PlatformCreator
     {
+        /// <summary>
+        /// Services a host with screens (examples/ConsoleHost) hands in place of the diagnostics ones; the Diagnostics
+        /// program sets none of them.
+        /// </summary>
+        public IViewFactory HostViewFactory;
+        public IMessageBoxHelper HostMessageBoxHelper;
+        public ModalDialogHandlerBase HostModalDialogHandler;
+        public IModalMenuHandler HostModalMenuHandler;
+        public Action<object, NavigationViewType> HostNavigate;
+        public Action<object> HostGoBack;
+        public Action<Action> HostBeginInvoke;
+        public Action<Action> HostStartThread;
+        public ContactImportExportHelperBase HostContactImportExportHelper;
+        /// <summary>A host that shows one page at a time shows each page's full menu on it.</summary>
+        public bool HostFullMenuOnPage;
+
         /// <summary>
         /// Builds every host service for the diagnostics edition and hands them to
         /// MNPlatform.Create in one call, so the argument order there must match the parameter
@@ -41,7 +58,7 @@ new SystemFileHelper();
 
             MNPlatformType platformType = MNPlatformType.Diagnostics;
             var platformBehavior = new MNPlatformBehavior(() => false,
-                true, false, true, true, true, PagingType.SkipPaging, "QUERY_ID", BarcodeScannerMode.Off, true, true, true, false, false);
+                true, HostFullMenuOnPage, true, true, true, PagingType.SkipPaging, "QUERY_ID", BarcodeScannerMode.Off, true, true, true, false, false);
             Func<DatabaseType, LoginConfiguration, IDatabaseManager> databaseManager =
             (DatabaseType forSynch, LoginConfiguration loginConfig) =>
             {
@@ -68,25 +85,25 @@ new SystemFileHelper();
 new FileHelper(fileHelper);
 
 
-            MessageBoxHelper messageBoxHelper = new MessageBoxHelper();
+            IMessageBoxHelper messageBoxHelper = HostMessageBoxHelper ?? new MessageBoxHelper();
 
             ToastHelper toastHelper = new ToastHelper();
-            ModalDialogHandler modalDialogHandler = new ModalDialogHandler();
+            ModalDialogHandlerBase modalDialogHandler = HostModalDialogHandler ?? new ModalDialogHandler();
 
-            ModalMenuHandler modalMenuHandler = new ModalMenuHandler();
+            IModalMenuHandler modalMenuHandler = HostModalMenuHandler ?? new ModalMenuHandler();
 
-            Action<object, NavigationViewType> navigate = (frame, type) =>
+            Action<object, NavigationViewType> navigate = HostNavigate ?? ((frame, type) =>
             {
                 Trace.LogInfo("Navigate: " + (frame != null ? frame.ToString() : "(null)") + " - type: " + type.ToString());
                 // Any navigation request marks the login as successful, so the first navigation
                 // after sign-in is what flips Program.LoginSuccassfull.
                 Program.LoginSuccassfull = true;
-            };
+            });
 
-            Action<object> goBack = (frame) =>
+            Action<object> goBack = HostGoBack ?? ((frame) =>
             {
 
-            };
+            });
 
             // No UI dispatcher is used here: the action runs synchronously on the calling thread,
             // and any exception it throws reaches the caller.
@@ -99,16 +116,21 @@ new FileHelper(fileHelper);
             {
                 a(p);
             };
+            if (HostBeginInvoke != null)
+            {
+                invokeOnMainThread = HostBeginInvoke;
+                invokeOnMainThreadWithParameter = (a, p) => HostBeginInvoke(() => a(p));
+            }
             EncryptionHelper encHelper = new EncryptionHelper();
 
             ExtraActionHelper extraActionHelper = new ExtraActionHelper();
 
             // The task returned by Task.Run is discarded, so callers cannot await completion and
             // unhandled exceptions inside the action are not surfaced.
-            Action<Action> startBackgroundTask = (func) =>
+            Action<Action> startBackgroundTask = HostStartThread ?? ((func) =>
             {
                 Task.Run(func);
-            };
+            });
             Action<int> sleepInBackground = (sleep) =>
             {
                 // Blocks the calling thread for the given milliseconds; a negative value other
@@ -156,7 +178,7 @@ new FileHelper(fileHelper);
                     return helper.CallWebRequestReader(envelope, timeout);
                 }
             };
-            IViewFactory viewFactory = new ViewFactory();
+            IViewFactory viewFactory = HostViewFactory ?? new ViewFactory();
 
             Func<bool> getIsNetworkAvailable = () => { return NetworkInterface.GetIsNetworkAvailable(); };
 
@@ -206,7 +228,7 @@ new FileHelper(fileHelper);
             // Sign-in goes through a mock authenticator built from the login configuration.
             Func<LoginConfiguration, IADAuthenticator> getADAuthenticator = (loginConfiguration) =>  new ADAuthenticatorMock(loginConfiguration);  
 
-            // The null passed after getGPSTrackingManager fills a slot with no local counterpart;
+            // The contact helper after getGPSTrackingManager is null unless a host hands one in;
             // several other services are also null or no-op lambdas here, so platform code must
             // tolerate them in this edition.
             MNPlatform.Create(platformType, platformBehavior, databaseManager,
@@ -215,7 +237,7 @@ new FileHelper(fileHelper);
                 modalDialogHandler, modalMenuHandler, navigate, goBack, invokeOnMainThread,
                 invokeOnMainThreadWithParameter, encHelper, extraActionHelper, startBackgroundTask,
                 sleepInBackground, createTimer, waitHandle, pictureImportHandler, getGPSTrackingManager,
-                null, startNetworkIndicator, applicationVersion, callWebRequest, callWebRequestReader,
+                HostContactImportExportHelper, startNetworkIndicator, applicationVersion, callWebRequest, callWebRequestReader,
                 viewFactory, getIsNetworkAvailable, getAppRootStackValidatorRules, setupGeneralValidatorRules, modalSignatureHandler,
                 convertKeyCodeToDeviceKey, isSubclass, onThemeChanged, fileOpenSave, setScreenOrientationPortrait,
                 getJSEngine, about, convertUtcToTimeZone, sendTelemetryTraces, getImageSize, compressionHelper, getCurrentDateTime, getSWLocalDefinitionChangeValidators, getADAuthenticator);

@@ -10,8 +10,8 @@ using System.Threading;
 namespace AldeLin.Tests
 {
     /// <summary>
-    /// Runs the built Diagnostics program as a process against the stand-in ERP server, each run in its own
-    /// data folder (XDG_DATA_HOME), and reads back its summary and trace.
+    /// Runs the built Diagnostics program or the console host as a process against the stand-in ERP server, each
+    /// run in its own data folder (XDG_DATA_HOME), and reads back its summary, trace or output.
     /// </summary>
     public sealed class DiagnosticsRun : IDisposable
     {
@@ -85,6 +85,29 @@ namespace AldeLin.Tests
                 }
             }
             return Summary(args[0]);
+        }
+
+        /// <summary>Runs the console host with the typed lines and returns what it printed.</summary>
+        public string Host(params string[] lines)
+        {
+            using (var process = Start("ConsoleHost.exe"))
+            {
+                var output = process.StandardOutput.ReadToEndAsync();
+                process.StandardInput.Write(string.Join("\n", lines) + "\n");
+                process.StandardInput.Close();
+                if (!process.WaitForExit(120000))
+                {
+                    process.Kill();
+                    throw new TimeoutException("The console host did not end");
+                }
+                return output.Result;
+            }
+        }
+
+        /// <summary>The typed lines that create the login profile "Stand-in" for this run's stand-in and select it.</summary>
+        public string[] NewProfile()
+        {
+            return new[] { "2", "3", "1", "Stand-in", "2", "127.0.0.1:" + Port, "3", "AldeLin45", "5", "CRONUS Ltd.", "6", "diag", "7", "aldelin", "8", "diag-pass", "13", "3" };
         }
 
         public string LogFile(string name) { return Path.Combine(DataHome, "AldeLin", "Log", name.TrimStart('\\')); }

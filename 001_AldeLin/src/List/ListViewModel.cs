@@ -522,8 +522,10 @@ namespace AldeLin.List
         }
       }
 
-      // Afterwards the row at index is still selected, so index must be in range.
-      SelectedItem = Items[index];
+      // Afterwards the row at index is still selected, so index must be in range. The row that is
+      // selected already is not set again: the setter would open its card again.
+      if (SelectedItem != Items[index])
+        SelectedItem = Items[index];
       if (ScrollToSelectedItem != null) ScrollToSelectedItem(SelectedItem);
     }
 

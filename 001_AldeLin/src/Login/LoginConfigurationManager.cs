@@ -8,8 +8,9 @@ using AldeLin.Utils;
 namespace AldeLin.Login
 {
     /// <summary>
-    /// Keeps the named profiles in LoginConfigurations/LoginConfigurations.xml (a password only when
-    /// it is to be saved). The profile that logged in last keeps its files in the shared current
+    /// Keeps the named profiles in LoginConfigurations/LoginConfigurations.xml, each with the password
+    /// of its last login, which an offline login is checked against (the login screen shows it only
+    /// when it is to be saved). The profile that logged in last keeps its files in the shared current
     /// folder, every other one in LoginConfigurations/&lt;name&gt;; Backup and Restore swap them.
     /// </summary>
     public class LoginConfigurationManager
@@ -77,8 +78,6 @@ namespace AldeLin.Login
         {
             config.ConfigurationName = name;
             LoginConfiguration stored = new LoginConfiguration(config);
-            if (!stored.SavePassword)
-                stored.Password = string.Empty;
             _Configs.RemoveAll(c => string.Equals(c.ConfigurationName, name, StringComparison.OrdinalIgnoreCase));
             _Configs.Add(stored);
             Write(Sfh.CombinePath(DIR, FILE_NAME), _Configs);

@@ -91,10 +91,12 @@ namespace AldeLin.ViewModelController
 
         public bool ShowQuestionWithCheckbox(string title, string question, string checkBoxText, Action<bool, bool> resultAction, object owner)
         {
+            // The caller's result action runs before the waiting thread is released, so the two
+            // never use the same database at once.
             return HandleShow<bool>(action => MNPlatform.Inst.MessageBoxHelper.ShowQuestionWithCheckbox(title, question, checkBoxText, false, (ok, isChecked) =>
             {
-                action(ok);
                 if (resultAction != null) resultAction(ok, isChecked);
+                action(ok);
             }, owner));
         }
 

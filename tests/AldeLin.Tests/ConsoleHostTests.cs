@@ -1,0 +1,34 @@
+using System.Linq;
+using Xunit;
+
+namespace AldeLin.Tests
+{
+    public class ConsoleHostTests
+    {
+        [Fact]
+        public void TypedLinesLogInAndOpenListsAndCardsOnlineAndOffline()
+        {
+            using (var run = new DiagnosticsRun())
+            {
+                string output = run.Host(run.NewProfile().Concat(new[] {
+                    "1", "wrong", "2", "1",                  // a wrong password: the login error, then the login screen again
+                    "1", "diag-pass", "2",                   // log in: home
+                    "1", "3", "1", "8", "11", "back",        // Items, refresh, the first item's card, navigation panel, next, back to the list
+                    "back", "menu", "4", "1",                // home, go offline and download the offline data
+                    "1", "3", "4", "menu", "7", "1",         // Customers, refresh, a customer's card, log out
+                    "1", "diag-pass", "2", "1", "3" }).ToArray());   // log in offline again, keeping the offline data (remembered)
+                Assert.Matches(@"== Error\n   Login failed\. [^\n]*\n\[1\] <OK>\n> 1\n== Login\n", output);
+                Assert.Contains("== Home\n   All\n[1] Items\n", output);
+                Assert.Contains("== Home > Items\n[1] Bicycle | 1000\n[2] Front Wheel | 1100\n[3] Back Wheel | 1200\n", output);
+                Assert.Contains("== Home > Items > Item: Bicycle\n[1] No.: 1000\n[2] Description: Bicycle\n", output);
+                Assert.Contains("== Home > Items > Item: Front Wheel\n[1] No.: 1100\n", output);
+                Assert.Contains("> back\n== Home > Items\n[1] Bicycle | 1000\n", output);
+                Assert.Contains("== Home (offline)\n   All\n[1] Customers\n", output);
+                Assert.Contains("== Home > Customers > Customer: O'Brien Trading (offline)\n[1] No.: C0004\n[2] Name: O'Brien Trading\n[3] City: Capital City\n", output);
+                Assert.Contains("> 1\n== Login\n   Login configuration: Stand-in\n", output);
+                Assert.EndsWith("> 3\n== Home (offline)\n   All\n[1] Customers\n   (menu, back)\n", output);
+                Assert.Contains("Page/Item_Card ReadMultiple filters=[No='1100']", run.ServerLog);
+            }
+        }
+    }
+}
