@@ -51,7 +51,7 @@ namespace ConsoleHost
             {
                 Settle();
                 if (_Pending == null)
-                    Console.Write(Render(Top()));
+                    Run(() => Console.Write(Render(Top())));
                 string line = Console.ReadLine();
                 if (line == null || line.Trim() == "quit")
                     Environment.Exit(0);

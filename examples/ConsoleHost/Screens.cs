@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using AldeLin;
 using AldeLin.Card;
 using AldeLin.Home;
@@ -56,7 +58,8 @@ namespace ConsoleHost
         }
     }
 
-    static class Screens
+    /// <summary>Each view type has a Show(view, screen) here, in this file or a partial file beside it; Of picks the one of the view's type.</summary>
+    static partial class Screens
     {
         public static string TitleOf(object view)
         {
@@ -70,24 +73,26 @@ namespace ConsoleHost
             var progress = view as IProgressView;
             if (progress != null && progress.IsProgressVisible)
                 screen.Line("... " + progress.ProgressMessage);
-            if (view is LoginViewModel)
-                Login((LoginViewModel)view, screen);
-            else if (view is LoginConfigurationListViewModel)
-                Profiles((LoginConfigurationListViewModel)view, screen);
-            else if (view is LoginConfigurationView)
-                ((LoginConfigurationView)view).Show(screen);
-            else if (view is HomeViewModel)
-                Home((HomeViewModel)view, screen);
-            else if (view is ListViewModel)
-                List((ListViewModel)view, screen);
-            else if (view is CardViewModel)
-                Card((CardViewModel)view, screen);
-            else
+            MethodInfo show = null;
+            foreach (var method in typeof(Screens).GetMethods(BindingFlags.Static | BindingFlags.NonPublic))
+                if (method.Name == "Show" && method.GetParameters()[0].ParameterType.IsInstanceOfType(view)
+                    && (show == null || show.GetParameters()[0].ParameterType.IsAssignableFrom(method.GetParameters()[0].ParameterType)))
+                    show = method;
+            if (show == null)
                 screen.Line("(no console view for " + view.GetType().Name + ")");
+            else
+                try
+                {
+                    show.Invoke(null, new[] { view, screen });
+                }
+                catch (TargetInvocationException ex)
+                {
+                    ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                }
             return screen;
         }
 
-        static void Login(LoginViewModel view, Screen screen)
+        static void Show(LoginViewModel view, Screen screen)
         {
             var config = view.LoginConfiguration;
             screen.Line(Strings.LOGIN_CONFIG_TITLE + ": " + config.ConfigurationName);
@@ -99,7 +104,7 @@ namespace ConsoleHost
             screen.Entry(Strings.MENU_LOGIN_CONFIGS, () => view.ShowLoginConfigsButtonCommand.Execute(null));
         }
 
-        static void Profiles(LoginConfigurationListViewModel view, Screen screen)
+        static void Show(LoginConfigurationListViewModel view, Screen screen)
         {
             foreach (var row in view.Items)
             {
@@ -110,7 +115,12 @@ namespace ConsoleHost
             screen.Entry(Strings.MENU_IMPORT, () => view.ImportButtonCommand.Execute(null));
         }
 
-        static void Home(HomeViewModel view, Screen screen)
+        static void Show(LoginConfigurationView view, Screen screen)
+        {
+            view.Show(screen);
+        }
+
+        static void Show(HomeViewModel view, Screen screen)
         {
             foreach (var item in view.GroupsAndItems)
                 if (item.IsGroup)
@@ -119,7 +129,7 @@ namespace ConsoleHost
                     screen.Entry(item.Title, () => view.ItemButtonCommand.Execute(item));
         }
 
-        static void List(ListViewModel view, Screen screen)
+        static void Show(ListViewModel view, Screen screen)
         {
             if (view.Items != null)
                 foreach (var row in view.Items)
@@ -129,7 +139,7 @@ namespace ConsoleHost
             screen.Toolbar(view);
         }
 
-        static void Card(CardViewModel view, Screen screen)
+        static void Show(CardViewModel view, Screen screen)
         {
             if (view.Items != null)
                 foreach (var row in view.Items)

@@ -164,7 +164,7 @@ namespace ErpServer
         }
     }
 
-    static class Program
+    static partial class Program
     {
         static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         static readonly XNamespace CodeunitNs = "urn:microsoft-dynamics-schemas/codeunit/AldeLinFunctions";
