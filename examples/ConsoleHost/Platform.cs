@@ -240,7 +240,7 @@ namespace ConsoleHost
         public Screen Screen(Box box)
         {
             var screen = new Screen(box.Title ?? "");
-            foreach (var line in (box.Text ?? "").Split('\n'))
+            foreach (var line in (box.Text ?? "").Replace("\r\n", "\n").Split('\n'))
                 screen.Line(line);
             if (box.CheckBox != null)
                 screen.Entry("[" + (box.Checked ? "x" : " ") + "] " + box.CheckBox, () => box.Checked = !box.Checked);

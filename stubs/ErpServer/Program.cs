@@ -20,11 +20,12 @@ namespace ErpServer
         public string[] Head;
         public List<Dictionary<string, string>> Rows = new List<Dictionary<string, string>>();
         public DateTime Modified;
+        public string FileName;
 
         public static Table Load(string file)
         {
             var lines = File.ReadAllLines(file).Where(l => l.Trim().Length > 0 && !l.StartsWith("#")).ToList();
-            var table = new Table { Head = lines[0].Split('\t'), Modified = File.GetLastWriteTimeUtc(file) };
+            var table = new Table { Head = lines[0].Split('\t'), Modified = File.GetLastWriteTimeUtc(file), FileName = file };
             foreach (var line in lines.Skip(1))
             {
                 var cells = line.Split('\t');
@@ -252,7 +253,7 @@ namespace ErpServer
                 else if (Same(seg[3], "Page") && !PageNames().Any(p => Same(p, seg[4])))
                     throw new Fault(404, "not found");
                 else if (req.HttpMethod == "GET")
-                    reply = Same(seg[3], "Page") ? Describe(seg[4], "page/" + seg[4].ToLowerInvariant(), new[] { "ReadMultiple" }) : Describe("AldeLinFunctions", "codeunit/AldeLinFunctions", Functions);
+                    reply = Same(seg[3], "Page") ? Describe(seg[4], "page/" + seg[4].ToLowerInvariant(), new[] { "ReadMultiple", "Create", "Update", "Delete" }) : Describe("AldeLinFunctions", "codeunit/AldeLinFunctions", Functions);
                 else
                 {
                     XElement call;
@@ -271,7 +272,7 @@ namespace ErpServer
                     else if (call.Name.LocalName == "ReadMultiple")
                         result = ReadMultiple(seg[4], call, log);
                     else
-                        throw new Fault(500, "Method " + call.Name.LocalName + " is invalid!");
+                        result = Edit(seg[4], call, log);
                     reply = new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", result)).ToString(SaveOptions.DisableFormatting);
                 }
             }
@@ -435,6 +436,21 @@ namespace ErpServer
             return new XElement(result, new XElement(CodeunitNs + "base64Result", Convert.ToBase64String(File.ReadAllBytes(file))));
         }
 
+        // A record of a data page: its Key, then each field of the page (a missing number 0, a missing boolean false).
+        static List<KeyValuePair<string, string>> Record(List<Dictionary<string, string>> fields, Dictionary<string, string> row)
+        {
+            var record = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("Key", Get(row, "Key")) };
+            foreach (var field in fields)
+            {
+                string name = Get(field, "FieldName"), type = Get(field, "FieldType"), cell = Get(row, name);
+                if (cell == "")
+                    cell = new[] { "Integer", "Decimal", "BigInteger" }.Contains(type) ? "0" : type == "Boolean" ? "false" : null;
+                if (cell != null)
+                    record.Add(new KeyValuePair<string, string>(name, cell));
+            }
+            return record;
+        }
+
         // A schema page serves its file; a data page projects its table onto its AldeLinField list (missing numbers 0, booleans false).
         static XElement ReadMultiple(string pageName, XElement call, StringBuilder log)
         {
@@ -459,18 +475,7 @@ namespace ErpServer
                 foreach (var field in fields)
                     types[Get(field, "FieldName")] = Get(field, "FieldType");
                 foreach (var row in TableOf(page).Rows)
-                {
-                    var record = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("Key", Get(row, "Key")) };
-                    foreach (var field in fields)
-                    {
-                        string name = Get(field, "FieldName"), type = Get(field, "FieldType"), cell = Get(row, name);
-                        if (cell == "")
-                            cell = new[] { "Integer", "Decimal", "BigInteger" }.Contains(type) ? "0" : type == "Boolean" ? "false" : null;
-                        if (cell != null)
-                            record.Add(new KeyValuePair<string, string>(name, cell));
-                    }
-                    records.Add(record);
-                }
+                    records.Add(Record(fields, row));
             }
             var filters = call.Elements().Where(e => e.Name.LocalName == "filter").Select(f => new[] { Child(f, "Field"), Child(f, "Criteria") ?? "" }).ToList();
             int size = int.Parse(Child(call, "setSize") ?? "0");
@@ -483,8 +488,8 @@ namespace ErpServer
             var filter = new Filter(new[] { "UpDateFormat", "UpDateTimeFormat" }.Select(n => ((string)config.Element(ConfigNs + n) ?? "").Replace("S", "f")).Where(s => s != ""));
             Func<List<KeyValuePair<string, string>>, string, string> value = (r, n) => r.FirstOrDefault(kv => kv.Key == n).Value ?? "";
             var selected = records.Where(r => filters.All(f => filter.Match(value(r, f[0]), f[1], types[f[0]])))
-                .OrderBy(r => value(r, "Key"), StringComparer.Ordinal)
-                .Where(r => bookmark == null || string.CompareOrdinal(value(r, "Key"), bookmark) > 0);
+                .OrderBy(r => RecordId(value(r, "Key")), StringComparer.Ordinal)
+                .Where(r => bookmark == null || string.CompareOrdinal(RecordId(value(r, "Key")), RecordId(bookmark)) > 0);
             if (size > 0)
                 selected = selected.Take(size);
             XNamespace ns = "urn:microsoft-dynamics-schemas/page/" + pageName.ToLowerInvariant();

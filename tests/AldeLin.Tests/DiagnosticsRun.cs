@@ -19,12 +19,24 @@ namespace AldeLin.Tests
         public readonly string DataHome = Path.Combine(Path.GetTempPath(), "aldelin-" + Guid.NewGuid().ToString("N"));
         public readonly int Port;
         Process _Server;
+        /// <summary>The stand-in's data folder: the bin copy, or with ownData a copy in DataHome, which its writing calls change.</summary>
+        public readonly string ServerData = Path.Combine(Bin, "data");
         readonly List<string> _ServerLog = new List<string>();
 
-        public DiagnosticsRun()
+        public DiagnosticsRun(bool ownData = false)
         {
             Port = FreePort();
             Directory.CreateDirectory(DataHome);
+            if (ownData)
+            {
+                ServerData = Path.Combine(DataHome, "ServerData");
+                foreach (string file in Directory.GetFiles(Path.Combine(Bin, "data"), "*", SearchOption.AllDirectories))
+                {
+                    string copy = ServerData + file.Substring(Path.Combine(Bin, "data").Length);
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                    File.Copy(file, copy);
+                }
+            }
             StartServer();
         }
 
@@ -41,7 +53,7 @@ namespace AldeLin.Tests
 
         public void StartServer()
         {
-            _Server = Start("ErpServer.exe", Port.ToString());
+            _Server = Start("ErpServer.exe", Port.ToString(), ServerData);
             _Server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_ServerLog) _ServerLog.Add(e.Data); };
             _Server.BeginOutputReadLine();
             for (int i = 0; i < 100 && !ServerLog.Contains("listening"); i++)
@@ -128,7 +140,18 @@ namespace AldeLin.Tests
         /// <summary>The records of a table file of the stand-in's data, the given columns joined by tabs.</summary>
         public static string[] StandInRows(string file, params string[] columns)
         {
-            var rows = File.ReadAllLines(Path.Combine(Bin, "data", "tables", file)).Where(l => l.Length > 0 && !l.StartsWith("#")).Select(l => l.Split('\t')).ToList();
+            return TableRows(Path.Combine(Bin, "data", "tables", file), columns);
+        }
+
+        /// <summary>The records of a table file of this run's stand-in data (a copy with ownData), the given columns joined by tabs.</summary>
+        public string[] ServerRows(string file, params string[] columns)
+        {
+            return TableRows(Path.Combine(ServerData, "tables", file), columns);
+        }
+
+        static string[] TableRows(string path, string[] columns)
+        {
+            var rows = File.ReadAllLines(path).Where(l => l.Length > 0 && !l.StartsWith("#")).Select(l => l.Split('\t')).ToList();
             return rows.Skip(1).Select(r => string.Join("\t", columns.Select(c => r[Array.IndexOf(rows[0], c)]))).ToArray();
         }
 

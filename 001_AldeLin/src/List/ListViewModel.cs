@@ -516,15 +516,17 @@ namespace AldeLin.List
         {
           selectedItem = index + 1;
         }
+        // The rows still hold the deleted one while the controller's items do not: the neighbour
+        // is marked without the setter, which would open the card of the item at its stale index.
         if (SelectedItem == Items[index])
         {
-          SelectedItem = Items[selectedItem];
+          _SelectedItem = Items[selectedItem];
         }
       }
 
-      // Afterwards the row at index is still selected, so index must be in range. The row that is
-      // selected already is not set again: the setter would open its card again.
-      if (SelectedItem != Items[index])
+      // Otherwise the row at index is selected, so index must be in range. The row that is
+      // selected already, or whose card was deleted, is not set again: the setter would open its card.
+      if (!isCardDeleted && SelectedItem != Items[index])
         SelectedItem = Items[index];
       if (ScrollToSelectedItem != null) ScrollToSelectedItem(SelectedItem);
     }
