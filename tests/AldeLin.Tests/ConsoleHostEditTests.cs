@@ -38,14 +38,14 @@ namespace AldeLin.Tests
                     "1", "3", "1", "Turku", "ok", "back",               // City of C0001
                     "6", "1", "1", "C0100", "ok", "2", "1", "Zeta Oy", "ok", "back", "back",   // a new customer
                     "menu", "3", "5", "2", "1", "back",                 // synchronization, sync, refresh the data: yes, all items
-                    "1", "4", "7", "1", "1", "C0200", "ok" }).ToArray());   // another new customer
+                    "1", "4", "7", "1", "1", "C0200", "ok" }).ToArray());   // Customers, refresh, another new customer
                 Assert.Contains("[1] Update NotSynchronized: Customer: Alpha Ltd. | City : Springfield -> Turku\n[2] Creation NotSynchronized: Customer | Created: Customer\n", output);
                 Assert.Contains("   Synchronization finished successfully.\n", output);
                 Assert.Contains("[1] Update Synchronized: Customer: Alpha Ltd. | City : Springfield -> Turku\n[2] Creation Synchronized: Customer | Created: Customer\n", output);
-                Assert.Contains("[6] Zeta Oy | C0100\n", output);
                 string[] server = run.ServerRows("18_Customer.tsv", "No", "Name", "City");
                 Assert.Contains("C0001\tAlpha Ltd.\tTurku", server);
                 Assert.Contains("C0100\tZeta Oy\t", server);
+                Assert.Contains("C0100", run.LiveRows("Customer_List", "No"));   // the refresh downloaded the new customer into the list page
                 Assert.Contains("C0200", run.LiveRows("Customer_Card", "No"));
 
                 // Another user creates C0200 on the server before the sync.
