@@ -43,6 +43,10 @@ namespace AldeLin
         public Action<Action> HostBeginInvoke;
         public Action<Action> HostStartThread;
         public ContactImportExportHelperBase HostContactImportExportHelper;
+        public IFileOpenSave HostFileOpenSave;
+        public IPictureImportHandler HostPictureImportHandler;
+        /// <summary>The barcode readers the host has (the core's own keyboard reader where it has a keyboard).</summary>
+        public Func<List<KeyValuePair<Type, Func<bool>>>> HostBarcodeReaders;
         /// <summary>A host that shows one page at a time shows each page's full menu on it.</summary>
         public bool HostFullMenuOnPage;
 
@@ -146,7 +150,7 @@ new FileHelper(fileHelper);
             {
                 return ev.WaitOne(timeout);
             };
-            IPictureImportHandler pictureImportHandler = null;
+            IPictureImportHandler pictureImportHandler = HostPictureImportHandler;
 
             Func<GPSTrackingManagerBase> getGPSTrackingManager = () =>
             {
@@ -194,7 +198,7 @@ new FileHelper(fileHelper);
 
             Action<Dictionary<ColorArea, MNThemeColor>> onThemeChanged = (Dictionary<ColorArea, MNThemeColor> colors) => {};
 
-            IFileOpenSave fileOpenSave = null;
+            IFileOpenSave fileOpenSave = HostFileOpenSave;
             Action<bool> setScreenOrientationPortrait = (success) =>
             {
             };
@@ -238,7 +242,7 @@ new FileHelper(fileHelper);
                 invokeOnMainThreadWithParameter, encHelper, extraActionHelper, startBackgroundTask,
                 sleepInBackground, createTimer, waitHandle, pictureImportHandler, getGPSTrackingManager,
                 HostContactImportExportHelper, startNetworkIndicator, applicationVersion, callWebRequest, callWebRequestReader,
-                viewFactory, getIsNetworkAvailable, getAppRootStackValidatorRules, setupGeneralValidatorRules, modalSignatureHandler,
+                viewFactory, getIsNetworkAvailable, HostBarcodeReaders ?? getAppRootStackValidatorRules, setupGeneralValidatorRules, modalSignatureHandler,
                 convertKeyCodeToDeviceKey, isSubclass, onThemeChanged, fileOpenSave, setScreenOrientationPortrait,
                 getJSEngine, about, convertUtcToTimeZone, sendTelemetryTraces, getImageSize, compressionHelper, getCurrentDateTime, getSWLocalDefinitionChangeValidators, getADAuthenticator);
         }

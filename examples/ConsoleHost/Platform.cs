@@ -53,17 +53,17 @@ namespace ConsoleHost
         public IDateTimePickerControlView CreateDateTimePickerControlView() { return new DateTimePickerControlViewModel(); }
         public IBooleanEditorView CreateBooleanEditorView() { return new BooleanEditorViewModel(); }
         public IInformationView CreateInformationView() { return new InformationViewModel(); }
-        public IHelpView CreateHelpView() { throw new NotSupportedException("The console host has no help view."); }
+        public IHelpView CreateHelpView() { return new HelpView(); }
         public ISettingsView CreateSettingsView() { return new SettingsViewModel(); }
         public ISignatureView CreateSignatureView() { throw new NotSupportedException("The console host has no signature view."); }
-        public IButtonPressView CreateButtonPressView() { throw new NotSupportedException("The console host has no button press view."); }
+        public IButtonPressView CreateButtonPressView() { return new ButtonPressView(); }
         public IBarcodeConfigurationView CreateBarcodeConfigurationView() { return new BarcodeConfigurationViewModel(); }
-        public IShortcutView CreateShortcutView() { throw new NotSupportedException("The console host has no shortcut view."); }
+        public IShortcutView CreateShortcutView() { return new ShortcutView(); }
         public IAboutThisPageView CreateAboutThisPageView() { return new AboutThisPageViewModel(); }
         public IInputView CreateInputView() { return new InputViewModel(); }
         public IPrinterSettingsView CreatePrinterSettingsView() { return new PrinterSettingsViewModel(); }
         public IPrinterListView CreatePrinterListView() { return new PrinterListViewModel(); }
-        public ILoginHelp CreateLoginHelpView() { throw new NotSupportedException("The console host has no login help view."); }
+        public ILoginHelp CreateLoginHelpView() { return new HelpView(); }
     }
 
     /// <summary>The login configuration editor, which the core leaves to the platform: one entry per field.</summary>

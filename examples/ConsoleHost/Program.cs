@@ -14,6 +14,7 @@ using AldeLin.Login;
 using AldeLin.Pages;
 using AldeLin.State;
 using AldeLin.Utils;
+using AldeLin.ViewModelController;
 
 namespace ConsoleHost
 {
@@ -39,7 +40,8 @@ namespace ConsoleHost
             {
                 HostViewFactory = new ViewFactory(), HostMessageBoxHelper = Boxes, HostModalDialogHandler = Dialogs, HostModalMenuHandler = Menus,
                 HostNavigate = Navigate, HostGoBack = GoBack, HostBeginInvoke = Queue.Add, HostStartThread = StartThread,
-                HostContactImportExportHelper = new ContactHelper(), HostFullMenuOnPage = true
+                HostContactImportExportHelper = new ContactHelper(), HostFullMenuOnPage = true, HostFileOpenSave = new Files(), HostPictureImportHandler = new NoCamera(),
+                HostBarcodeReaders = Keyboard.BarcodeReaders
             }.Create();
             StateRestoreHelper.Create(false);
             Queue.Add(() =>
@@ -115,6 +117,8 @@ namespace ConsoleHost
         static void Navigate(object frame, NavigationViewType type)
         {
             PagesView = new PagesViewModel("AldeLin", 480, id => { }, (index, wait) => { }, count => { });
+            // A platform tells each page's view when it is shown (the home then starts the barcode scanner).
+            PagesView.Items.CollectionChanged += (sender, e) => { foreach (var page in (e.NewItems ?? new object[0]).OfType<PageViewModelBase>()) Queue.Add(page.OnLoaded); };
             _Pages = new PagesController(PagesView, frame, null);
             StateRestoreHelper.Instance.RegisterPagesController(_Pages);
         }
@@ -137,15 +141,19 @@ namespace ConsoleHost
                 return Menus.Screen();
             var dialog = Dialogs.Top;
             if (dialog != null)
-                return Dialogs.Screen(dialog);
+                return Keyboard.Add(Dialogs.Screen(dialog), dialog.Controller.View);
             if (PagesView == null)
-                return Screens.Of(Login);
+            {
+                var login = Keyboard.Add(Screens.Of(Login), Login);
+                login.Words["menu"] = () => Login.OnMenuCommand(null);
+                return login;
+            }
             var page = PagesView.Items[PagesView.SelectedIndex];
             var screen = Screens.Of(page);
             screen.Title = string.Join(" > ", PagesView.Items.Take(PagesView.SelectedIndex + 1).Select(Screens.TitleOf)) + (PagesView.IsOffline ? " (offline)" : "");
             screen.Words["menu"] = () => PagesView.OnMenuCommand(null);
             screen.Words["back"] = () => PagesView.BackKeyPressCommand.Execute(new CancelEventArgs());
-            return screen;
+            return Keyboard.Add(screen, PagesView);
         }
 
         static string Render(Screen screen)

@@ -26,7 +26,7 @@ namespace AldeLin.Tests
                 Assert.Contains("== Home (offline)\n   All\n[1] Customers\n", output);
                 Assert.Contains("== Home > Customers > Customer: O'Brien Trading (offline)\n[1] No.: C0004\n[2] Name: O'Brien Trading\n[3] City: Capital City\n", output);
                 Assert.Contains("> 1\n== Login\n   Login configuration: Stand-in\n", output);
-                Assert.EndsWith("> 3\n== Home (offline)\n   All\n[1] Customers\n   (menu, back)\n", output);
+                Assert.EndsWith("> 3\n== Home (offline)\n   All\n[1] Customers\n   (menu, back, key)\n", output);
                 Assert.Contains("Page/Item_Card ReadMultiple filters=[No='1100']", run.ServerLog);
             }
         }

@@ -26,7 +26,7 @@ namespace AldeLin.Utils
         /// <returns>the list of the <see cref="System.String">string</see> file names</returns>
         public List<String> GetFiles(string dir, string pattern)
         {
-            return new DirectoryInfo(GetFullPath(dir)).GetFiles(pattern).Select(f => f.Name).ToList();
+            return new DirectoryInfo(GetFullPath(dir ?? string.Empty)).GetFiles(pattern).Select(f => f.Name).ToList();
         }
 
         /// <summary>
@@ -364,9 +364,12 @@ namespace AldeLin.Utils
             return CombinePath(LocalFolder, fileName);
         }
 
+        /// <summary>
+        /// Opens a file the program ships beside itself, such as Licences.txt.
+        /// </summary>
         public Stream OpenResourceFile(string filePath)
         {
-            throw new System.NotImplementedException();
+            return File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, filePath));
         }
 
         string ISystemFileHelper.GetFileExtension(string a)
@@ -412,9 +415,16 @@ namespace AldeLin.Utils
             return fi.LastWriteTime;
         }
 
+        /// <summary>
+        /// Copies the directory with its subdirectories and files; the destination is created.
+        /// </summary>
         public void CopyDirectory(string scrDir, string dstDir)
         {
-            throw new NotImplementedException();
+            CreateDirectory(dstDir);
+            foreach (string dir in Directory.GetDirectories(GetFullPath(scrDir)))
+                CopyDirectory(dir, CombinePath(dstDir, Path.GetFileName(dir)));
+            foreach (string file in Directory.GetFiles(GetFullPath(scrDir)))
+                File.Copy(file, GetFullPath(CombinePath(dstDir, Path.GetFileName(file))), true);
         }
 
         public MemoryStream ReadFileContentToMemStream(string fileName)
