@@ -44,7 +44,7 @@ namespace ErpServer
         public Fault(int status, string message) : base(message) { Status = status; }
     }
 
-    // ERP filter expressions: a|b, a&b, a..b (open ends), <> <= >= < > =, * and ? wildcards, @ (ignore case), '...' quoting.
+    // ERP filter expressions: a|b, a&b, a..b (open ends, spaces around .. ignored), <> <= >= < > =, * and ? wildcards, @ (ignore case), '...' quoting.
     class Filter
     {
         static readonly string[] Ops = { "<>", "<=", ">=", "<", ">", "=" };
@@ -82,7 +82,7 @@ namespace ErpServer
 
         bool Term(string value, string term, string type)
         {
-            var range = Split(term, "..");
+            var range = Split(term, "..").Select(s => s.Trim()).ToList();
             if (range.Count == 2)
                 return (range[0] == "" || Compare(value, range[0], type) >= 0) && (range[1] == "" || Compare(value, range[1], type) <= 0);
             string op = Ops.FirstOrDefault(o => term.StartsWith(o)) ?? "";
@@ -137,7 +137,7 @@ namespace ErpServer
             return Compare(value, Literal(literal, out ignoreCase, out wildcard), type, ignoreCase);
         }
 
-        int Compare(string a, string b, string type, bool ignoreCase)
+        internal int Compare(string a, string b, string type, bool ignoreCase)
         {
             type = (type ?? "").ToLowerInvariant();
             decimal x, y;
@@ -169,7 +169,7 @@ namespace ErpServer
         static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         static readonly XNamespace CodeunitNs = "urn:microsoft-dynamics-schemas/codeunit/AldeLinFunctions";
         static readonly XNamespace ConfigNs = "urn:microsoft-dynamics-nav/xmlports/AldeLinInitConfig";
-        static readonly string[] Functions = { "InitializeConfiguration3", "InitializeConfiguration4", "GetSchemaID", "GetUserID", "GetLicenseInfo", "Logout", "CheckConfiguration", "GetLogoPicture", "GetMenuPicture", "GetFunctionPicture" };
+        static readonly string[] Functions = { "InitializeConfiguration3", "InitializeConfiguration4", "GetSchemaID", "GetUserID", "GetLicenseInfo", "Logout", "CheckConfiguration", "GetLogoPicture", "GetMenuPicture", "GetFunctionPicture", "SaveUserKeySelection", "SaveFlowFilter" };
         static string Data;
 
         static void Main(string[] args)
@@ -269,7 +269,7 @@ namespace ErpServer
                     if (Same(seg[3], "Codeunit"))
                         result = Function(call.Name.LocalName, call, user, server);
                     else if (call.Name.LocalName == "ReadMultiple")
-                        result = ReadMultiple(seg[4], call, log);
+                        result = ReadMultiple(seg[4], call, log, user);
                     else
                         throw new Fault(500, "Method " + call.Name.LocalName + " is invalid!");
                     reply = new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", result)).ToString(SaveOptions.DisableFormatting);
@@ -380,6 +380,7 @@ namespace ErpServer
             {
                 case "InitializeConfiguration3":
                 case "InitializeConfiguration4":
+                    StoreFlowFilters(user, Child(call, "_SaveFlowFilters"));
                     return new XElement(result, Configuration(user));
                 case "GetSchemaID":
                     return returnValue(Get(server, "SchemaID"));
@@ -398,7 +399,7 @@ namespace ErpServer
                 case "GetFunctionPicture":
                     return Picture(result, "Function_" + Child(call, "serviceName") + "_" + Child(call, "fieldName"));
             }
-            throw new Fault(500, "Method " + name + " is invalid!");
+            return FindFunction(name, call, user) ?? throw new Fault(500, "Method " + name + " is invalid!");
         }
 
         // config.xml plus the server time, the user and one OfflinePages item per Offline/OfflineCard page of the current query.
@@ -424,6 +425,7 @@ namespace ErpServer
             }
             config.Elements(ConfigNs + "OfflinePages").Remove();
             config.Add(offlinePages);
+            AddUserSettings(config, user);
             return config;
         }
 
@@ -436,10 +438,11 @@ namespace ErpServer
         }
 
         // A schema page serves its file; a data page projects its table onto its AldeLinField list (missing numbers 0, booleans false).
-        static XElement ReadMultiple(string pageName, XElement call, StringBuilder log)
+        static XElement ReadMultiple(string pageName, XElement call, StringBuilder log, Dictionary<string, string> user)
         {
             var records = new List<List<KeyValuePair<string, string>>>();
             var types = new Dictionary<string, string>();
+            Dictionary<string, string> page = null;
             string schemaPage = SchemaPages().FirstOrDefault(p => Same(p, pageName));
             if (schemaPage != null)
             {
@@ -453,7 +456,7 @@ namespace ErpServer
             else
             {
                 string queryId = QueryId();
-                var page = Schema("AldeLinPage", queryId).First(p => Same(Get(p, "Name"), pageName));
+                page = Schema("AldeLinPage", queryId).First(p => Same(Get(p, "Name"), pageName));
                 pageName = Get(page, "Name");
                 var fields = Schema("AldeLinField", queryId).Where(f => Get(f, "PageName") == pageName).ToList();
                 foreach (var field in fields)
@@ -463,7 +466,7 @@ namespace ErpServer
                     var record = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("Key", Get(row, "Key")) };
                     foreach (var field in fields)
                     {
-                        string name = Get(field, "FieldName"), type = Get(field, "FieldType"), cell = Get(row, name);
+                        string name = Get(field, "FieldName"), type = Get(field, "FieldType"), cell = Get(field, "FieldClass") == "FlowField" ? FlowField(page, name, row, user, fields) : Get(row, name);
                         if (cell == "")
                             cell = new[] { "Integer", "Decimal", "BigInteger" }.Contains(type) ? "0" : type == "Boolean" ? "false" : null;
                         if (cell != null)
@@ -479,12 +482,10 @@ namespace ErpServer
             foreach (var f in filters)
                 if (f[0] == null || !types.ContainsKey(f[0]))
                     throw new Fault(500, "Field " + f[0] + " is not a field of page " + pageName + ".");
-            var config = ConfigTemplate().Element(ConfigNs + "ConfigInfo");
-            var filter = new Filter(new[] { "UpDateFormat", "UpDateTimeFormat" }.Select(n => ((string)config.Element(ConfigNs + n) ?? "").Replace("S", "f")).Where(s => s != ""));
+            var filter = NewFilter();
             Func<List<KeyValuePair<string, string>>, string, string> value = (r, n) => r.FirstOrDefault(kv => kv.Key == n).Value ?? "";
-            var selected = records.Where(r => filters.All(f => filter.Match(value(r, f[0]), f[1], types[f[0]])))
-                .OrderBy(r => value(r, "Key"), StringComparer.Ordinal)
-                .Where(r => bookmark == null || string.CompareOrdinal(value(r, "Key"), bookmark) > 0);
+            var selected = After(UserOrder(page, user, records.Where(r => filters.All(f => filter.Match(value(r, f[0]), f[1], types[f[0]])))
+                .OrderBy(r => value(r, "Key"), StringComparer.Ordinal)), bookmark);
             if (size > 0)
                 selected = selected.Take(size);
             XNamespace ns = "urn:microsoft-dynamics-schemas/page/" + pageName.ToLowerInvariant();

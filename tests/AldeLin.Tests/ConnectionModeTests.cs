@@ -50,13 +50,8 @@ namespace AldeLin.Tests
             using (var host = new TestHost())
             {
                 run.StopServer();
-                string source = Path.Combine(Path.GetDirectoryName(new Uri(typeof(TestHost).Assembly.CodeBase).LocalPath), "data"), data = Path.Combine(run.DataHome, "data");
-                foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(data + file.Substring(source.Length)));
-                    File.Copy(file, data + file.Substring(source.Length));
-                }
-                string config = File.ReadAllText(Path.Combine(source, "config.xml"));
+                string data = run.CopyData();
+                string config = File.ReadAllText(Path.Combine(data, "config.xml"));
                 var listening = new ManualResetEvent(false);
                 using (Process server = run.Start("ErpServer.exe", run.Port.ToString(), data))
                 {

@@ -13,7 +13,7 @@ namespace AldeLin.Tests
                 string output = run.Host(run.NewProfile().Concat(new[] {
                     "1", "wrong", "2", "1",                  // a wrong password: the login error, then the login screen again
                     "1", "diag-pass", "2",                   // log in: home
-                    "1", "3", "1", "8", "11", "back",        // Items, refresh, the first item's card, navigation panel, next, back to the list
+                    "1", "3", "1", "10", "13", "back",       // Items, refresh, the first item's card, navigation panel, next, back to the list
                     "back", "menu", "4", "1",                // home, go offline and download the offline data
                     "1", "3", "4", "menu", "7", "1",         // Customers, refresh, a customer's card, log out
                     "1", "diag-pass", "2", "1", "3" }).ToArray());   // log in offline again, keeping the offline data (remembered)

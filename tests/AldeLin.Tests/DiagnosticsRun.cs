@@ -20,12 +20,28 @@ namespace AldeLin.Tests
         public readonly int Port;
         Process _Server;
         readonly List<string> _ServerLog = new List<string>();
+        readonly string _Data;
 
-        public DiagnosticsRun()
+        /// <summary>With ownData the stand-in serves (and writes) a copy of its data in this run's folder.</summary>
+        public DiagnosticsRun(bool ownData = false)
         {
             Port = FreePort();
             Directory.CreateDirectory(DataHome);
+            if (ownData)
+                _Data = CopyData();
             StartServer();
+        }
+
+        /// <summary>Copies the stand-in's data folder into this run's folder and returns the copy's path.</summary>
+        public string CopyData()
+        {
+            string source = Path.Combine(Bin, "data"), data = Path.Combine(DataHome, "data");
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(data + file.Substring(source.Length)));
+                File.Copy(file, data + file.Substring(source.Length));
+            }
+            return data;
         }
 
         public static int FreePort()
@@ -41,7 +57,7 @@ namespace AldeLin.Tests
 
         public void StartServer()
         {
-            _Server = Start("ErpServer.exe", Port.ToString());
+            _Server = _Data == null ? Start("ErpServer.exe", Port.ToString()) : Start("ErpServer.exe", Port.ToString(), _Data);
             _Server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_ServerLog) _ServerLog.Add(e.Data); };
             _Server.BeginOutputReadLine();
             for (int i = 0; i < 100 && !ServerLog.Contains("listening"); i++)
