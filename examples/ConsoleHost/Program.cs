@@ -180,8 +180,11 @@ namespace ConsoleHost
             var entries = screen.Rows.Where(r => r.Action != null).ToList();
             int number;
             Action word;
+            var entry = entries.FirstOrDefault(e => e.Text == line);
             if (int.TryParse(line, out number) && number >= 1 && number <= entries.Count)
                 entries[number - 1].Action();
+            else if (entry != null)
+                entry.Action();
             else if (screen.Words.TryGetValue(line.ToLowerInvariant(), out word))
                 word();
             else if (screen.Text != null && line != "")

@@ -1,6 +1,7 @@
 // The console host's screens of the card editors (text, date and time, boolean, option check list) and of the synchronization page.
 using System;
 using System.Globalization;
+using System.Linq;
 using AldeLin.Card.ModifyControl;
 using AldeLin.Controls.CheckList;
 using AldeLin.Synchronization;
@@ -36,7 +37,7 @@ namespace ConsoleHost
 
         static void Show(CheckListViewModel view, Screen screen)
         {
-            foreach (var item in view.Items)
+            foreach (var item in view.Items.ToList())
                 screen.Entry("[" + (item.Checked ? "x" : " ") + "] " + item.Text, () => view.ListItemButtonCommand.Execute(item));
         }
 

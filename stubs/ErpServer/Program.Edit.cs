@@ -28,7 +28,7 @@ namespace ErpServer
 
         // Create takes <Page> with field values; Update takes <Page> with Key and the changed values; Delete takes Key.
         // Each gives the record as it is then (Delete: true); a record is found by its id, and a key of an older version is refused.
-        static XElement Edit(string pageName, XElement call, StringBuilder log)
+        static XElement Edit(string pageName, XElement call, StringBuilder log, Dictionary<string, string> user)
         {
             string method = call.Name.LocalName, queryId = QueryId();
             var page = Schema("AldeLinPage", queryId).FirstOrDefault(p => Same(Get(p, "Name"), pageName));
@@ -73,7 +73,7 @@ namespace ErpServer
                 log.Append(" " + (key == "" ? "new" : key) + " -> " + (method == "Delete" ? "deleted" : Get(row, "Key")));
                 if (method == "Delete")
                     return new XElement(ns + "Delete_Result", new XElement(ns + "Delete_Result", true));
-                return new XElement(ns + (method + "_Result"), new XElement(ns + pageName, Record(fields, row).Select(kv => new XElement(ns + kv.Key, kv.Value))));
+                return new XElement(ns + (method + "_Result"), new XElement(ns + pageName, Record(page, fields, row, user).Select(kv => new XElement(ns + kv.Key, kv.Value))));
             }
         }
     }

@@ -72,8 +72,8 @@ namespace AldeLin.Tests
         {
             using (var run = new DiagnosticsRun())
             {
-                string output = LoggedIn(run, new[] { "menu", "2", "4", "17", "menu", "3", "4", "key", "40", "13", "1", "3", "key", "40", "back", "back" }
-                    .Concat(LogOutAndIn).Concat(new[] { "1", "3", "key", "40" }).ToArray());
+                string output = LoggedIn(run, new[] { "menu", "2", "4", "17", "menu", "3", "4", "key", "40", "13", "Items", "<Refresh>", "key", "40", "back", "back" }
+                    .Concat(LogOutAndIn).Concat(new[] { "Items", "<Refresh>", "key", "40" }).ToArray());
                 Assert.Contains("[4] Down: 40\n", output);
                 Assert.Equal(2, Regex.Matches(output, @"Key code: 40\n== Home > Items > Item: Front Wheel\n").Count);
             }

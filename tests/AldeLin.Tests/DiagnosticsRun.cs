@@ -19,25 +19,28 @@ namespace AldeLin.Tests
         public readonly string DataHome = Path.Combine(Path.GetTempPath(), "aldelin-" + Guid.NewGuid().ToString("N"));
         public readonly int Port;
         Process _Server;
-        /// <summary>The stand-in's data folder: the bin copy, or with ownData a copy in DataHome, which its writing calls change.</summary>
-        public readonly string ServerData = Path.Combine(Bin, "data");
+        /// <summary>The stand-in's data folder: this run's copy of the bin copy, which its writing calls change.</summary>
+        public readonly string ServerData;
         readonly List<string> _ServerLog = new List<string>();
 
-        public DiagnosticsRun(bool ownData = false)
+        public DiagnosticsRun()
         {
             Port = FreePort();
             Directory.CreateDirectory(DataHome);
-            if (ownData)
-            {
-                ServerData = Path.Combine(DataHome, "ServerData");
-                foreach (string file in Directory.GetFiles(Path.Combine(Bin, "data"), "*", SearchOption.AllDirectories))
-                {
-                    string copy = ServerData + file.Substring(Path.Combine(Bin, "data").Length);
-                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                    File.Copy(file, copy);
-                }
-            }
+            ServerData = CopyData();
             StartServer();
+        }
+
+        /// <summary>Copies the stand-in's data folder into this run's folder and returns the copy's path.</summary>
+        string CopyData()
+        {
+            string source = Path.Combine(Bin, "data"), data = Path.Combine(DataHome, "data");
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(data + file.Substring(source.Length)));
+                File.Copy(file, data + file.Substring(source.Length));
+            }
+            return data;
         }
 
         public static int FreePort()
@@ -99,7 +102,7 @@ namespace AldeLin.Tests
             return Summary(args[0]);
         }
 
-        /// <summary>Runs the console host with the typed lines and returns what it printed.</summary>
+        /// <summary>Runs the console host with the typed lines and returns what it printed (also kept in DataHome/host.txt).</summary>
         public string Host(params string[] lines)
         {
             using (var process = Start("ConsoleHost.exe"))
@@ -112,6 +115,7 @@ namespace AldeLin.Tests
                     process.Kill();
                     throw new TimeoutException("The console host did not end");
                 }
+                File.AppendAllText(Path.Combine(DataHome, "host.txt"), output.Result);
                 return output.Result;
             }
         }
@@ -143,7 +147,7 @@ namespace AldeLin.Tests
             return TableRows(Path.Combine(Bin, "data", "tables", file), columns);
         }
 
-        /// <summary>The records of a table file of this run's stand-in data (a copy with ownData), the given columns joined by tabs.</summary>
+        /// <summary>The records of a table file of this run's stand-in data, the given columns joined by tabs.</summary>
         public string[] ServerRows(string file, params string[] columns)
         {
             return TableRows(Path.Combine(ServerData, "tables", file), columns);
