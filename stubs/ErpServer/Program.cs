@@ -170,7 +170,7 @@ namespace ErpServer
         static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         static readonly XNamespace CodeunitNs = "urn:microsoft-dynamics-schemas/codeunit/AldeLinFunctions";
         static readonly XNamespace ConfigNs = "urn:microsoft-dynamics-nav/xmlports/AldeLinInitConfig";
-        static readonly string[] Functions = { "InitializeConfiguration3", "InitializeConfiguration4", "GetSchemaID", "GetUserID", "GetLicenseInfo", "Logout", "CheckConfiguration", "GetLogoPicture", "GetMenuPicture", "GetFunctionPicture", "SaveUserKeySelection", "SaveFlowFilter" };
+        static readonly string[] Functions = { "InitializeConfiguration3", "InitializeConfiguration4", "GetSchemaID", "GetUserID", "GetLicenseInfo", "Logout", "CheckConfiguration", "GetLogoPicture", "GetMenuPicture", "GetFunctionPicture", "SaveUserKeySelection", "SaveFlowFilter", "CheckoutChangeLogItem", "RevertChangeLogItem" };
         static string Data;
 
         static void Main(string[] args)
@@ -250,7 +250,7 @@ namespace ErpServer
                     throw new Fault(404, "not found");
                 else if (server == null)
                     throw new Fault(500, "Company \"" + seg[2] + "\" does not exist (AldeLinFunctions).");
-                else if (Same(seg[3], "Page") && !PageNames().Any(p => Same(p, seg[4])))
+                else if (Same(seg[3], "Page") && !PageNames().Concat(new[] { ModificationPage }).Any(p => Same(p, seg[4])))
                     throw new Fault(404, "not found");
                 else if (req.HttpMethod == "GET")
                     reply = Same(seg[3], "Page") ? Describe(seg[4], "page/" + seg[4].ToLowerInvariant(), new[] { "ReadMultiple", "Create", "Update", "Delete" }) : Describe("AldeLinFunctions", "codeunit/AldeLinFunctions", Functions);
@@ -269,6 +269,10 @@ namespace ErpServer
                     XElement result;
                     if (Same(seg[3], "Codeunit"))
                         result = Function(call.Name.LocalName, call, user, server);
+                    else if (Same(seg[4], ModificationPage))
+                        result = Modification(call, log, user);
+                    else if (call.Name.LocalName == "GetRecIdFromKey" || call.Name.LocalName == "ReadByRecId")
+                        result = RecordById(seg[4], call, log, user);
                     else if (call.Name.LocalName == "ReadMultiple")
                         result = ReadMultiple(seg[4], call, log, user);
                     else
@@ -400,7 +404,7 @@ namespace ErpServer
                 case "GetFunctionPicture":
                     return Picture(result, "Function_" + Child(call, "serviceName") + "_" + Child(call, "fieldName"));
             }
-            return FindFunction(name, call, user) ?? throw new Fault(500, "Method " + name + " is invalid!");
+            return FindFunction(name, call, user) ?? AdminFunction(name, call, user) ?? throw new Fault(500, "Method " + name + " is invalid!");
         }
 
         // config.xml plus the server time, the user and one OfflinePages item per Offline/OfflineCard page of the current query.
@@ -427,6 +431,7 @@ namespace ErpServer
             config.Elements(ConfigNs + "OfflinePages").Remove();
             config.Add(offlinePages);
             AddUserSettings(config, user);
+            AddGeneralSetting(config, user);
             return config;
         }
 
