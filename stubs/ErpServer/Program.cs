@@ -246,7 +246,7 @@ namespace ErpServer
                 var server = servers.FirstOrDefault(s => Same(Get(s, "Instance"), seg[0]) && seg.Length == 5 && Same(Get(s, "Company"), seg[2]));
                 if (seg.Length == 3 && Same(seg[2], "Services") && req.HttpMethod == "GET")
                     reply = Services("http://" + (req.Headers["Host"] ?? req.Url.Authority) + "/" + raw[0] + "/WS/", servers.Where(s => Same(Get(s, "Instance"), seg[0])));
-                else if (seg.Length != 5 || !(Same(seg[3], "Codeunit") && Same(seg[4], "AldeLinFunctions") || Same(seg[3], "Page")))
+                else if (seg.Length != 5 || !(Same(seg[3], "Codeunit") && (Same(seg[4], "AldeLinFunctions") || Same(seg[4], "AldeLinReport")) || Same(seg[3], "Page")))
                     throw new Fault(404, "not found");
                 else if (server == null)
                     throw new Fault(500, "Company \"" + seg[2] + "\" does not exist (AldeLinFunctions).");
@@ -268,11 +268,11 @@ namespace ErpServer
                     log.Append(" " + call.Name.LocalName);
                     XElement result;
                     if (Same(seg[3], "Codeunit"))
-                        result = Function(call.Name.LocalName, call, user, server);
+                        result = Same(seg[4], "AldeLinReport") ? Report(call.Name.LocalName, call, log) : Function(call.Name.LocalName, call, user, server);
                     else if (call.Name.LocalName == "ReadMultiple")
                         result = ReadMultiple(seg[4], call, log, user);
                     else
-                        result = Edit(seg[4], call, log, user);
+                        result = PageFunction(seg[4], call, log, user) ?? Edit(seg[4], call, log, user);
                     reply = new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", result)).ToString(SaveOptions.DisableFormatting);
                 }
             }
@@ -478,7 +478,7 @@ namespace ErpServer
                 var fields = Schema("AldeLinField", queryId).Where(f => Get(f, "PageName") == pageName).ToList();
                 foreach (var field in fields)
                     types[Get(field, "FieldName")] = Get(field, "FieldType");
-                foreach (var row in TableOf(page).Rows)
+                foreach (var row in RowsOf(page))
                     records.Add(Record(page, fields, row, user));
             }
             var filters = call.Elements().Where(e => e.Name.LocalName == "filter").Select(f => new[] { Child(f, "Field"), Child(f, "Criteria") ?? "" }).ToList();
