@@ -45,6 +45,9 @@ namespace AldeLin
         public ContactImportExportHelperBase HostContactImportExportHelper;
         public IFileOpenSave HostFileOpenSave;
         public IPictureImportHandler HostPictureImportHandler;
+        /// <summary>Shows the core's toasts, and opens the files it gives to view (reports, function results).</summary>
+        public IToastHelper HostToastHelper;
+        public IExtraActionHelper HostExtraActionHelper;
         /// <summary>The barcode readers the host has (the core's own keyboard reader where it has a keyboard).</summary>
         public Func<List<KeyValuePair<Type, Func<bool>>>> HostBarcodeReaders;
         /// <summary>A host that shows one page at a time shows each page's full menu on it.</summary>
@@ -91,7 +94,7 @@ new FileHelper(fileHelper);
 
             IMessageBoxHelper messageBoxHelper = HostMessageBoxHelper ?? new MessageBoxHelper();
 
-            ToastHelper toastHelper = new ToastHelper();
+            IToastHelper toastHelper = HostToastHelper ?? new ToastHelper();
             ModalDialogHandlerBase modalDialogHandler = HostModalDialogHandler ?? new ModalDialogHandler();
 
             IModalMenuHandler modalMenuHandler = HostModalMenuHandler ?? new ModalMenuHandler();
@@ -127,7 +130,7 @@ new FileHelper(fileHelper);
             }
             EncryptionHelper encHelper = new EncryptionHelper();
 
-            ExtraActionHelper extraActionHelper = new ExtraActionHelper();
+            IExtraActionHelper extraActionHelper = HostExtraActionHelper ?? new ExtraActionHelper();
 
             // The task returned by Task.Run is discarded, so callers cannot await completion and
             // unhandled exceptions inside the action are not surfaced.

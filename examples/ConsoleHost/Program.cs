@@ -41,7 +41,7 @@ namespace ConsoleHost
                 HostViewFactory = new ViewFactory(), HostMessageBoxHelper = Boxes, HostModalDialogHandler = Dialogs, HostModalMenuHandler = Menus,
                 HostNavigate = Navigate, HostGoBack = GoBack, HostBeginInvoke = Queue.Add, HostStartThread = StartThread,
                 HostContactImportExportHelper = new ContactHelper(), HostFullMenuOnPage = true, HostFileOpenSave = new Files(), HostPictureImportHandler = new NoCamera(),
-                HostBarcodeReaders = Keyboard.BarcodeReaders
+                HostBarcodeReaders = Keyboard.BarcodeReaders, HostToastHelper = new Toasts(), HostExtraActionHelper = new Viewer()
             }.Create();
             StateRestoreHelper.Create(false);
             Queue.Add(() =>
