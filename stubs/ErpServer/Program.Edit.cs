@@ -67,9 +67,7 @@ namespace ErpServer
                     if (method == "Create")
                         table.Rows.Add(row);
                 }
-                var lines = File.ReadAllLines(table.FileName).Where(l => l.StartsWith("#")).Concat(new[] { string.Join("\t", table.Head) })
-                    .Concat(table.Rows.Select(r => string.Join("\t", table.Head.Select(c => Get(r, c)))));
-                File.WriteAllLines(table.FileName, lines);
+                Save(table);
                 log.Append(" " + (key == "" ? "new" : key) + " -> " + (method == "Delete" ? "deleted" : Get(row, "Key")));
                 if (method == "Delete")
                     return new XElement(ns + "Delete_Result", new XElement(ns + "Delete_Result", true));

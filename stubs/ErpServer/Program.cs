@@ -272,7 +272,7 @@ namespace ErpServer
                     else if (call.Name.LocalName == "ReadMultiple")
                         result = ReadMultiple(seg[4], call, log, user);
                     else
-                        result = Edit(seg[4], call, log, user);
+                        result = DeviceCall(seg[4], call, log, user) ?? Edit(seg[4], call, log, user);
                     reply = new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", result)).ToString(SaveOptions.DisableFormatting);
                 }
             }
@@ -412,6 +412,7 @@ namespace ErpServer
             var userInfo = config.Element(ConfigNs + "UserInfo");
             userInfo.SetElementValue(ConfigNs + "UserID", Get(user, "User").ToUpperInvariant());
             userInfo.SetElementValue(ConfigNs + "FullName", Get(user, "FullName"));
+            AddUserInfo(userInfo, user);
             var offlinePages = new XElement(ConfigNs + "OfflinePages");
             foreach (var page in Schema("AldeLinPage", (string)info.Element(ConfigNs + "ActQueryID")))
             {
@@ -432,8 +433,8 @@ namespace ErpServer
 
         static XElement Picture(XName result, string name)
         {
-            string file = DataFile("pictures", name + ".png");
-            if (!File.Exists(file))
+            string file = Directory.Exists(DataFile("pictures")) ? Directory.GetFiles(DataFile("pictures"), name + ".*").FirstOrDefault() : null;
+            if (file == null)
                 throw new Fault(500, "There is no picture " + name + " in the data.");
             return new XElement(result, new XElement(CodeunitNs + "base64Result", Convert.ToBase64String(File.ReadAllBytes(file))));
         }

@@ -840,11 +840,12 @@ namespace AldeLin.Database
                 // retrieve old content first and then set the old default values, the changed by the similar transaction
                 var currentCard = GetCard(page, changeLogItem.CardId, false).CreateCard(page, page);
 
-                // Function calls, open and close events and blob changes often carry no values.
-                // For those the card row is left untouched and only the key is updated.
-                if (changeLogItem.ModifiedValues.Count() > 0)
+                // Only values of the card's columns are written (a blob change names its blob field,
+                // which has none). Without such values the card row is left untouched and only the key is updated.
+                var columnValues = changeLogItem.ModifiedValues.Where(v => SQLScriptGeneratorBase.IsColumnField(page.GetFieldByName(v.FieldName))).ToList();
+                if (columnValues.Count > 0)
                 {
-                    _CardDBManager.UpdateCardWithoutReturn(page, changeLogItem.CardId, changeLogItem.ModifiedValues);
+                    _CardDBManager.UpdateCardWithoutReturn(page, changeLogItem.CardId, columnValues);
                 }
                 if (!string.IsNullOrEmpty(changeLogItem.CardKey))
                 {
