@@ -46,7 +46,8 @@ namespace AldeLin
         public IFileOpenSave HostFileOpenSave;
         public IPictureImportHandler HostPictureImportHandler;
         /// <summary>The barcode readers the host has (the core's own keyboard reader where it has a keyboard).</summary>
-        public Func<List<KeyValuePair<Type, Func<bool>>>> HostBarcodeReaders;
+        public Func<List<KeyValuePair<Type, Func<bool>>>> HostBarcodeReaders, HostZplPrinters;
+        public Func<GPSTrackingManagerBase> HostGPSTrackingManager;
         /// <summary>A host that shows one page at a time shows each page's full menu on it.</summary>
         public bool HostFullMenuOnPage;
 
@@ -240,11 +241,11 @@ new FileHelper(fileHelper);
                 myFileHelper, fileHelper, messageBoxHelper, toastHelper,
                 modalDialogHandler, modalMenuHandler, navigate, goBack, invokeOnMainThread,
                 invokeOnMainThreadWithParameter, encHelper, extraActionHelper, startBackgroundTask,
-                sleepInBackground, createTimer, waitHandle, pictureImportHandler, getGPSTrackingManager,
+                sleepInBackground, createTimer, waitHandle, pictureImportHandler, HostGPSTrackingManager ?? getGPSTrackingManager,
                 HostContactImportExportHelper, startNetworkIndicator, applicationVersion, callWebRequest, callWebRequestReader,
                 viewFactory, getIsNetworkAvailable, HostBarcodeReaders ?? getAppRootStackValidatorRules, setupGeneralValidatorRules, modalSignatureHandler,
                 convertKeyCodeToDeviceKey, isSubclass, onThemeChanged, fileOpenSave, setScreenOrientationPortrait,
-                getJSEngine, about, convertUtcToTimeZone, sendTelemetryTraces, getImageSize, compressionHelper, getCurrentDateTime, getSWLocalDefinitionChangeValidators, getADAuthenticator);
+                getJSEngine, about, convertUtcToTimeZone, sendTelemetryTraces, getImageSize, compressionHelper, getCurrentDateTime, HostZplPrinters ?? getSWLocalDefinitionChangeValidators, getADAuthenticator);
         }
 
         private static string GetApplicationVersion()

@@ -5,7 +5,6 @@ using System.Linq;
 using AldeLin;
 using AldeLin.About;
 using AldeLin.Card;
-using AldeLin.Card.Contact;
 using AldeLin.Card.ModifyControl;
 using AldeLin.Card.Signature;
 using AldeLin.Controls;
@@ -33,7 +32,8 @@ namespace ConsoleHost
     /// <summary>The core's own view models; the host's views where the core has none.</summary>
     class ViewFactory : IViewFactory
     {
-        public ICardView CreateCardView(int index) { return new CardViewModel(); }
+        /// <summary>A console has no button rectangles: the barcode button's is null, as the card's other rectangles are when unset.</summary>
+        public ICardView CreateCardView(int index) { return new CardViewModel { GetBarcodeButtonRectFunc = (row, action) => null }; }
         public IListView CreateListView(int index) { return new ListViewModel(); }
         public IListView CreateLookupListView() { return new ListViewModel(); }
         public ISynchronizationView CreateSynchronizationView() { return new SynchronizationViewModel(); }
@@ -55,7 +55,7 @@ namespace ConsoleHost
         public IInformationView CreateInformationView() { return new InformationViewModel(); }
         public IHelpView CreateHelpView() { return new HelpView(); }
         public ISettingsView CreateSettingsView() { return new SettingsViewModel(); }
-        public ISignatureView CreateSignatureView() { throw new NotSupportedException("The console host has no signature view."); }
+        public ISignatureView CreateSignatureView() { return new SignatureView(); }
         public IButtonPressView CreateButtonPressView() { return new ButtonPressView(); }
         public IBarcodeConfigurationView CreateBarcodeConfigurationView() { return new BarcodeConfigurationViewModel(); }
         public IShortcutView CreateShortcutView() { return new ShortcutView(); }
@@ -290,12 +290,5 @@ namespace ConsoleHost
         public MessageBoxState GetState() { return null; }
         public void Show(MessageBoxState state) { }
         public void Destroy() { lock (_Boxes) _Boxes.Clear(); }
-    }
-
-    /// <summary>The phone's contacts, which the console lacks: there is no contact to pick, and an export is not stored.</summary>
-    class ContactHelper : ContactImportExportHelperBase
-    {
-        protected override void ShowContactSelector(Action<ContactInfo> onContactSelected) { }
-        protected override void ExportContact(ContactInfo contact, Action<bool> onContactExported) { onContactExported(false); }
     }
 }

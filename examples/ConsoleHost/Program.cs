@@ -40,8 +40,8 @@ namespace ConsoleHost
             {
                 HostViewFactory = new ViewFactory(), HostMessageBoxHelper = Boxes, HostModalDialogHandler = Dialogs, HostModalMenuHandler = Menus,
                 HostNavigate = Navigate, HostGoBack = GoBack, HostBeginInvoke = Queue.Add, HostStartThread = StartThread,
-                HostContactImportExportHelper = new ContactHelper(), HostFullMenuOnPage = true, HostFileOpenSave = new Files(), HostPictureImportHandler = new NoCamera(),
-                HostBarcodeReaders = Keyboard.BarcodeReaders
+                HostContactImportExportHelper = new ContactHelper(), HostFullMenuOnPage = true, HostFileOpenSave = new Files(), HostPictureImportHandler = new PictureFiles(),
+                HostBarcodeReaders = Keyboard.BarcodeReaders, HostZplPrinters = FilePrinter.Printers, HostGPSTrackingManager = () => new GPSTracking()
             }.Create();
             StateRestoreHelper.Create(false);
             Queue.Add(() =>

@@ -114,13 +114,7 @@ namespace ConsoleHost
             else
                 screen.Ask(Strings.SETTINGS_BARCODE_CONFIG_SCANNED_BARCODE, view.BarcodeText, v => view.BarcodeText = v);
             screen.Entry("<" + view.ButtonText + ">", () => view.BarcodeScannedContinueCommand.Execute(null));
-            screen.Words["scan"] = () => Program.Ask("Barcode", text =>
-            {
-                Keyboard.Press(view, 2, '\x02');
-                foreach (char c in text.Length > 1 && text[0] == '"' && text[text.Length - 1] == '"' ? text.Substring(1, text.Length - 2) : text)
-                    Keyboard.Press(view, char.ToUpperInvariant(c), c);
-                Keyboard.Press(view, 13, '\r');
-            });
+            screen.Words["scan"] = () => Program.Ask("Barcode", text => Devices.Scan(view, text));
         }
 
         static void Show(AboutViewModel view, Screen screen)

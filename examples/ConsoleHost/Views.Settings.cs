@@ -1,5 +1,5 @@
 // The console host's own views where the core has no view model (help, login help, button press, shortcuts), its
-// keyboard, and the devices it lacks (file dialogs on typed paths, no camera).
+// keyboard and its file dialogs on typed paths.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -86,6 +86,7 @@ namespace ConsoleHost
         public static Screen Add(Screen screen, IViewBase view)
         {
             screen.Words["key"] = () => Program.Ask("Key code", code => Press(view, int.Parse(code)));
+            Devices.Add(screen, view);
             return screen;
         }
 
@@ -117,15 +118,5 @@ namespace ConsoleHost
         public void Open(Action<string> fileSelectedDel, OpenFileType fileType) { Ask("File to open", fileSelectedDel); }
         public void Save(string base64content, string defaultFileName) { Ask("Save " + defaultFileName + " as", path => System.IO.File.WriteAllBytes(path, Convert.FromBase64String(base64content))); }
         public void SaveFile(string filePath, string defaultFileName) { Ask("Save " + defaultFileName + " as", path => MNPlatform.Inst.SystemFileHelper.CopyFile(filePath, path)); }
-    }
-
-    /// <summary>The console has no camera and no picture gallery.</summary>
-    class NoCamera : IPictureImportHandler
-    {
-        public bool CanTakePicture { get { return false; } }
-        public bool IsDialogVisible { get { return false; } }
-        public void TakePicture(Action<PictureImportInfo> pictureTakenDel) { }
-        public void SelectPicture(Action<PictureImportInfo> pictureTakenDel) { }
-        public void SavePictureToJpg(PictureResizeInfo info) { throw new NotSupportedException("The console host has no pictures."); }
     }
 }
