@@ -39,7 +39,7 @@ namespace ErpServer
             if (!TableOf(page).Rows.Any(r => RecordId(Get(r, "Key")) == RecordId(key)))
                 throw new Fault(500, "The " + Get(page, "LocalizedName") + " " + RecordId(key) + " does not exist.");
             if (Get(field, "FieldType") == "Blob")
-                return BlobFunction(Path.Combine(Data, "blobs", Get(field, "FieldName"), RecordId(key)), call, result, log);
+                return BlobFunction(page, Get(field, "FieldName"), RecordId(key), call, result, log);
             var function = Table.Load(DataFile("functions.tsv")).Rows.FirstOrDefault(f => Get(f, "Page") == Get(page, "Name") && Get(f, "Function") == name);
             if (function == null)
                 throw new Fault(500, "Method " + name + " is invalid!");
@@ -51,9 +51,11 @@ namespace ErpServer
             return new XElement(result, new XElement(ns + "return_value", Regex.Replace(Get(function, "Return"), @"\{(\w+)\}", m => Get(row, m.Groups[1].Value))));
         }
 
-        // action IMP keeps the sent file (base64Result, fileName) as the field's one file, EXP returns it, DEL removes it.
-        static XElement BlobFunction(string folder, XElement call, XName result, StringBuilder log)
+        // action IMP keeps the sent file (base64Result, fileName) as the field's one file (blobs/<record id>_<field>/, ';'
+        // and ',' of the id as '_'), EXP returns it, DEL removes it; a <Field>_Size column of the table gets its size.
+        static XElement BlobFunction(Dictionary<string, string> page, string field, string recordId, XElement call, XName result, StringBuilder log)
         {
+            string folder = DataFile("blobs", recordId.Replace(';', '_').Replace(',', '_') + "_" + field);
             string action = Child(call, "action"), name = Path.GetFileName(Child(call, "fileName") ?? "");
             var file = Directory.Exists(folder) ? Directory.GetFiles(folder).FirstOrDefault() : null;
             log.Append(" " + action + " " + (action == "IMP" ? name : file == null ? "-" : Path.GetFileName(file)));
@@ -61,8 +63,18 @@ namespace ErpServer
             {
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
+                var bytes = Convert.FromBase64String(action == "IMP" ? Child(call, "base64Result") ?? "" : "");
                 if (action == "IMP")
-                    File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(folder).FullName, name == "" ? "file" : name), Convert.FromBase64String(Child(call, "base64Result") ?? ""));
+                    File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(folder).FullName, name == "" ? field : name), bytes);
+                lock (Writing)
+                {
+                    var table = TableOf(page);
+                    if (table.Head.Contains(field + "_Size"))
+                    {
+                        table.Rows.First(r => RecordId(Get(r, "Key")) == recordId)[field + "_Size"] = bytes.Length.ToString();
+                        Save(table);
+                    }
+                }
                 return new XElement(result);
             }
             if (action != "EXP")
