@@ -2,7 +2,7 @@ using AldeLin.Utils;
 
 namespace AldeLin.Diagnostics.Utils
 {
-  class ExtraActionHelper : ExtraActionHelperBase, AldeLin.Utils.IExtraActionHelper
+  class ExtraActionHelper : AldeLin.Utils.IExtraActionHelper
     {
         public void SendEmail(string to)
         {
@@ -30,6 +30,15 @@ namespace AldeLin.Diagnostics.Utils
         }
 
         public void DisplayPicture(string title, string filePath, bool isGenerated)
+        {
+            throw new global::System.NotImplementedException();
+        }
+
+        /// <summary>
+        /// Throws like the rest, so callers get no formatted number and cannot fall back to the raw
+        /// input.
+        /// </summary>
+        public string FormatPhoneNumberForDialing(string phoneNumber)
         {
             throw new global::System.NotImplementedException();
         }
