@@ -53,6 +53,8 @@ namespace AldeLin
         public Func<GPSTrackingManagerBase> HostGPSTrackingManager;
         /// <summary>A host that shows one page at a time shows each page's full menu on it.</summary>
         public bool HostFullMenuOnPage;
+        /// <summary>Where a host sends a web service request instead of the address it names.</summary>
+        public Func<string, string> HostRequestUrl;
 
         /// <summary>
         /// Builds every host service for the diagnostics edition and hands them to
@@ -179,7 +181,7 @@ new FileHelper(fileHelper);
             // and domain are copied into a NetworkCredential.
             Func<string, string, string, NTLMCredential, int, string, StreamReader> callWebRequestReader = (url, action, envelope, credential, timeout, o365Token) =>
             {
-                using (var helper = WebRequestHelper.CreateWebRequest(url, action, credential == null ? null : new System.Net.NetworkCredential(credential.UserName, credential.Password, credential.Domain), o365Token))
+                using (var helper = WebRequestHelper.CreateWebRequest(HostRequestUrl == null ? url : HostRequestUrl(url), action, credential == null ? null : new System.Net.NetworkCredential(credential.UserName, credential.Password, credential.Domain), o365Token))
                 {
                     // The helper is disposed when this block exits, before the caller reads the
                     // returned StreamReader.

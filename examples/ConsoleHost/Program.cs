@@ -42,7 +42,7 @@ namespace ConsoleHost
                 HostNavigate = Navigate, HostGoBack = GoBack, HostBeginInvoke = Queue.Add, HostStartThread = StartThread,
                 HostContactImportExportHelper = new ContactHelper(), HostFullMenuOnPage = true, HostFileOpenSave = new Files(), HostPictureImportHandler = new PictureFiles(),
                 HostBarcodeReaders = Keyboard.BarcodeReaders, HostToastHelper = new Toasts(), HostExtraActionHelper = new Viewer(),
-                HostZplPrinters = FilePrinter.Printers, HostGPSTrackingManager = () => new GPSTracking()
+                HostZplPrinters = FilePrinter.Printers, HostGPSTrackingManager = () => new GPSTracking(), HostRequestUrl = ToDemoServer
             }.Create();
             StateRestoreHelper.Create(false);
             Queue.Add(() =>
@@ -62,6 +62,15 @@ namespace ConsoleHost
                     Console.WriteLine(_Pending == null ? "> " + line : line);
                 Run(() => Handle(line.Trim()));
             }
+        }
+
+        /// <summary>
+        /// The demo server's fixed address goes to this machine: the setting ALDELIN_DEMO_SERVER (host:port), by default
+        /// the stand-in server's 127.0.0.1:8047.
+        /// </summary>
+        static string ToDemoServer(string url)
+        {
+            return url.Replace("//" + Constants.SERVER_DEFAULT_VALUE + "/", "//" + (Environment.GetEnvironmentVariable("ALDELIN_DEMO_SERVER") ?? "127.0.0.1:8047") + "/");
         }
 
         /// <summary>Runs the UI thread's work until the core waits for the user: nothing queued and no thread busy, or a message box open.</summary>

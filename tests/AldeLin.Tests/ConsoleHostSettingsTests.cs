@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using AldeLin.Resources.Strings;
 using Xunit;
 
 namespace AldeLin.Tests
@@ -24,6 +25,19 @@ namespace AldeLin.Tests
                 string output = LoggedIn(run, new[] { "menu", "2", "1", "17" }.Concat(LogOutAndIn).Concat(new[] { "menu", "2" }).ToArray());
                 Assert.Contains("> 2\n== Settings\n[1] [ ] Play a sound on change\n", output);
                 Assert.Contains("> 2\n== Settings\n[1] [x] Play a sound on change\n", output);
+            }
+        }
+
+        [Fact]
+        public void TheDemoServersInformationShowsItsContentAtLoginAndFromTheMenu()
+        {
+            using (var run = new DiagnosticsRun())
+            {
+                string output = run.Host("Log in", "<Close>", "menu", Strings.MENU_ATTENTION);   // the demo profile, on this run's stand-in
+                string information = "== " + Strings.MENU_ATTENTION + "\n   " + Strings.ATTENTION_PRE + "\n   " + Strings.ATTENTION_QUESTION + "\n";
+                Assert.Contains("> Log in\n" + information, output);
+                Assert.Contains("> " + Strings.MENU_ATTENTION + "\n" + information, output);
+                Assert.Contains("/MNClientDev/WS/CRONUS Rt/Codeunit/AldeLinFunctions InitializeConfiguration3 -> 200", run.ServerLog);
             }
         }
 

@@ -84,6 +84,7 @@ namespace AldeLin.Tests
             };
             info.EnvironmentVariables["XDG_DATA_HOME"] = DataHome;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["ALDELIN_DEMO_SERVER"] = "127.0.0.1:" + Port;
             return Process.Start(info);
         }
 
