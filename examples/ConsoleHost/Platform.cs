@@ -240,10 +240,9 @@ namespace ConsoleHost
         public Screen Screen(Box box)
         {
             var screen = new Screen(box.Title ?? "");
-            foreach (var line in (box.Text ?? "").Replace("\r\n", "\n").Split('\n'))
-                screen.Line(line);
+            screen.Lines(box.Text);
             if (box.CheckBox != null)
-                screen.Entry("[" + (box.Checked ? "x" : " ") + "] " + box.CheckBox, () => box.Checked = !box.Checked);
+                screen.Check(box.CheckBox, box.Checked, value => box.Checked = value);
             for (int i = 0; i < box.Buttons.Length; i++)
             {
                 int index = i;

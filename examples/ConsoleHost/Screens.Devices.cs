@@ -16,7 +16,7 @@ namespace ConsoleHost
             if (view.IsLargePictureVisible)
                 screen.Entry(Strings.IMAGE_SIZE_LARGE, () => view.ResizeLargePictureCommand.Execute(null));
             screen.Entry(Strings.IMAGE_SIZE_ORIGINAL, () => view.OriginalPictureCommand.Execute(null));
-            Check(screen, Strings.QUESTION_DIALOG_REMEMBER, view.IsChecked, v => view.IsChecked = v);
+            screen.Check(Strings.QUESTION_DIALOG_REMEMBER, view.IsChecked, v => view.IsChecked = v);
         }
 
         static void Show(SignatureView view, Screen screen)

@@ -18,7 +18,7 @@ namespace ConsoleHost
 
         static void Show(BooleanEditorViewModel view, Screen screen)
         {
-            screen.Entry("[" + (view.IsChecked ? "x" : " ") + "] " + view.Text, () => view.IsChecked = !view.IsChecked);
+            screen.Check(view.Text, view.IsChecked, value => view.IsChecked = value);
         }
 
         /// <summary>A date is typed as yyyy-MM-dd and a time as HH:mm.</summary>
@@ -38,7 +38,7 @@ namespace ConsoleHost
         static void Show(CheckListViewModel view, Screen screen)
         {
             foreach (var item in view.Items.ToList())
-                screen.Entry("[" + (item.Checked ? "x" : " ") + "] " + item.Text, () => view.ListItemButtonCommand.Execute(item));
+                screen.Check(item.Text, item.Checked, value => view.ListItemButtonCommand.Execute(item));
         }
 
         /// <summary>The change log: type, status, lines and error of each item, then the toolbar.</summary>

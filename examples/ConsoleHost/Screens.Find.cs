@@ -38,7 +38,7 @@ namespace ConsoleHost
         static void Show(FilterSaveViewModel view, Screen screen)
         {
             screen.Ask(Strings.FILTER_SAVING_DESCRIPTION, view.Name ?? "", v => view.Name = v);
-            screen.Entry("[" + (view.IsDefault ? "x" : " ") + "] " + Strings.FILTER_SAVING_DEFAULT, () => view.IsDefault = !view.IsDefault);
+            screen.Check(Strings.FILTER_SAVING_DEFAULT, view.IsDefault, value => view.IsDefault = value);
         }
 
         static void Show(FilterListViewModel view, Screen screen)

@@ -12,39 +12,28 @@ namespace ConsoleHost
 {
     static partial class Screens
     {
-        static void Check(Screen screen, string label, bool value, Action<bool> set)
-        {
-            screen.Entry("[" + (value ? "x" : " ") + "] " + label, () => set(!value));
-        }
-
         static void Choice(Screen screen, string label, bool chosen, Action choose)
         {
             screen.Entry("(" + (chosen ? "*" : " ") + ") " + label, choose);
         }
 
-        static void Lines(Screen screen, string text)
-        {
-            foreach (var line in (text ?? "").TrimEnd().Split('\n'))
-                screen.Line(line.TrimEnd('\r'));
-        }
-
         static void Show(SettingsViewModel view, Screen screen)
         {
-            Check(screen, Strings.SETTINGS_PLAY_SOUND_ON_MODIFICATION, view.PlaySoundOnModificationEnabled, v => view.PlaySoundOnModificationEnabled = v);
-            Check(screen, Strings.SETTINGS_USE_LOCATION, view.UseYourLocationEnabled, v => view.UseYourLocationEnabled = v);
-            Check(screen, Strings.SETTINGS_CLOSE_WINDOW_ON_ENTER_ESC, view.CloseWindowOnEnterEscEnabled, v => view.CloseWindowOnEnterEscEnabled = v);
-            Check(screen, Strings.SETTINGS_ENABLE_SHORTCUT, view.ShortcutsEnabled, v =>
+            screen.Check(Strings.SETTINGS_PLAY_SOUND_ON_MODIFICATION, view.PlaySoundOnModificationEnabled, v => view.PlaySoundOnModificationEnabled = v);
+            screen.Check(Strings.SETTINGS_USE_LOCATION, view.UseYourLocationEnabled, v => view.UseYourLocationEnabled = v);
+            screen.Check(Strings.SETTINGS_CLOSE_WINDOW_ON_ENTER_ESC, view.CloseWindowOnEnterEscEnabled, v => view.CloseWindowOnEnterEscEnabled = v);
+            screen.Check(Strings.SETTINGS_ENABLE_SHORTCUT, view.ShortcutsEnabled, v =>
             {
                 view.ShortcutsEnabled = v;
                 view.ShortcutSettingsCommand.Execute(null);
             });
             if (view.IsBGSyncClientType)
-                Check(screen, Strings.BACKGROUND_SYNC_ENABLED, view.BGSyncEnabled, v => view.BGSyncEnabled = v);
+                screen.Check(Strings.BACKGROUND_SYNC_ENABLED, view.BGSyncEnabled, v => view.BGSyncEnabled = v);
             if (view.IsBGSyncIntervalEnabled)
                 screen.Ask(Strings.BACKGROUND_SYNC_INTERVAL, view.BGSyncInterval.ToString(), v => view.BGSyncInterval = int.Parse(v));
             screen.Ask(Strings.CHANGELOG_CLEANUP_INTERVAL, view.ChangeLogCleanUpInterval.ToString(), v => view.ChangeLogCleanUpInterval = int.Parse(v));
             if (view.IsConnectionModeAutoOnlineOfflineEnabled)
-                Check(screen, Strings.CONNECTION_MODE_AUTO_ONLINE_OFFLINE, view.IsConnectionModeAutoOnlineOfflineSet, v =>
+                screen.Check(Strings.CONNECTION_MODE_AUTO_ONLINE_OFFLINE, view.IsConnectionModeAutoOnlineOfflineSet, v =>
                 {
                     view.IsConnectionModeAutoOnlineOfflineSet = v;
                     view.AutoOnlineOfflineCommand.Execute(null);
@@ -108,7 +97,7 @@ namespace ConsoleHost
         /// </summary>
         static void Show(BarcodeConfigurationViewModel view, Screen screen)
         {
-            Lines(screen, view.LabelText);
+            screen.Lines(view.LabelText);
             if (view.IsBarcodeTextboxReadonly)
                 screen.Line(Strings.SETTINGS_BARCODE_CONFIG_SCANNED_BARCODE + " " + view.BarcodeText);
             else
@@ -127,7 +116,7 @@ namespace ConsoleHost
 
         static void Show(OpenSourceLicenseViewModel view, Screen screen)
         {
-            Lines(screen, view.Licences);
+            screen.Lines(view.Licences);
         }
 
         static void Show(AboutThisPageViewModel view, Screen screen)
@@ -145,7 +134,7 @@ namespace ConsoleHost
             screen.Line(Strings.ATTENTION_PRE);
             screen.Line(Strings.ATTENTION_QUESTION);
             screen.Line(Strings.ATTENTION_MEDIUM);
-            Check(screen, Strings.ATTENTION_DO_NOT_SHOW_AGAIN, view.IsChecked, v => view.IsChecked = v);
+            screen.Check(Strings.ATTENTION_DO_NOT_SHOW_AGAIN, view.IsChecked, v => view.IsChecked = v);
         }
 
         static void Show(HelpView view, Screen screen)

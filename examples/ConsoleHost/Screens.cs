@@ -44,6 +44,19 @@ namespace ConsoleHost
             Rows.Add(new Row { Text = text, Action = action });
         }
 
+        /// <summary>Each line of a text (its end trimmed) as a line of the screen.</summary>
+        public void Lines(string text)
+        {
+            foreach (var line in (text ?? "").TrimEnd().Split('\n'))
+                Line(line.TrimEnd('\r'));
+        }
+
+        /// <summary>A check box: "[x] label" when value is on; tapped, it hands set the other value.</summary>
+        public void Check(string label, bool value, Action<bool> set)
+        {
+            Entry("[" + (value ? "x" : " ") + "] " + label, () => set(!value));
+        }
+
         /// <summary>An entry that shows a value and, tapped, asks for a new one on the next line.</summary>
         public void Ask(string label, string value, Action<string> set)
         {

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -61,11 +60,8 @@ namespace ErpServer
             lock (StateLock)
             {
                 var table = Table.Load(DataFile(file));
-                var lines = File.ReadAllLines(DataFile(file)).Where(l => l.StartsWith("#")).ToList();
-                lines.Add(string.Join("\t", table.Head));
-                foreach (var row in table.Rows.Where(r => !Same(Get(r, "User"), Get(user, "User")) || !replaced(r)).Concat(added))
-                    lines.Add(string.Join("\t", table.Head.Select(c => Get(row, c))));
-                File.WriteAllLines(DataFile(file), lines);
+                table.Rows = table.Rows.Where(r => !Same(Get(r, "User"), Get(user, "User")) || !replaced(r)).Concat(added).ToList();
+                Save(table);
             }
         }
 
