@@ -353,7 +353,8 @@ namespace AldeLin
         /// <summary>
         /// Each card is looked up once. The server card is read from the downloaded data only when
         /// the card has a server key, so a card never uploaded stays NotLoaded; Loaded without a
-        /// card means the downloaded data does not hold it.
+        /// card means the downloaded data does not hold it. A synchronized deletion (its sync clears
+        /// its key) means the server has deleted the card.
         /// </summary>
         private static LoadedCards LoadServerCard(IDatabaseManager notActiveLiveDbManager, Dictionary<UnifiedCardId, LoadedCards> cards, ChangeLogItem changeLogItem, UnifiedCardId uniCardId)
         {
@@ -361,7 +362,9 @@ namespace AldeLin
             if (!cards.TryGetValue(uniCardId, out loadedCards))
                 cards[uniCardId] = loadedCards = new LoadedCards();
 
-            if (loadedCards.ServerCardState == ServerCardState.NotLoaded && !string.IsNullOrEmpty(changeLogItem.CardKey))
+            if (changeLogItem.Type == CLType.Deletion && changeLogItem.IsStatusSynchronized)
+                loadedCards.ServerCardState = ServerCardState.Deleted;
+            else if (loadedCards.ServerCardState == ServerCardState.NotLoaded && !string.IsNullOrEmpty(changeLogItem.CardKey))
             {
                 loadedCards.ServerCard = LoadCardByCardId(changeLogItem, true, notActiveLiveDbManager);
                 loadedCards.ServerCardState = ServerCardState.Loaded;

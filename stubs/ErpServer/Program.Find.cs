@@ -1,6 +1,7 @@
 // Stands in for the ERP server: what the list jobs that find records need of it. It keeps each user's sort key
 // (SaveUserKeySelection) and flow filters (SaveFlowFilter, InitializeConfiguration's _SaveFlowFilters) in the data
-// folder, returns them in the configuration, sorts ReadMultiple by the user's key and calculates FlowFields.
+// folder, returns them in the configuration, sorts an online page's ReadMultiple by the user's key and calculates
+// FlowFields.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -105,10 +106,16 @@ namespace ErpServer
             return new Filter(new[] { "UpDateFormat", "UpDateTimeFormat" }.Select(n => ((string)config.Element(ConfigNs + n) ?? "").Replace("S", "f")).Where(s => s != ""));
         }
 
-        /// <summary>A data page's records in the order of the user's key of the page (they come in Key order, which stays between equal ones).</summary>
+        static bool OfflinePage(Dictionary<string, string> page)
+        {
+            return new[] { "offline", "offlinecard" }.Contains(Get(page, "Page_Type").Replace("_", "").ToLowerInvariant());
+        }
+
+        /// <summary>A data page's records in the order of the user's key of the page (they come in Key order, which stays between equal ones);
+        /// an offline page's download keeps Key order, as the device sorts its offline lists itself.</summary>
         static IEnumerable<List<KeyValuePair<string, string>>> UserOrder(Dictionary<string, string> page, Dictionary<string, string> user, IEnumerable<List<KeyValuePair<string, string>>> records)
         {
-            var choice = page == null ? null : UserRows("userkeys.tsv", user).FirstOrDefault(r => Get(r, "PageNo") == Get(page, "Object_ID"));
+            var choice = page == null || OfflinePage(page) ? null : UserRows("userkeys.tsv", user).FirstOrDefault(r => Get(r, "PageNo") == Get(page, "Object_ID"));
             var fields = choice == null ? null : KeyFields(page, Get(choice, "KeyNo"));
             if (fields == null || fields.Contains(null))
                 return records;

@@ -420,7 +420,7 @@ namespace ErpServer
             var offlinePages = new XElement(ConfigNs + "OfflinePages");
             foreach (var page in Schema("AldeLinPage", (string)info.Element(ConfigNs + "ActQueryID")))
             {
-                if (!new[] { "offline", "offlinecard" }.Contains(Get(page, "Page_Type").Replace("_", "").ToLowerInvariant()))
+                if (!OfflinePage(page))
                     continue;
                 var table = TableOf(page);
                 offlinePages.Add(new XElement(ConfigNs + "OfflinePage",

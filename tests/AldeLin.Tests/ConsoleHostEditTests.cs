@@ -29,6 +29,19 @@ namespace AldeLin.Tests
         }
 
         [Fact]
+        public void AfterASynchronizedOfflineDeletionAndADataRefreshTheProfileGoesOnline()
+        {
+            using (var run = new DiagnosticsRun())
+            {
+                string output = run.Host(run.NewProfile().Concat(new[] {
+                    "1", "diag-pass", "2", "menu", "Go offline", "<Yes>", "Customers", "<Refresh>", "1", "<Delete>", "<Yes>", "back",   // delete C0001 offline
+                    "menu", "Synchronization", "<No>", "<Synchronize>", "<Yes>", "back", "menu", "Go online" }).ToArray());   // sync, refresh the data, go online
+                Assert.EndsWith("> Go online\n== Home\n   All\n[1] Items\n   (menu, back, key)\n", output);
+                Assert.DoesNotContain("C0001", run.LiveRows("Customer_List", "No"));
+            }
+        }
+
+        [Fact]
         public void OfflineChangesArePendingUntilSyncUploadsThemAndARefusedOneShowsItsError()
         {
             using (var run = new DiagnosticsRun())

@@ -41,6 +41,20 @@ namespace AldeLin.Tests
         }
 
         [Fact]
+        public void ANumberFilterFindsExactlyItsValuesOnlineAndOffline()
+        {
+            using (var run = new DiagnosticsRun())
+            {
+                string output = run.Host(Lines(run,
+                    "Items", "<Filter>", "3", "120.5", "ok",                               // Items, filter: Unit Price 120.5
+                    "menu", "Go offline", "<Yes>", "Customers", "<Filter>", "3", "42.1|0", "ok"));   // offline Customers: Balance 42.1 or 0
+                Assert.Contains("> ok\n== Home > Items\n[1] Front Wheel | 1100\n[2] <Add>", output);
+                Assert.Contains("ReadMultiple filters=[Unit_Price=120.5]", run.ServerLog);
+                Assert.Contains("> ok\n== Home > Customers (offline)\n[1] Beta GmbH | C0002\n[2] Epsilon Oy | C0005\n[3] <Add>", output);
+            }
+        }
+
+        [Fact]
         public void ASavedFilterIsReappliedFromItsListAfterANewLogin()
         {
             using (var run = new DiagnosticsRun())

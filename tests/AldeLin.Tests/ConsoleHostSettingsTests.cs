@@ -86,10 +86,11 @@ namespace AldeLin.Tests
         {
             using (var run = new DiagnosticsRun())
             {
-                string output = LoggedIn(run, new[] { "menu", "2", "4", "17", "menu", "3", "4", "key", "40", "13", "Items", "<Refresh>", "key", "40", "back", "back" }
-                    .Concat(LogOutAndIn).Concat(new[] { "Items", "<Refresh>", "key", "40" }).ToArray());
+                string output = LoggedIn(run, new[] { "menu", "2", "4", "17", "menu", "3", "4", "key", "40", "13", "Items", "<Refresh>", "key", "40", "key", "13", "back", "back" }
+                    .Concat(LogOutAndIn).Concat(new[] { "Items", "<Refresh>", "key", "40", "key", "13" }).ToArray());
                 Assert.Contains("[4] Down: 40\n", output);
-                Assert.Equal(2, Regex.Matches(output, @"Key code: 40\n== Home > Items > Item: Front Wheel\n").Count);
+                Assert.Equal(2, Regex.Matches(output, @"Key code: 40\n== Home > Items\n\[1\] Bicycle").Count);   // Down moves the focus
+                Assert.Equal(2, Regex.Matches(output, @"Key code: 13\n== Home > Items > Item: Front Wheel\n").Count);   // OK opens the focused row's card
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace AldeLin.Tests
@@ -28,6 +29,19 @@ namespace AldeLin.Tests
                 Assert.Contains("> 1\n== Login\n   Login configuration: Stand-in\n", output);
                 Assert.EndsWith("> <No>\n== Home (offline)\n   All\n[1] Customers\n   (menu, back, key)\n", output);
                 Assert.Contains("Page/Item_Card ReadMultiple filters=[No='1100']", run.ServerLog);
+            }
+        }
+
+        [Fact]
+        public void AnOfflineLoginIsCheckedAgainstThePasswordOfTheLastLoginThatSucceeded()
+        {
+            using (var run = new DiagnosticsRun())
+            {
+                run.Host(run.NewProfile().Concat(new[] { "1", "diag-pass", "2", "menu", "Go offline", "<Yes>", "back", "<Log out>" }).ToArray());
+                string output = run.Host("1", "wrong", "2", "1", "<No>", "<OK>",   // offline, a wrong password (no data refresh, remembered)
+                    "1", "diag-pass", "2", "back", "<Log out>", "1", "wrong", "2");   // the right one, then the wrong one again
+                Assert.Equal(new[] { "Offline data", "Error", "Home (offline)", "Error" },
+                    Regex.Matches(output, @"> (?:2|<No>)\n== (.*)\n").Cast<Match>().Select(m => m.Groups[1].Value));
             }
         }
     }

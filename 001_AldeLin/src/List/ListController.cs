@@ -185,7 +185,7 @@ namespace AldeLin.List
             _ParentFieldCaption = parentFieldCaption;
             Init(view, listItems, filter, filterHierarchyItem, onRelatedPage, null, listActionListener, progressView, readOnly, false);
             _View.SetTitle(GetTitle());
-            UpdateList(_Items, null, init: true, selectionChanged: false);
+            UpdateList(_Items);
         }
 
         public ListController(IListView view, IProgressView progressView, Page page, string tagName, int pageIndex,

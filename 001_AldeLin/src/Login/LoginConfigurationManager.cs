@@ -9,8 +9,8 @@ namespace AldeLin.Login
 {
     /// <summary>
     /// Keeps the named profiles in LoginConfigurations/LoginConfigurations.xml, each with the password
-    /// of its last login, which an offline login is checked against (the login screen shows it only
-    /// when it is to be saved). The profile that logged in last keeps its files in the shared current
+    /// of its last login that succeeded, which an offline login is checked against (the login screen
+    /// shows it only when it is to be saved). The profile that logged in last keeps its files in the shared current
     /// folder, every other one in LoginConfigurations/&lt;name&gt;; Backup and Restore swap them.
     /// </summary>
     public class LoginConfigurationManager
@@ -86,12 +86,18 @@ namespace AldeLin.Login
         }
 
         /// <summary>
-        /// Only a stored profile is updated; e.g. the built-in demo profile stays unstored.
+        /// Only a stored profile is updated; e.g. the built-in demo profile stays unstored. A login
+        /// that failed (its session is not initialized) keeps the password of the last one that succeeded.
         /// </summary>
         public void Update(LoginConfiguration config, string queryId, string name)
         {
-            if (Find(name) != null)
-                Add(config, queryId, name, false);
+            LoginConfiguration stored = Find(name);
+            if (stored == null)
+                return;
+            SessionManager session = SessionManager.Instance;
+            if (session != null && session.LoginConfiguration == config && !session.Initialized)
+                config = new LoginConfiguration(config) { Password = stored.Password };
+            Add(config, queryId, name, false);
         }
 
         public void Remove(string name)

@@ -844,6 +844,10 @@ namespace AldeLin.Settings
             {
                 SessionManager.Instance.SettingsByLogin.SaveSetting("PlaySoundOnModification", _View.PlaySoundOnModificationEnabled);
             }
+            if (_View.UseYourLocationEnabled != _OriUseYourLocationEnabled)
+            {
+                SessionManager.Instance.SettingsByLogin.SaveSetting("UseYourLocation", _View.UseYourLocationEnabled);
+            }
             if (_View.ChangeLogCleanUpInterval != _OriChangeLogCleanUpInterval)
             {
                 SessionManager.Instance.SettingsByLogin.SaveSetting("ChangeLogCleanUpInterval", _View.ChangeLogCleanUpInterval);

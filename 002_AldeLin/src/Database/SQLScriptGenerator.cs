@@ -706,7 +706,7 @@ namespace AldeLin.Database
 		{
 			// Only Contains searches ignore case; other filter types keep SQLite's default
 			// case-sensitive comparison.
-			if (filterSearchType == FilterSearchType.AnyMatch)
+			if (filterSearchType == FilterSearchType.Contains)
 			{
 				sql.Append(" COLLATE NOCASE");
 			}

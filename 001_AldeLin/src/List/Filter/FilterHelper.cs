@@ -76,7 +76,7 @@ namespace AldeLin.List.Filter
                     new FilterCriteria(
                         field,
                         FieldValueFactory.Create(field),
-                        field.HasSearchType ? FilterSearchType.Equal : FilterSearchType.AnyMatch),
+                        field.HasSearchType ? FilterSearchType.Equal : FilterSearchType.Contains),
                     isBarcodingEnabled,
                     barcodeFieldInfos));
             }
