@@ -1,6 +1,6 @@
 // The console host's stand-ins for the devices a phone has and a console lacks: a picture gallery (a picture file whose
 // path the user types), a signature pad (a typed name drawn as the signature), the phone's contacts (a contact the user
-// types; an export saved as a vCard file), a ZPL label printer on the network (the label written to a file), a GPS
+// types; an export saved as a vCard file), ZPL label printers (network, Bluetooth: the label written to a file), a GPS
 // receiver (a typed position) and a keyboard-wedge barcode scanner (a typed barcode). Each says on the console what it did.
 using System;
 using System.Collections.Generic;
@@ -104,13 +104,15 @@ namespace ConsoleHost
         public void OnReShow() { }
     }
 
-    /// <summary>The phone's contacts: an imported contact is typed as "name; phone; email", an exported one saved as Contacts/&lt;name&gt;.vcf.</summary>
+    /// <summary>The phone's contacts: an imported contact is typed as "name; phone; email" (an empty line cancels), an exported one saved as Contacts/&lt;name&gt;.vcf.</summary>
     class ContactHelper : ContactImportExportHelperBase
     {
         protected override void ShowContactSelector(Action<ContactInfo> onContactSelected)
         {
             Program.Ask("Contact (name; phone; email)", line =>
             {
+                if (line == "")
+                    return;
                 var parts = line.Split(';').Select(p => p.Trim()).Concat(new[] { "", "" }).ToArray();
                 onContactSelected(new ContactInfo { Name = parts[0], PhoneNumber = parts[1], Email = parts[2] });
             });
@@ -144,12 +146,39 @@ namespace ConsoleHost
 
         public static List<KeyValuePair<Type, Func<bool>>> Printers()
         {
-            return new List<KeyValuePair<Type, Func<bool>>> { new KeyValuePair<Type, Func<bool>>(typeof(FilePrinter), () => true) };
+            return new List<KeyValuePair<Type, Func<bool>>>
+            {
+                new KeyValuePair<Type, Func<bool>>(typeof(FilePrinter), () => true),
+                new KeyValuePair<Type, Func<bool>>(typeof(BluetoothFilePrinter), () => true)
+            };
         }
 
         public override bool Connect(string ip, int port)
         {
             _File = Path.Combine(Devices.Folder("Printed"), ip + "_" + port + ".zpl");
+            return true;
+        }
+
+        public override void Print(string zplString)
+        {
+            File.AppendAllText(_File, zplString);
+            Console.WriteLine("(printer) label printed in " + _File);
+        }
+    }
+
+    /// <summary>A Bluetooth ZPL label printer, the one device its search finds: each label it gets is added to Printed/&lt;address without colons&gt;.zpl.</summary>
+    class BluetoothFilePrinter : PrinterBluetoothBase
+    {
+        string _File;
+
+        public override List<BluetoothDevice> BluetoothDevices
+        {
+            get { return new List<BluetoothDevice> { new BluetoothDevice { Address = "00:11:22:33:44:55", FriendlyName = "ZPL printer" } }; }
+        }
+
+        public override bool Connect(string macAddress)
+        {
+            _File = Path.Combine(Devices.Folder("Printed"), GetMacAddressWithoutFormat(macAddress) + ".zpl");
             return true;
         }
 

@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using AldeLin;
 using AldeLin.Barcode;
@@ -100,23 +101,31 @@ namespace ConsoleHost
         }
     }
 
-    /// <summary>File dialogs on a console: the next typed line is the file's path.</summary>
+    /// <summary>File dialogs on a console: the typed path of an existing file (open) or of a file in an existing folder (save), else asked again; an empty line cancels.</summary>
     class Files : IFileOpenSave
     {
         public bool IsDialogVisible { get; private set; }
 
-        void Ask(string prompt, Action<string> selected)
+        void Ask(string prompt, Func<string, bool> valid, Action<string> selected)
         {
             IsDialogVisible = true;
             Program.Ask(prompt, path =>
             {
+                if (path != "" && !valid(Path.GetFullPath(path)))
+                {
+                    Ask(prompt, valid, selected);
+                    return;
+                }
                 IsDialogVisible = false;
-                selected(path);
+                if (path != "")
+                    selected(Path.GetFullPath(path));
             });
         }
 
-        public void Open(Action<string> fileSelectedDel, OpenFileType fileType) { Ask("File to open", fileSelectedDel); }
-        public void Save(string base64content, string defaultFileName) { Ask("Save " + defaultFileName + " as", path => System.IO.File.WriteAllBytes(path, Convert.FromBase64String(base64content))); }
-        public void SaveFile(string filePath, string defaultFileName) { Ask("Save " + defaultFileName + " as", path => MNPlatform.Inst.SystemFileHelper.CopyFile(filePath, path)); }
+        static bool InFolder(string path) { return Directory.Exists(Path.GetDirectoryName(path)) && !Directory.Exists(path); }
+
+        public void Open(Action<string> fileSelectedDel, OpenFileType fileType) { Ask("File to open", File.Exists, fileSelectedDel); }
+        public void Save(string base64content, string defaultFileName) { Ask("Save " + defaultFileName + " as", InFolder, path => File.WriteAllBytes(path, Convert.FromBase64String(base64content))); }
+        public void SaveFile(string filePath, string defaultFileName) { Ask("Save " + defaultFileName + " as", InFolder, path => MNPlatform.Inst.SystemFileHelper.CopyFile(filePath, path)); }
     }
 }

@@ -12,6 +12,7 @@ namespace AldeLin.Tests
         static readonly string[] Card = { "1", "diag-pass", "2", "menu", "Go offline", "<Yes>" };
         static readonly string[] Alpha = { "Customers", "<Refresh>", "Alpha Ltd. | C0001" };
         static readonly string[] Sync = { "menu", "Synchronization", "<No>", "<Synchronize>", "<No>" };
+        const string Label = "^XA\n^FO40,40^A0N,40,40^FDAlpha Ltd.^FS\n^FO40,100^A0N,30,30^FDCity: Springfield^FS\n^FO40,150^BCN,80,Y,N,N^FDC0001^FS\n^XZ\n";
 
         static string Offline(DiagnosticsRun run, params string[] lines)
         {
@@ -85,8 +86,18 @@ namespace AldeLin.Tests
             {
                 Offline(run, new[] { "menu", "Settings", "Printer configuration", "<Add printer>", "1", "Shelf", "( ) Network", "4", "127.0.0.1", "<Save>", "<Close>", "<OK>" }
                     .Concat(Alpha).Concat(new[] { "<Print label>" }).ToArray());
-                Assert.Equal("^XA\n^FO40,40^A0N,40,40^FDAlpha Ltd.^FS\n^FO40,100^A0N,30,30^FDCity: Springfield^FS\n^FO40,150^BCN,80,Y,N,N^FDC0001^FS\n^XZ\n",
-                    File.ReadAllText(Path.Combine(run.DataHome, "AldeLin", "Printed", "127.0.0.1_9100.zpl")));
+                Assert.Equal(Label, File.ReadAllText(Path.Combine(run.DataHome, "AldeLin", "Printed", "127.0.0.1_9100.zpl")));
+            }
+        }
+
+        [Fact]
+        public void LabelPrintedOnTheBluetoothPrinterFoundBySearchHoldsTheCardsValues()
+        {
+            using (var run = new DiagnosticsRun())
+            {
+                Offline(run, new[] { "menu", "Settings", "Printer configuration", "<Add printer>", "1", "Belt", "Search", "( ) ZPL printer 00:11:22:33:44:55", "<Save>", "<Close>", "<OK>" }
+                    .Concat(Alpha).Concat(new[] { "<Print label>" }).ToArray());
+                Assert.Equal(Label, File.ReadAllText(Path.Combine(run.DataHome, "AldeLin", "Printed", "001122334455.zpl")));
             }
         }
 
