@@ -161,8 +161,14 @@ namespace ConsoleHost
 
         public override void Print(string zplString)
         {
-            File.AppendAllText(_File, zplString);
-            Console.WriteLine("(printer) label printed in " + _File);
+            Append(_File, zplString);
+        }
+
+        /// <summary>Adds a label to a printer's file and says so.</summary>
+        internal static void Append(string file, string zplString)
+        {
+            File.AppendAllText(file, zplString);
+            Console.WriteLine("(printer) label printed in " + file);
         }
     }
 
@@ -184,8 +190,7 @@ namespace ConsoleHost
 
         public override void Print(string zplString)
         {
-            File.AppendAllText(_File, zplString);
-            Console.WriteLine("(printer) label printed in " + _File);
+            FilePrinter.Append(_File, zplString);
         }
     }
 

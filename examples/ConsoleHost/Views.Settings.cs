@@ -109,16 +109,17 @@ namespace ConsoleHost
         void Ask(string prompt, Func<string, bool> valid, Action<string> selected)
         {
             IsDialogVisible = true;
-            Program.Ask(prompt, path =>
+            Program.Ask(prompt, typed =>
             {
-                if (path != "" && !valid(Path.GetFullPath(path)))
+                string path = typed == "" ? null : Path.GetFullPath(typed);
+                if (path != null && !valid(path))
                 {
                     Ask(prompt, valid, selected);
                     return;
                 }
                 IsDialogVisible = false;
-                if (path != "")
-                    selected(Path.GetFullPath(path));
+                if (path != null)
+                    selected(path);
             });
         }
 
