@@ -209,6 +209,7 @@ namespace AldeLin
 				var oldId = CreateOfflineFileId(card.Page, field, card.OfflineCardId);
 
 				fileInfo.Name = newName;
+				fileInfo.OriName = offlineFileInfo.OriName;
 				fileInfo.Id = fileId;
 				var size = MNPlatform.Inst.SystemFileHelper.GetFileSize(newPath);
 				// The local file size is stored as a string to match the server size strings used
