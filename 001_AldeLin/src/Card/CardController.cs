@@ -3947,14 +3947,14 @@ namespace AldeLin.Card
                 if (item.Field.IsDecimal)
                 {
                     DecimalFieldValue oldDecimalValue = (DecimalFieldValue)item.ValueModified;
-                    double? oldDecimalReal = oldDecimalValue.RealObject;
+                    double? oldDecimalReal = oldDecimalValue.RealObject ?? 0;
                     oldDecimalReal += incrementDecrement;
                     newValue = new DecimalFieldValue(oldDecimalReal).GetReal();
                 }
                 else if (item.Field.IsInteger)
                 {
                     IntegerFieldValue oldIntegerValue = (IntegerFieldValue)item.ValueModified;
-                    int? oldIntegerReal = oldIntegerValue.RealObject;
+                    int? oldIntegerReal = oldIntegerValue.RealObject ?? 0;
                     // Integer fields round the step. Example: an increment of 0.4 rounds to 0, so
                     // the value does not change.
                     oldIntegerReal += (int)Math.Round(incrementDecrement);
@@ -3962,7 +3962,7 @@ namespace AldeLin.Card
                 }
                 else
                 {
-                    newValue = (int.Parse(item.ValueModified.GetReal()) + incrementDecrement).ToString();
+                    newValue = (int.Parse(oldValue) + incrementDecrement).ToString();
                 }
             }
             catch (FormatException)
@@ -4197,7 +4197,7 @@ namespace AldeLin.Card
                 return;
             }
 
-            if (IsCardItemBarcodeableAndEditable(_PresentedCardItems[index]))
+            if (index >= 0 && IsCardItemBarcodeableAndEditable(_PresentedCardItems[index]))
             {
                 if (_CurrentBarcodeFocusFieldIndex != -1)
                 {
