@@ -191,8 +191,7 @@ namespace AldeLin.Card
         {
             List<CardItem> items = new List<CardItem>();
             // The last-modified field gets no item, so item positions may not match field indexes
-            // when it sits before other fields; the filter and number-series lookups below index
-            // by field.Index.
+            // when it sits before other fields; items are looked up by field name.
             foreach (Field f in page.Fields)
                 if (!page.IsLastModifiedField(f))
                 {
@@ -206,7 +205,9 @@ namespace AldeLin.Card
             bool keyAlreadySet = false;
             foreach (FilterCriteria filter in filterCrits.Where(f => f.SearchType == FilterSearchType.Equal))
             {
-                var item = items[filter.Field.Index];
+                var item = items.FirstOrDefault(i => i.Field.Name == filter.Field.Name);
+                if (item == null)
+                    continue;
                 // Filters holding an operator expression are not one concrete value, so they
                 // cannot preset a field.
                 if (!filter.FieldValue.ContainsOperator)
@@ -311,7 +312,7 @@ namespace AldeLin.Card
             // Prefix and suffix are kept, so "SO-00041-A" becomes "SO-00042-A".
             var result = prefix + newNoString + suffix;
 
-            var item = items[field.Index];
+            var item = items.First(i => i.Field.Name == field.Name);
             if (item.SetTextReal(result))
             {
                 item.ModificationType = CardItemModificationType.Manually;
