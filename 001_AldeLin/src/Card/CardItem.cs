@@ -421,7 +421,8 @@ namespace AldeLin.Card
         /// <param name="relatedValue">the code for that value</param>
         private void StoreRelatedVisibleValue(IFieldValue realValue, IFieldValue relatedValue)
         {
-            if (relatedValue != null)
+            // A lookup that finds no row hands back the value itself, which is not cached.
+            if (relatedValue != null && !ReferenceEquals(relatedValue, realValue))
             {
                 _RelatedVisibleValue[realValue.GetReal()] = relatedValue.GetVisible(false, Field.IsFilter);
             }
