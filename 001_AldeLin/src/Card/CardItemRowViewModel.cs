@@ -152,7 +152,7 @@ namespace AldeLin.Card
             // The scroll text is created once and changed in place by Update, so the binding to
             // Value keeps the same object.
             this._Value = new ScrollTextViewModel() { Text = row.VisibleValue, IsTextCenter = false };
-            this.ExtraActions = new ObservableCollection<ExtraActionItem>();
+            this.ExtraActions = new ObservableCollection<ExtraActionItem>(row.ExtraActions);
         }
 
         public void UpdateCurrentImage()
