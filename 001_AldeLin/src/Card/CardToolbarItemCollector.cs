@@ -131,7 +131,8 @@ namespace AldeLin.Card
                 // shown.
                 if (!addedGroupItemsThatCanBeDisplayedOnOwnInMenu)
                 {
-                    if (!list.Any(item => item.Id.StartsWith(MENU_ID_PREFIX_FUNCTION)))
+                    if (!list.Any(item => item.Id.StartsWith(MENU_ID_PREFIX_FUNCTION)
+                        || (item is MNMenuItemGroup && ((MNMenuItemGroup)item).Items.Any(sub => sub.Id.StartsWith(MENU_ID_PREFIX_FUNCTION)))))
                     {
                         list.Add(new MNMenuItem(MENU_ID_CREATE_REPORT, Strings.MENU_CREATE_REPORT, ResourceHelper.CreateImageId("ea_pdf")));
                     }
