@@ -181,6 +181,13 @@ namespace AldeLin.Card
 				}
 			}
 
+			// Drop the old rows pushed past the end by the inserts
+			while (Items.Count > newRows.Count)
+			{
+				Items.RemoveAt(Items.Count - 1);
+				updated = true;
+			}
+
 			// Items is raised only on insert or removal; in-place updates rely on the row view
 			// models' own notifications.
 			if (updated)
