@@ -250,7 +250,7 @@ namespace AldeLin.Card.FieldValues
                 return new DateOrTimeRealObjectInfo<DateTime?>(DateTime.MinValue);
             }
 
-            return new DateOrTimeRealObjectInfo<DateTime?>(DateTime.ParseExact(editableValue, DateOrTimeRealObjectHelper.ShortDatePattern, CultureInfo.CurrentCulture));
+            return new DateOrTimeRealObjectInfo<DateTime?>(DateTime.ParseExact(editableValue, DateOrTimeRealObjectHelper.ShortDatePattern, CultureInfo.InvariantCulture));
         }
 
         /// <summary>

@@ -213,7 +213,7 @@ namespace AldeLin.Card.FieldValues
 
             realValue = ExtendRealValue(realValue);
 
-            var dateTime = DateTime.ParseExact(realValue, NAV_FORMAT, (IFormatProvider)null);
+            var dateTime = DateTime.ParseExact(realValue, NAV_FORMAT, CultureInfo.InvariantCulture);
             if (dateTime.Kind == DateTimeKind.Unspecified)
             {
                 dateTime = DateTime.SpecifyKind(dateTime, DateTimeKind.Utc);
@@ -237,7 +237,7 @@ namespace AldeLin.Card.FieldValues
             }
             // Editable text is in local time with the culture's short date pattern plus " HH:mm",
             // and is converted to UTC.
-            return new DateOrTimeRealObjectInfo<DateTime?>(DateTime.ParseExact(editableValue, DateOrTimeRealObjectHelper.ShortDatePattern + " HH:mm", CultureInfo.CurrentCulture).ToUniversalTime());
+            return new DateOrTimeRealObjectInfo<DateTime?>(DateTime.ParseExact(editableValue, DateOrTimeRealObjectHelper.ShortDatePattern + " HH:mm", CultureInfo.InvariantCulture).ToUniversalTime());
         }
 
         protected override DateOrTimeRealObjectInfo<DateTime?> ServerFilterToObject(string serverFilterValue)
