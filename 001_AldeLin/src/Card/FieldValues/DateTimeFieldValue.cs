@@ -251,6 +251,11 @@ namespace AldeLin.Card.FieldValues
                 return new DateOrTimeRealObjectInfo<DateTime?>(DateOrTimeRealObjectType.Now);
             }
 
+            if (serverFilterValue == FILTER_MIN_VALUE)
+            {
+                return new DateOrTimeRealObjectInfo<DateTime?>(DateTime.MinValue);
+            }
+
             var serverFilterFormat = GetServerFilterFormat();
             var dateTime = DateTime.ParseExact(serverFilterValue, serverFilterFormat, CultureInfo.InvariantCulture);
             if (dateTime.Kind == DateTimeKind.Unspecified)
