@@ -154,6 +154,10 @@ namespace AldeLin.Card.FieldValues
 
         protected override double? ServerFilterToObject(string serverFilterValue)
         {
+            if (!string.IsNullOrEmpty(UP_FILTER_SEPARATOR) && !string.IsNullOrEmpty(serverFilterValue))
+            {
+                serverFilterValue = serverFilterValue.Replace(UP_FILTER_SEPARATOR, __EnglishCulture.NumberFormat.NumberDecimalSeparator);
+            }
             return RealToObject(serverFilterValue);
         }
         protected override string ObjectToRealValue(double? realObject, bool returnNull)
