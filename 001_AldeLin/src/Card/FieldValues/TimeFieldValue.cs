@@ -115,8 +115,8 @@ namespace AldeLin.Card.FieldValues
                 }
                 else
                 {
-                    // Throws InvalidOperationException when a value-type object holds no ticks.
-                    return this.RealObject.RealObject.Value;
+                    // Gives null when a value-type object holds no ticks.
+                    return this.RealObject.RealObject;
                 }
             }
         }
