@@ -51,7 +51,7 @@ namespace AldeLin.Card
 
             // When the parent is already in the chain, the new item takes that item's parent, so
             // the parent card does not appear twice.
-            ChangeLogHierarchyItem hierarchyItem = new ChangeLogHierarchyItem { ParentHierarchy = existingHierarchyItem != null ? existingHierarchyItem.ParentHierarchy : null, PageName = parentCardId.PageName, UnifiedCardId = parentCardId };
+            ChangeLogHierarchyItem hierarchyItem = new ChangeLogHierarchyItem { ParentHierarchy = existingHierarchyItem != null ? existingHierarchyItem.ParentHierarchy : parentHierarchy, PageName = parentCardId.PageName, UnifiedCardId = parentCardId };
 
             // An offline parent can be loaded locally. An online parent must already be cached, so
             // a missing one throws.
