@@ -81,14 +81,14 @@ namespace AldeLin.Card
                 {
                     // A three-argument IndexOf searches only REPEAT.Length characters, so this
                     // matches only when the keyword directly follows the #.
-                    if (template.IndexOf(REPEAT, index + 1, REPEAT.Length) == index + 1)
+                    if (index + 1 + REPEAT.Length <= template.Length && template.IndexOf(REPEAT, index + 1, REPEAT.Length) == index + 1)
                     {
                         if (!Repeat(template, result, ref index, repeatIndexes, parentHierarchyItem))
                         {
                             result.Append(c);
                         }
                     }
-                    else if (template.IndexOf(TOTAL, index + 1, TOTAL.Length) == index + 1)
+                    else if (index + 1 + TOTAL.Length <= template.Length && template.IndexOf(TOTAL, index + 1, TOTAL.Length) == index + 1)
                     {
                         if (!Total(template, result, ref index, repeatIndexes, parentHierarchyItem))
                         {
@@ -280,6 +280,10 @@ namespace AldeLin.Card
                     if (i == fieldNameParts.Length - 1)
                     {
                         AddValue(result, storedList.Page, listItem, listItemField);
+                    }
+                    else if (!_StoredCards.ContainsKey(fieldFullName))
+                    {
+                        _StoredCards[fieldFullName] = new CardDownloader().Load(new CardLoadParam(storedList.Page, listItem.OfflineCardId)).Current.Card;
                     }
                 }
                 else if (cardItem.IsFlowFieldCard || cardItem.IsLookupCard)
@@ -623,9 +627,13 @@ namespace AldeLin.Card
                 double sum = 0;
                 foreach (ListItem item in listItems)
                 {
-                    // Each row must contain the field with a value. A missing field or a null
-                    // result throws instead of being skipped.
-                    sum += DecimalFieldValue.RealValueToDouble(item.GetFieldByName(fieldName1).Value).Value;
+                    // Rows without the field or without a value are skipped.
+                    ListItemField sumField = item.GetFieldByName(fieldName1);
+                    double? value = sumField == null ? null : DecimalFieldValue.RealValueToDouble(sumField.Value);
+                    if (value.HasValue)
+                    {
+                        sum += value.Value;
+                    }
                 }
                 result.Append(new DecimalFieldValue(sum).GetVisible(false, false));
             }
@@ -634,7 +642,12 @@ namespace AldeLin.Card
                 int sum = 0;
                 foreach (ListItem item in listItems)
                 {
-                    sum += IntegerFieldValue.RealValueToInteger(item.GetFieldByName(fieldName1).Value).Value;
+                    ListItemField sumField = item.GetFieldByName(fieldName1);
+                    int? value = sumField == null ? null : IntegerFieldValue.RealValueToInteger(sumField.Value);
+                    if (value.HasValue)
+                    {
+                        sum += value.Value;
+                    }
                 }
                 result.Append(new IntegerFieldValue(sum).GetVisible(false, false));
             }
