@@ -107,14 +107,14 @@ namespace AldeLin.Card
         }
     
         /// <summary>
-        /// Consistent with ==: online ids hash page name plus card id value plus key hash. Offline
-        /// ids skip the key, and a null CardId hashes like a value of 0.
+        /// Consistent with ==: online ids hash page name plus hash of the key without version. Offline
+        /// ids hash page name plus card id value, and a null CardId hashes like a value of 0.
         /// </summary>
         public override int GetHashCode()
         {
             return PageName.GetHashCode()
-                   + (CardId == null ? 0 : CardId.Value)
-                   + (IsOffline ? 0 : Key.GetHashCode());
+                   + (IsOffline ? (CardId == null ? 0 : CardId.Value) : 0)
+                   + (IsOffline ? 0 : Card.RemoveVersionFromKey(Key).GetHashCode());
         }
 
         /// <summary>
