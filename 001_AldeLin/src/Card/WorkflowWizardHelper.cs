@@ -595,7 +595,7 @@ namespace AldeLin.Card
             if (f_v != null && !withReadOnly)
                 return f_v.Visibility == WFFieldVisibility.Visible;
             
-            return (f_v.Visibility != WFFieldVisibility.Hidden);
+            return (f_v != null && f_v.Visibility != WFFieldVisibility.Hidden);
         }
 
         public bool IsFieldReadOnly(Field field)
