@@ -34,9 +34,9 @@ namespace AldeLin.Common.ViewModelController
 
         public override int GetHashCode()
         {
-            // The hash uses the raw key code, so two keys that Equals treats as the same, such as
-            // 'a' and 'A', hash differently and may not match as dictionary or set keys.
-            return (EventType.ToString() + KeyCode.ToString()).GetHashCode();
+            // The hash uses the upper-cased key code, so two keys that Equals treats as the same, such as
+            // 'a' and 'A', hash alike and match as dictionary or set keys.
+            return (EventType.ToString() + ((int)char.ToUpper((char)KeyCode)).ToString()).GetHashCode();
         }
     }
 }
