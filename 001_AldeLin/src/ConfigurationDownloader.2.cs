@@ -484,9 +484,8 @@ namespace AldeLin
 
         private static string GetDateTimeFilterString(bool isDecimal, DateTime currentOfflineSyncDate)
         {
-            // Decimal fields take milliseconds, not ticks. There are 10000 ticks in a millisecond,
-            // so 20000 ticks give "2".
-            string endFilterValue = isDecimal ? (currentOfflineSyncDate.Ticks / TimeSpan.TicksPerMillisecond).ToString() : DateTimeFieldValue.DateToServerFilter(currentOfflineSyncDate);
+            // Decimal fields take the date as ticks.
+            string endFilterValue = isDecimal ? currentOfflineSyncDate.Ticks.ToString() : DateTimeFieldValue.DateToServerFilter(currentOfflineSyncDate);
             return endFilterValue;
         }
 
