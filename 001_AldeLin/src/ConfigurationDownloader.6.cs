@@ -98,8 +98,8 @@ namespace AldeLin
 
                     bool syncGroupSuccessful = false;
                     bool syncGroupCorrupted = false;
-                    // isFirst is never changed here, so this check depends only on IsUploadNeeded.
-                    if (!changeLogItem.IsUploadNeeded && isFirst)
+                    // isFirst is never changed here, so this check depends only on IsUploadNeeded and GroupId.
+                    if (!changeLogItem.IsUploadNeeded && isFirst && changeLogItem.GroupId != null)
                     {
                         // Check if synchronisation of a group was already checked and conflict was not detected
                         if (!synchronizedGroupIds.TryGetValue(changeLogItem.GroupId.Value, out syncGroupSuccessful))
@@ -114,14 +114,15 @@ namespace AldeLin
 
                             // The group counts as synced only if each of its pending uploads is
                             // either synchronized and then downloaded again or deleted on the
-                            // server, or dismissed. The cards lookup throws if a card for that
-                            // entry has not been loaded yet.
+                            // server, or dismissed. An entry whose card has not been loaded yet
+                            // is not counted as deleted.
                             if (thisGroupNotSynchedChangeLogItems.Count() > 0 &&
                                 thisGroupNotSynchedChangeLogItems.All(
                                     changeLog =>
                                     changeLog.IsStatusSynchronized &&
                                     (synchedChangeDownloadedChangedLogIds.ContainsKey(changeLog.Id) ||
-                                     cards[new UnifiedCardId(changeLog)].ServerCardState == ServerCardState.Deleted) ||
+                                     (cards.ContainsKey(new UnifiedCardId(changeLog)) &&
+                                      cards[new UnifiedCardId(changeLog)].ServerCardState == ServerCardState.Deleted)) ||
                                     changeLog.IsStatusDismissed))
                             {
                                 //replay locally all local changes
@@ -241,7 +242,7 @@ namespace AldeLin
 
                         // syncGroupSuccessful is false here unless the group check above found the
                         // group synced.
-                        if (!changeLogItem.IsUploadNeeded && syncGroupSuccessful != false)
+                        if (!changeLogItem.IsUploadNeeded && syncGroupSuccessful == false)
                         {
                             // The entry is kept only when it has no group or its group is not
                             // recorded as synced.
