@@ -39,8 +39,8 @@ namespace AldeLin.Controls.CheckList
             _HandleKeys = handleKeys;
             _IsSort = isSort;
 
-            // Focus starts on the first checked item. If no item is checked, the index stays null
-            // and SetInitialFocus falls back to row 0.
+            // Focus starts on the first checked item. If no item is checked, the index is left null
+            // here and SetInitialFocus falls back to row 0.
             if (_HandleKeys && items.Count > 0)
             {
                 //focus the first checked element
@@ -72,7 +72,10 @@ namespace AldeLin.Controls.CheckList
                 if (_FocusedRowIndex != null)
                     CheckListView.SetRowFocus(_FocusedRowIndex.Value);
                 else
+                {
+                    _FocusedRowIndex = 0;
                     CheckListView.SetRowFocus(0);
+                }
             }
         }
 
