@@ -22,7 +22,7 @@ namespace AldeLin.Controls.ScrollText
                 // Texts over 200 characters are cut at the first space from position 200, if it is
                 // no later than 240; otherwise they are cut at 200. Then "..." is appended. A
                 // space at 230 keeps 230 characters.
-                if (_Text.Length > MAX_SCROLLABLE_LENGHT)
+                if (_Text != null && _Text.Length > MAX_SCROLLABLE_LENGHT)
                 {
                     int firstIndex = _Text.IndexOf(' ', MAX_SCROLLABLE_LENGHT);
                     if (firstIndex < 0 || firstIndex > MAX_SCROLLABLE_LENGHT * 1.2)
