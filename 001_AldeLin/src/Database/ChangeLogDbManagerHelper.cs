@@ -131,7 +131,7 @@ namespace AldeLin.Database
 
         /// <summary>
         /// Records adding or deleting an attachment and returns the new entry id. Index 0 holds the
-        /// attachment field, but the modifications also start at 0, so two values share index 0.
+        /// attachment field, and the modifications start at 1.
         /// </summary>
         public int HandleBlob(Model.Configuration.Page page, Field field, string caption, OfflineCardId cardId,
             ChangeLogHierarchyItem hierarchyItem, bool delete, DateTime creationTime, bool uploadNeeded, string key,
@@ -156,7 +156,7 @@ namespace AldeLin.Database
             {
                 ChangeLogModifiedValue mv = modifications[i];
                 _ChangeLogDbManager.InsertModifiedValue(changeLogItemId, mv.FieldName, mv.FieldCaption,
-                    mv.OriginalValue, mv.OriginalVisibleValue, mv.NewValue, mv.NewVisibleValue, i, mv.IsUploadNeeded);
+                    mv.OriginalValue, mv.OriginalVisibleValue, mv.NewValue, mv.NewVisibleValue, i + 1, mv.IsUploadNeeded);
             }
 
             return changeLogItemId;
