@@ -413,6 +413,8 @@ namespace AldeLin.Database
                     case ExpressionPartType.Value:
                         // Each value takes a new parameter id from lastColIdIndices, so a field
                         // used twice, as in "A|B", gets two different ids.
+                        if (IsNextExpPartNotEqualOperator(filter.FieldValue.ExpressionProcessed, expPart))
+                            sql.Append(" (");
                         sql.AppendFormat(" {0}", GetColumnId(filter.Field.Name, lastColIdIndices));
                         if (lastPartWasEqualOp)
                         {
@@ -422,11 +424,11 @@ namespace AldeLin.Database
                             if (filter.Field.Type == FieldType.Code || filter.Field.Type == FieldType.Option)
                                 AppendEqualOperatorNoCaseString(sql, filter.SearchType);
                         }
-                        // The NULL branch goes after the value so that "F <> ?" reads as "F <> ?
-                        // OR F IS NULL", and the flag is cleared so it is added only once.
+                        // The NULL branch goes after the value so that "F <> ?" reads as "(F <> ?
+                        // OR F IS NULL)", and the flag is cleared so it is added only once.
                         if (nullsAllowed)
                         {
-                            sql.AppendFormat(" OR {0} IS NULL", fieldName);
+                            sql.AppendFormat(" OR {0} IS NULL)", fieldName);
                             nullsAllowed = false;
                         }
                         break;
@@ -464,10 +466,12 @@ namespace AldeLin.Database
                         break;
 
                     case ExpressionPartType.Field:
+                        if (IsNextExpPartNotEqualOperator(filter.FieldValue.ExpressionProcessed, expPart))
+                            sql.Append(" (");
                         sql.AppendFormat(" {0}", fieldName);
                         if (nullsAllowed)
                         {
-                            sql.AppendFormat(" OR {0} IS NULL", fieldName);
+                            sql.AppendFormat(" OR {0} IS NULL)", fieldName);
                             nullsAllowed = false;
                         }
                         break;
