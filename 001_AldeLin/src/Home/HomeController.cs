@@ -552,6 +552,11 @@ namespace AldeLin.Home
         /// </summary>
         public void MoveRowFocus(bool up)
         {
+            if (this._Groups.Count == 0)
+            {
+                return;
+            }
+
             // A group with exactly one item always counts as at its last row.
             bool lastRow = this._FocusedRowIndex == this._Groups[this._FocusedGroupIndex].Count - 1 ||
                 this._Groups[this._FocusedGroupIndex].Count - 1 == 0;

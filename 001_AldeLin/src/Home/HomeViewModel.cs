@@ -235,7 +235,7 @@ namespace AldeLin.Home
                 Trace.LogDebug("The focused page position is not valid");
                 groupIndex = 0;
                 index = 0;
-                if (this._Groups[groupIndex].Count == 0)
+                if (this._Groups.Count == 0 || this._Groups[groupIndex].Count == 0)
                 {
                     return;
                 }
