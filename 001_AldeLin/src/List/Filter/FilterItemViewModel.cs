@@ -46,6 +46,7 @@ namespace AldeLin.List.Filter
             Action<FilterItem> textFieldClicked, string barcodeImageId)
         {
             _ProgressView = progressView;
+            _IsEnabled = isEnabled;
             FilterItem = filterItem;
             SelectSearchTypeCommand = new RelayCommand(OnSelectSearchTypeCommand);
             PopUpCommand = new RelayCommand(OnPopUpCommand);
@@ -345,14 +346,21 @@ namespace AldeLin.List.Filter
         {
             if (this.FilterCriteria != null && this.FilterCriteria.Contains(text))
             {
-                // The index is taken before the first match is removed; the cursor moves back only
-                // when it lay after that match. Replace removes every occurrence, yet the shift
-                // accounts for one text length.
-                int index = this.FilterCriteria.IndexOf(text);
-                FilterCriteria = this.FilterCriteria.Replace(text, "");
-                if (this.SelectionStart > index)
+                // Replace removes every occurrence; the cursor moves back by the part of each
+                // removed match that lay before it.
+                string original = this.FilterCriteria;
+                int selectionStart = this.SelectionStart;
+                FilterCriteria = original.Replace(text, "");
+                int removed = 0;
+                int index = original.IndexOf(text, StringComparison.Ordinal);
+                while (index >= 0 && index < selectionStart)
                 {
-                    this.SelectionStart -= text.Length;
+                    removed += Math.Min(text.Length, selectionStart - index);
+                    index = original.IndexOf(text, index + text.Length, StringComparison.Ordinal);
+                }
+                if (removed > 0)
+                {
+                    this.SelectionStart = selectionStart - removed;
                 } 
             }
         }
