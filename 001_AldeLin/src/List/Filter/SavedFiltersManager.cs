@@ -16,10 +16,10 @@ namespace AldeLin.List.Filter
     public class SavedFiltersManager
     {
         /// <summary>
-        /// This flag is static, so it is shared by this class and every subclass. Constructing a
-        /// LastUsedFilterOptionManager sets it to false for all managers from then on.
+        /// Each manager instance has its own copy of this flag. A LastUsedFilterOptionManager sets
+        /// it to false for itself only.
         /// </summary>
-        static protected bool _ForceReplaceOwnFilter = true;
+        protected bool _ForceReplaceOwnFilter = true;
 
         public SavedFiltersManager () : 
             this ("SavedFiltersConfiguredBy", "_MN_SavedFilters.xml")
@@ -260,7 +260,7 @@ namespace AldeLin.List.Filter
             Save ();
         }
 
-        private static void AddOwnFilter (List<SavedFilter> filterItems)
+        private void AddOwnFilter (List<SavedFilter> filterItems)
         {
             Page currentPage = null;
             foreach (var filterItem in filterItems) {
