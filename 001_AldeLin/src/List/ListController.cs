@@ -207,7 +207,7 @@ namespace AldeLin.List
             }
             else
             {
-                extListItems = new List<ListItem>(listItems);
+                extListItems = listItems != null ? new List<ListItem>(listItems) : null;
             }
 
             // Init runs before the selection fields are set. It must not read _SelectedValue or
@@ -485,9 +485,9 @@ namespace AldeLin.List
                 UpdateList(extListItems, selectedIndex, init: _InitialRefresh, selectionChanged: selectionChanged);
                 if (selectedIndex.HasValue)
                 {
-                    // Index 0 is treated as the empty entry and stores an empty value. Any other
-                    // index reads the selected value from the configured field of that row.
-                    if (selectedIndex.Value == 0)
+                    // The empty entry stores an empty value. Any other row gives the selected
+                    // value from its configured field.
+                    if (extListItems[selectedIndex.Value] is EmptyListItem)
                     {
                         _SelectedValue = string.Empty;
                     }
