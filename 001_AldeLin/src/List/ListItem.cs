@@ -206,12 +206,16 @@ namespace AldeLin.List
         }
 
         /// <summary>
-        /// GetKeys returns a new list each time, so this hash is based on list identity and differs
-        /// between calls for the same item.
+        /// Items with an offline id hash on that id; otherwise the hash is built from the key values in order.
         /// </summary>
         public override int GetHashCode()
         {
-            return ((OfflineCardId != null ? OfflineCardId.Value : 0) + GetKeys().GetHashCode());
+            if (OfflineCardId != null)
+                return OfflineCardId.Value;
+            int hash = 0;
+            foreach (string key in GetKeys())
+                hash = unchecked(hash * 31 + (key != null ? key.GetHashCode() : 0));
+            return hash;
         }
 
         #endregion
