@@ -538,7 +538,11 @@ namespace AldeLin.ListAndCard.ActionProcessing
 
         public void ResetFilterToFilterBeforeBarcoding()
         {
-            // This clears the stored filter to null. It does not copy it into Filter.
+            // This copies the stored filter into Filter, when there is one, and then clears it to null.
+            if (this.FilterBeforeBarcoding != null)
+            {
+                this.Filter = this.FilterBeforeBarcoding;
+            }
             this.FilterBeforeBarcoding = null;
         }
 

@@ -1264,20 +1264,21 @@ namespace AldeLin.ListAndCard.ActionProcessing
                 }
             }
 
+            // Before removal the filter is reset to the barcode-time state when one exists, so the
+            // named fields are removed from that state too.
+            if (removedFieldNames.Count > 0 && parentPageInfo.FilterBeforeBarcoding != null)
+            {
+                parentPageInfo.ResetFilterToFilterBeforeBarcoding();
+            }
+
             foreach (string fieldNameToRemove in removedFieldNames)
             {
                 parentPageInfo.Filter.RemoveConfigured(fieldNameToRemove, false);
             }
 
-            // After removal the filter is reset to the barcode-time state when one exists. The
-            // list is marked changed, and it is recorded as refreshed so later steps skip it.
+            // The list is marked changed, and it is recorded as refreshed so later steps skip it.
             if (removedFieldNames.Count > 0)
             {
-                if (parentPageInfo.FilterBeforeBarcoding != null)
-                {
-                    parentPageInfo.ResetFilterToFilterBeforeBarcoding();
-                }
-
                 parentPageInfo.IsFilterChanged = true;
                 if(!IsStartedInConnectedOfflineMode)
                 {
