@@ -180,7 +180,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
         {
             var cardPageInfo = PageInfosManager.GetOpenedCard(currentIndex);
             _ProgressView.ProgressMessage = Strings.PLEASE_WAIT;
-            var callTypes = IsOnCloseFunctionCallNeeded(cardPageInfo, parameters.ByDelete);
+            var callTypes = IsOnCloseFunctionCallNeeded(cardPageInfo, parameters.ByDelete && currentIndex == parameters.Index);
             foreach (var ct in callTypes)
             {
                 if (ct == CloseCallType.CallJavaScript)
