@@ -1158,7 +1158,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
                 if (parentCardInfo is ListPageInfo)
                 {
                     ListPageInfo lpi = (ListPageInfo)parentCardInfo;
-                    if (lpi.Page.RelatedPage.Name == lpi.Page.Name)
+                    if (lpi.Page.RelatedPage.Name == cardPageInfo.Page.Name)
                     {
                         if (new ListItemsManager(lpi, false).Contains(modRes.Current.Card))
                         {
