@@ -387,6 +387,13 @@ namespace AldeLin.ListAndCard.ActionProcessing
                     }
                 }
 
+                // A failed card whose change log item is no longer there is not restored, which
+                // ends the restore here.
+                if (state.Type == CardControllerType.SyncFailed && failedChangeLogItem == null)
+                {
+                    return;
+                }
+
                 // A failed creation exists only locally, so the card is loaded from the local
                 // store by its offline id.
                 if (state.Type == CardControllerType.SyncFailed && failedChangeLogItem.Type == CLType.Creation)
@@ -469,9 +476,9 @@ namespace AldeLin.ListAndCard.ActionProcessing
                                                      state.NavigationPossible,
                                                      state.SelectedCacheableImageIndex,
                                                      wizardActionFieldOrgState,
-                                                     state.WorkFlowState.CurrentStage,
-                                                     state.WorkFlowState.PreviousClickedCount,
-                                                     state.WorkFlowState.StageRestarted);
+                                                     state.WorkFlowState == null ? 0u : state.WorkFlowState.CurrentStage,
+                                                     state.WorkFlowState == null ? 0 : state.WorkFlowState.PreviousClickedCount,
+                                                     state.WorkFlowState == null ? 0 : state.WorkFlowState.StageRestarted);
         
             // The cast relies on every criterion in the inherited list being a FilterCriteria.
             pageInfo.PredefinedFilters = parentCriteria.Cast<FilterCriteria>().ToList();
