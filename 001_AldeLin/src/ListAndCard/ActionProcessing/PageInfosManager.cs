@@ -165,6 +165,8 @@ namespace AldeLin.ListAndCard.ActionProcessing
             AllPageInfos[index].Last().SetModificationTypeToClosed();
             for (int i = index+1; i < AllPageInfos.Count; i++)
             {
+                if (AllPageInfos[i].Count == 0)
+                    continue;
                 PageInfo pi = AllPageInfos[i].Last();
                 AllPageInfos[i-1].Add(pi);
                 AllPageInfos[i].Remove(pi);
@@ -228,6 +230,8 @@ namespace AldeLin.ListAndCard.ActionProcessing
             for (int i = this.AllPageInfos.Count - 1; i > 0; i--)
             {
                 IList<PageInfo> pageInfos = this.AllPageInfos[i];
+                if (pageInfos.Count == 0)
+                    continue;
                 PageInfo firstPostion = pageInfos[0];
                 if (firstPostion.ModificationType != PageModificationType.NotModified)
                 {
