@@ -197,6 +197,8 @@ namespace AldeLin.Model.Configuration
             ObjectID = page.ObjectID;
             DefaultKeyNo = page.DefaultKeyNo;
             DefaultKeyAscending = page.DefaultKeyAscending;
+            RelatedPage = page.RelatedPage;
+            LastModifiedField = page.LastModifiedField;
             // Fields, _FieldsByName, Operations and Filters are shared by reference, not copied,
             // so adding a field or operation to a clone also changes the source page. The lazily
             // built list caches and the no-series cache are not copied, so the clone rebuilds them
