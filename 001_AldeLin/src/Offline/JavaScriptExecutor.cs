@@ -182,6 +182,7 @@ namespace AldeLin.Offline {
                 return;
             }
             this._Engine = null;
+            this._TemplateTime = DateTime.MinValue;
             this._ClassVersion.Clear();
         }
         
