@@ -488,9 +488,9 @@ namespace AldeLin.Offline
                         double? newQuantity = modifiedItem.GetDouble();
 
                         // The first adjustment of a field on this card returns the whole new
-                        // quantity; later ones return only the difference from the quantity
-                        // recorded on the first call, so repeated recursive passes do not add the
-                        // same amount to the related card twice.
+                        // quantity; later ones return the original quantity plus the difference
+                        // from the last recorded quantity, so repeated recursive passes do not add
+                        // the same amount to the related card twice.
                         double? adjusment = HandlePosNegRepetition(card, modifiedItem, newQuantity);
                         if (adjusment != null)
                         {
@@ -680,6 +680,8 @@ namespace AldeLin.Offline
                     CardItem sourceItem = card.Items[sourceField.Index];
 
                     double? sourceValue = sourceItem.GetDouble();
+                    if (!sourceValue.HasValue)
+                        continue;
 
                     // Deleting reverses the transfer: a positive transfer subtracts the source
                     // amount, a negative one adds it back.
@@ -730,7 +732,10 @@ namespace AldeLin.Offline
                 if (quantityNew == posNegAdjustation.New)
                     return null;
 
-                return SubtractNullableDoubles(quantityNew, posNegAdjustation.New);
+                double? difference = SubtractNullableDoubles(quantityNew, posNegAdjustation.New);
+                posNegAdjustation.New = quantityNew;
+
+                return AddNullableDoubles(((DecimalFieldValue) cardItem.ValueOriginal).RealObject, difference);
             }
         }
 
@@ -762,8 +767,7 @@ namespace AldeLin.Offline
                     foreach (Condition condition in r.Conditions)
                     {
                         // Any relation on a field whose condition depends on the changed field
-                        // clears that field. It returns straight after the first match, even when
-                        // clearing changed nothing.
+                        // clears that field. When clearing changes nothing, the search moves on.
                         if (condition.SourceField.Name == modifiedItem.Field.Name)
                         {
                             CardItem destItem = card.GetCardItemByField(field.Name);
@@ -773,7 +777,7 @@ namespace AldeLin.Offline
                                 return destItem;
                             }
 
-                            return null;
+                            break;
                         }
                     }
                 }
@@ -1137,7 +1141,7 @@ namespace AldeLin.Offline
 
                     bool modified = false;
 
-                    CardItem item = card.Items[field.Index];
+                    CardItem item = card.Items[operation.SourceField.Index];
 
                     if (!relation.RelatedPage.IsOffline)
                         modified = StoreModifiedValue(item, null);
