@@ -187,7 +187,7 @@ namespace AldeLin.Pages
             {
                 for (int i = 0; i < _Controllers.Count; i++)
                 {
-                    if (i <= index && i > index - PagesCount + 1)
+                    if (i <= index && i >= index - PagesCount + 1)
                     {
                         _Controllers[i].OnSelected();
                     }
