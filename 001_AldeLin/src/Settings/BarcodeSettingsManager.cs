@@ -84,10 +84,10 @@ namespace AldeLin.Settings
             db.SaveSetting("BarcodeFocusBehavior", (int)Settings.FocusBehavior);
 
             db.SaveSetting("SettingBarcodeScannerMode", (int)Settings.BarcodeScannerMode);
-            // Only CharacterMode writes the encoded lists. Every other mode, Camera included,
-            // writes the serial strings.
-            db.SaveSetting("SettingBarcodePrefix", Settings.BarcodeScannerMode == BarcodeScannerMode.CharacterMode ? GetSettingStringOfKeyEventDataList(Settings.BarcodePrefix) : Settings.BarcodePrefixSerial);
-            db.SaveSetting("SettingBarcodePostfix", Settings.BarcodeScannerMode == BarcodeScannerMode.CharacterMode ? GetSettingStringOfKeyEventDataList(Settings.BarcodePostfix) : Settings.BarcodePostfixSerial);
+            // Only Serial writes the serial strings. Every other mode, Camera included,
+            // writes the encoded lists.
+            db.SaveSetting("SettingBarcodePrefix", Settings.BarcodeScannerMode != BarcodeScannerMode.Serial ? GetSettingStringOfKeyEventDataList(Settings.BarcodePrefix) : Settings.BarcodePrefixSerial);
+            db.SaveSetting("SettingBarcodePostfix", Settings.BarcodeScannerMode != BarcodeScannerMode.Serial ? GetSettingStringOfKeyEventDataList(Settings.BarcodePostfix) : Settings.BarcodePostfixSerial);
             // ToXML returns null when SerialSettings is null, as it is after loading a non-Serial
             // mode.
             db.SaveSetting("SettingBarcodeSerial", SerialSettings.ToXML(Settings.SerialSettings));
