@@ -25,6 +25,7 @@ namespace AldeLin.Settings.PrinterSettings
       /// first. Null means a new printer.
       /// </summary>
       string _PrinterName;
+      PrinterSetting _OriginalPrinter;
 
     public PrinterSettingsController( IPrinterSettingsView view,PrinterListController listController )
           : base( view )
@@ -42,6 +43,7 @@ namespace AldeLin.Settings.PrinterSettings
           printer.PortName = PrinterBase.GetFormatedMacAddress( printer.PortName );
         }
         _PrinterName = printer.Name;
+        _OriginalPrinter = printer;
 
         _View.SetConfiguration( printer );
       }
@@ -227,6 +229,8 @@ namespace AldeLin.Settings.PrinterSettings
         }
         catch ( AlreadyExistsException )
         {
+          if ( _PrinterName != null && _OriginalPrinter != null )
+            SessionManager.Instance.PrinterManager.Add( _OriginalPrinter );
           MNPlatform.Inst.MessageBoxHelper.ShowError( Strings.PRINT_NAME_ALREADY_EXISTS );
           return false;
         }
