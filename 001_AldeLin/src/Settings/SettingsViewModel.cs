@@ -288,11 +288,11 @@ namespace AldeLin.Settings
             PlaySoundOnModificationEnabled = playSoundOnModification;
             UseYourLocationEnabled = useYourLocation;
             CloseWindowOnEnterEscEnabled = closeWindowOnEnterEscEnabled;
+            _ConnectionSettingParam = connectionSettings;
             BGSyncEnabled = connectionSettings.BackgroundSyncOn;
             BGSyncInterval = connectionSettings.BackgroundSyncInterval;
             ChangeLogCleanUpInterval = connectionSettings.ChangeLogCleanUpInterval;
             ShortcutsEnabled = shortcutEnabled;
-            _ConnectionSettingParam = connectionSettings;
 
             BarcodingInfo = barcodingInfo;
             // Backing fields are set directly so that loading does not fire _BarcodeModeChanged
