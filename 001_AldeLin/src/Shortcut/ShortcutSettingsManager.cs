@@ -569,11 +569,10 @@ namespace AldeLin.Shortcut
                     if (totalCount < 3)
                     {
                         var page = SessionManager.Instance.Configuration.GetPageByName(item.Key);
-                        // First() throws if the page no longer has a field with the stored name,
-                        // so an outdated field entry in the file stops the question from being
-                        // built.
-                        localizedNameBuilder += string.Format("\n - {0}: {1}", page.LocalizedName, page.Fields
-                        .Where(field => field.Name == item.Value).Select(s => s.LocalizedName).First());
+                        // If the page or field is no longer in the configuration, the stored
+                        // page and field names are shown instead.
+                        localizedNameBuilder += string.Format("\n - {0}: {1}", page == null ? item.Key : page.LocalizedName, (page == null ? null : page.Fields
+                        .Where(field => field.Name == item.Value).Select(s => s.LocalizedName).FirstOrDefault()) ?? item.Value);
                     }
                     totalCount++;
                 }
@@ -619,8 +618,8 @@ namespace AldeLin.Shortcut
                     if (totalCount < 3)
                     {
                         var page = SessionManager.Instance.Configuration.GetPageByName(item.Key);
-                        localizedNameBuilder += string.Format("\n - {0}: {1}", page.LocalizedName, page.Fields
-                        .Where(field => field.Name == item.Value).Select(s => s.LocalizedName).First());
+                        localizedNameBuilder += string.Format("\n - {0}: {1}", page == null ? item.Key : page.LocalizedName, (page == null ? null : page.Fields
+                        .Where(field => field.Name == item.Value).Select(s => s.LocalizedName).FirstOrDefault()) ?? item.Value);
                     }
                     totalCount++;
                 }
