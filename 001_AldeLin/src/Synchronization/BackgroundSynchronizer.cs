@@ -804,7 +804,11 @@ namespace AldeLin.Synchronization
                 if (_SynchListener == null) return;
                 MNPlatform.Inst.BeginInvoke(() =>
                     {
-                        _SynchListener.OnSynchCancelled();
+                        lock (_Lock)
+                        {
+                            if (_SynchListener == null) return;
+                            _SynchListener.OnSynchCancelled();
+                        }
                     });
             }
         }
