@@ -744,6 +744,7 @@ namespace AldeLin.Synchronization
                             }
                         }
 
+                        ProcessDeferredSaveChangeLogs(changeLogItemsToSync);
                         BeginInvoke(() =>
                         {
                             OnSynchFailed(changeLogItem, exc);
