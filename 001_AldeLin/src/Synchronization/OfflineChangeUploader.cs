@@ -174,10 +174,11 @@ namespace AldeLin.Synchronization
             ucli.Index = ind;
 
             // A pending chunk is flushed before a blob upload is added, so the blob item never
-            // shares a request with earlier items. Its return value is ignored here; on failure
-            // the chunk stays filled and the listener has already been told.
-            if (changeLogItem.Type == CLType.BlobUpload && changeLogInfosOfChunk.Count > 0)
-              UploadChunk (changeLogItems, refreshPossible, changeLogInfosOfChunk, countShouldBeSent, ref successful, ref countOfSentItems);
+            // shares a request with earlier items. On failure the upload stops, as the listener
+            // has already been told.
+            if (changeLogItem.Type == CLType.BlobUpload && changeLogInfosOfChunk.Count > 0 &&
+                !UploadChunk (changeLogItems, refreshPossible, changeLogInfosOfChunk, countShouldBeSent, ref successful, ref countOfSentItems))
+              return;
 
             changeLogInfosOfChunk.Add (ucli);
 
@@ -195,6 +196,10 @@ namespace AldeLin.Synchronization
             }
           }
         }
+
+        if (changeLogInfosOfChunk.Count > 0 &&
+            !UploadChunk (changeLogItems, refreshPossible, changeLogInfosOfChunk, countShouldBeSent, ref successful, ref countOfSentItems))
+          return;
 
         OnUploadFinished (successful, refreshPossible);
       }
