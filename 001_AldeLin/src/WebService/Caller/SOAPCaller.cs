@@ -538,11 +538,11 @@ namespace AldeLin.WebService.Caller
         public FunctionResult ExecuteReport(string reportName, IList<FilterCriteriaCommon> filtcrit, bool hasRetrieveValue)
         {
             StringBuilder envelope = new StringBuilder(CreateEnvelopeBegining("AldeLinReport", reportName, false));
-            // Report parameter values are not XML-encoded, unlike the filters in the other
+            // Report parameter values are XML-encoded, like the filters in the other
             // envelopes.
             foreach (FilterCriteriaCommon filter in filtcrit)
             {
-                envelope.AppendFormat("<{0}>{1}</{0}>", filter.FieldName, filter.Value);
+                envelope.AppendFormat("<{0}>{1}</{0}>", filter.FieldName, XmlHelper.EncodeString(filter.Value));
             }
             envelope.Append(@"<base64Result></base64Result>");
             envelope.Append(@"<fileName></fileName>");
