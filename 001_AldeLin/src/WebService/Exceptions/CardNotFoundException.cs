@@ -242,18 +242,25 @@ namespace AldeLin.WebService.Exceptions
 				// Delete Pages by Keys/Filters
 				// Need to be able to pass or parse keys from the innerException, otherwise likely to be a false deletion
 	
+				// A card with no non-empty key value cannot be identified, so it never matches.
+				var keys = card.GetKeys().Where(key => !String.IsNullOrEmpty(key)).ToList();
+				if (!keys.Any())
+				{
+					_DoesBelongToCard = false;
+					return _DoesBelongToCard;
+				}
+
 				// For Generic Get Card Exception
 				if(InnerException != null)
 				{
-					// The keys are matched as substrings of the inner message. A card with no keys
-					// always matches, because All on an empty sequence is true.
-					_DoesBelongToCard = card.GetKeys().All(key => InnerException.Message.Contains(key));
+					// The keys are matched as whole tokens of the inner message.
+					_DoesBelongToCard = keys.All(key => ContainsWholeKey(InnerException.Message, key));
 					return _DoesBelongToCard;
 				}
 
 				// Message here may already contain the page and key from CreateIdentifierMessage,
 				// which is why key matching works without an inner exception.
-				_DoesBelongToCard = card.GetKeys().All(key => Message.Contains(key));
+				_DoesBelongToCard = keys.All(key => ContainsWholeKey(Message, key));
 				return _DoesBelongToCard;
 			}
 
@@ -261,6 +268,24 @@ namespace AldeLin.WebService.Exceptions
 			// only one of the two ids is null.
 			_DoesBelongToCard = false;
 			return _DoesBelongToCard;
+		}
+
+		private static bool ContainsWholeKey(String text, String key)
+		{
+			if (String.IsNullOrEmpty(text) || String.IsNullOrEmpty(key))
+				return false;
+
+			int index = text.IndexOf(key, StringComparison.Ordinal);
+			while (index >= 0)
+			{
+				int end = index + key.Length;
+				bool startOk = index == 0 || !Char.IsLetterOrDigit(text[index - 1]);
+				bool endOk = end == text.Length || !Char.IsLetterOrDigit(text[end]);
+				if (startOk && endOk)
+					return true;
+				index = text.IndexOf(key, index + 1, StringComparison.Ordinal);
+			}
+			return false;
 		}
 
 		private static String GetFilterOperatorString(FilterSearchType filterSearchType)
