@@ -69,8 +69,10 @@ namespace AldeLin.WebService.Parser
             {
                 if (xmlReader.ReadToFollowing(functionName + "_Result"))
                 {
-                    while (xmlReader.Read())
+                    bool positioned = false;
+                    while (positioned || xmlReader.Read())
                     {
+                        positioned = false;
                         if (xmlReader.NodeType == XmlNodeType.Element)
                         {
                             if (xmlReader.Name == TAG_DATA)
@@ -107,6 +109,7 @@ namespace AldeLin.WebService.Parser
                             {
                                 fileName = xmlReader.ReadElementContentAsString();
                                 if (hasData) break;
+                                positioned = true;
                             }
                         }
                     }
