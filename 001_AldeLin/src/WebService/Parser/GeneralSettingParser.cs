@@ -41,7 +41,7 @@ namespace AldeLin.WebService.Parser
             {
                 XElement generalSetting = soap.Element(XName.Get(TAG_GENERAL_SETTING, NAMESPACE));
                 // With no GeneralSetting element, the returned object keeps the GPS -1 values and
-                // the other defaults, and SavePasswordEnabled is never set to its true default.
+                // the constructor defaults.
                 if (generalSetting == null)
                 {
                     return settings;
@@ -51,11 +51,11 @@ namespace AldeLin.WebService.Parser
                 settings.OfflineAdminEnabled = offlineAdmin ?? false;
 
                 XElement GPSSetting = generalSetting.Element(XName.Get(TAG_GPS, NAMESPACE));
-                // Leaving early here also skips the background sync, connection and save-password
-                // settings that follow, so all of them depend on the GPS element being present.
+                // An absent GPS element is read as an empty one, so the GPS values keep -1 and the
+                // background sync, connection and save-password settings that follow are still read.
                 if (GPSSetting == null)
                 {
-                    return settings;
+                    GPSSetting = new XElement(XName.Get(TAG_GPS, NAMESPACE));
                 }
 
                 int? minDistance = (int?)GPSSetting.Element(XName.Get(TAG_MIN_DISTANCE, NAMESPACE));
