@@ -60,7 +60,7 @@ namespace AldeLin.WebService.Parser
             {
                 resultSet = ParserBase.ParseBody(reader);
 
-                IEnumerable<XElement> itemsElements = resultSet.Elements().First().Elements().First().Elements();
+                IEnumerable<XElement> itemsElements = resultSet.Elements().First().Elements().Take(1).Elements();
 
                 foreach (XElement itemEle in itemsElements)
                 {

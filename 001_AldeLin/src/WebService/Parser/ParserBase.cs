@@ -111,7 +111,7 @@ namespace AldeLin.WebService.Parser
                                              ? body.Elements()
                                                    .First()
                                                    .Elements()
-                                                   .First()
+                                                   .Take(1)
                                                    .Elements()
                                              : body.Elements().FirstOrDefault() != null
                                              ? body.Elements()
