@@ -527,8 +527,7 @@ namespace AldeLin.Database
 
                 if (res != SQLite.SQLite3.Result.Row)
                 {
-                    new Exception(string.Format(CultureInfo.InvariantCulture,
-                        "No result in select key, sql = {0}, error = {1}, error message = {2}", sql, res, string.Empty));
+                    return null;
                 }
 
                 return SQLite.SQLite3.ColumnString((IntPtr)selectStatement, 0);
