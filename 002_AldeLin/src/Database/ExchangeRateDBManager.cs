@@ -56,7 +56,7 @@ namespace AldeLin.Database
         public double? GetExchangeRate(string code)
         {
             return _Connection.CreateCommand("SELECT * FROM " + ExchangeRateRow.TableName + " WHERE Code = ?", code)
-                .ExecuteQuery<ExchangeRateRow>().Select(ex => ex.Rate).FirstOrDefault();
+                .ExecuteQuery<ExchangeRateRow>().Select(ex => (double?)ex.Rate).FirstOrDefault();
         }
 
         [Table(ExchangeRateRow.TableName)]
