@@ -78,10 +78,8 @@ namespace AldeLin.Database
         /// <returns>the last position</returns>
         public GPSTrackingPosition GetLastPosition()
         {
-            // An aggregate always returns one row, even on an empty table, so null is not how
-            // emptiness is reported here; the other columns are not guaranteed to come from the
-            // MAX row.
-            var row = _Connection.Query<GPSTrackingRow>("SELECT MAX(Time) AS Time, Longitude, Latitude, Accuracy FROM GPSTRACKING").FirstOrDefault();
+            // Takes the newest row as a whole; an empty table yields no row, so null is returned.
+            var row = _Connection.Query<GPSTrackingRow>("SELECT * FROM GPSTracking ORDER BY Time DESC LIMIT 1").FirstOrDefault();
 
             if (row == null)
             {
