@@ -414,8 +414,11 @@ namespace AldeLin.Database
             // Managers are disposed before the connection they share is closed.
             try
             {
-                CloseManagers();
-                CloseConnection();
+                lock (_Lock)
+                {
+                    CloseManagers();
+                    CloseConnection();
+                }
             }
             catch (Exception ex)
             {
