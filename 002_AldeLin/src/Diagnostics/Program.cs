@@ -63,9 +63,11 @@ namespace AldeLin.Diagnostics
                 summaryFileName = args[0];
 
             // The trace log name is the summary name minus "_summary", so both files share one
-            // timestamp. A name passed in args[0] without "_summary" makes both paths the same
-            // file.
+            // timestamp. A name passed in args[0] without "_summary" gets "_trace" inserted
+            // before its extension for the trace log instead.
             string traceFileName = summaryFileName.Replace("_summary", "");
+            if (traceFileName == summaryFileName)
+                traceFileName = Path.ChangeExtension(summaryFileName, null) + "_trace" + Path.GetExtension(summaryFileName);
 
             if (!logDirInfo.Exists)
                 logDirInfo.Create();
