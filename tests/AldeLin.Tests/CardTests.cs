@@ -42,6 +42,7 @@ namespace AldeLin.Tests
             var before = CreateCard(recordId + "8;16542760;", "SO1001", "10000", "Bolt");
             var after = CreateCard(recordId + "8;16542799;", "SO1001", "10000", "Bolt");
             Assert.True(before.UnifiedCardId == after.UnifiedCardId);
+            Assert.Equal(before.UnifiedCardId.GetHashCode(), after.UnifiedCardId.GetHashCode());
         }
 
         [Fact]

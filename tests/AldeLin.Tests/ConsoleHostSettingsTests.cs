@@ -54,6 +54,18 @@ namespace AldeLin.Tests
         }
 
         [Fact]
+        public void PrinterRenamedToAnotherPrintersNameStaysAsItWas()
+        {
+            using (var run = new DiagnosticsRun())
+            {
+                string output = LoggedIn(run, "menu", "2", "12", "1", "1", "Shelf", "3", "4", "127.0.0.1", "7", "3", "1", "Door", "3", "4", "127.0.0.2", "7",
+                    "3", "1", "Shelf", "7", "1", "8", "6", "12");
+                Assert.Contains("== Error\n   A printer with this name already exists.\n", output);
+                Assert.EndsWith("== Printers\n[1] Shelf | 127.0.0.1:9100\n[2]   Delete Shelf\n[3] Door | 127.0.0.2:9100\n[4]   Delete Door\n[5] <Add printer>\n[6] <Close>\n   (ok, cancel, back, key)\n", output);
+            }
+        }
+
+        [Fact]
         public void BarcodeScannerConfiguredWithScansIsSavedWithTheSettings()
         {
             using (var run = new DiagnosticsRun())
@@ -63,6 +75,18 @@ namespace AldeLin.Tests
                 Assert.Contains("The configuration is finished.\n   \n   Prefix = KD 2, KP 2, KU 2\n   Postfix = KD 13, KP 13, KU 13\n", output);
                 Assert.Contains("[11] (*) Character mode\n[12] Configure barcode scanner\n", output.Substring(output.LastIndexOf("== Settings")));
                 Assert.DoesNotContain("not configured", output);
+            }
+        }
+
+        [Fact]
+        public void BarcodeScannerConfigurationOutlastsSettingsSavedWithTheScannerOff()
+        {
+            using (var run = new DiagnosticsRun())
+            {
+                string output = LoggedIn(run, new[] { "menu", "2", "11", "12", "scan", "\" 1234567890 \"", "1", "scan", "abcdefghijklmnopqrstuvwxyz",
+                    "scan", "ABCDEFGHIJKLMNOPQRSTUVWXYZ", "1", "1", "2", "21", "menu", "2", "9", "17" }.Concat(LogOutAndIn).Concat(new[] { "menu", "2", "11", "21" }).ToArray());
+                Assert.DoesNotContain("not configured", output);
+                Assert.EndsWith("> 21\n== Home\n   All\n[1] Items\n   (menu, back, key, scan)\n", output);
             }
         }
 

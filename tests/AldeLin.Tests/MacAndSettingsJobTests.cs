@@ -74,6 +74,9 @@ namespace AldeLin.Tests
                     Assert.Equal("", run.Run(c.Args));
                     Assert.Contains(c.Error, run.Trace(c.Args[0]));
                 }
+                type[0] = "\\log_plain.txt";   // a summary name without _summary: the trace goes beside it
+                Assert.Equal("", run.Run(type));
+                Assert.Contains("Requested value 'Sideways' was not found", File.ReadAllText(run.LogFile("\\log_plain_trace.txt")));
             }
         }
     }
