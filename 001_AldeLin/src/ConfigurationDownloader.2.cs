@@ -370,7 +370,7 @@ namespace AldeLin
             bool liveTableEmpty = !liveDbManager.AnyCardExists(page);
 
             // both the backup and the live tables are empty
-            bool isTableEmpty1 = isTableEmpty && liveTableEmpty;
+            bool bothTablesEmpty = isTableEmpty && liveTableEmpty;
 
             int downloadedDataCount = 0;
 
@@ -387,7 +387,7 @@ namespace AldeLin
             }
 
             DownloadAndSaveDataByChunks(liveDbManager, backupDbManager, pageSyncInfo, filters, progressFormat,
-                isTableEmpty1, notDownloadedCreationChangeLogItems,
+                bothTablesEmpty, notDownloadedCreationChangeLogItems,
                 notDownloadedDeletionChangeLogItems, downloadedDataCount);
 
             // This runs after all chunks are saved. Any card still marked at that point was not

@@ -159,7 +159,7 @@ namespace AldeLin
             // Entries are ordered by modified time so that the last upload sets
             // lastModifiedForSave to the newest uploaded time.
             IList<UserKeySelection> modifiedUKSelectionsToUpload = SessionManager.Instance.DatabaseManager.GetModifiedUserKeySelections().OrderBy(uks => uks.ModifiedTime).ToList();
-            List<UserKeySelection> localUKSelections = config.UserKeySelections;
+            List<UserKeySelection> serverUKSelections = config.UserKeySelections;
             // The comparison uses the "before last" mark, not the last one, so selections near the
             // last upload are sent again instead of being missed.
             long lastUploadTime = (long)backupDbManager.LoadSettingULong("UKSBeforeLastUploadTime");
@@ -176,14 +176,14 @@ namespace AldeLin
                     lastModifiedForSave = localKeySelection.ModifiedTime.Value;
                 }
                 bool found = false;
-                foreach (UserKeySelection localKeySelection2 in localUKSelections)
+                foreach (UserKeySelection serverKeySelection in serverUKSelections)
                 {
                     // Matching is by page number. A local choice overwrites the server's key and
                     // direction for that page.
-                    if (localKeySelection.PageNo == localKeySelection2.PageNo)
+                    if (localKeySelection.PageNo == serverKeySelection.PageNo)
                     {
-                        localKeySelection2.KeyNo = localKeySelection.KeyNo;
-                        localKeySelection2.Ascending = localKeySelection.Ascending;
+                        serverKeySelection.KeyNo = localKeySelection.KeyNo;
+                        serverKeySelection.Ascending = localKeySelection.Ascending;
                         found = true;
                         break;
                     }
@@ -193,13 +193,13 @@ namespace AldeLin
                     // A page the server does not know about is added as NotModified, so it is not
                     // treated as a pending change later.
                     UserKeySelection uks = new UserKeySelection() { PageNo = localKeySelection.PageNo, KeyNo = localKeySelection.KeyNo, Ascending = localKeySelection.Ascending, Status = UserKeySelection.State.NotModified };
-                    localUKSelections.Add(uks);
+                    serverUKSelections.Add(uks);
                 }
             }
             // This is checked before writing, so a cancelled run does not save a partly merged
             // list.
             _Cancellation.Check();
-            backupDbManager.InsertUserKeySelections(localUKSelections);
+            backupDbManager.InsertUserKeySelections(serverUKSelections);
             if (uploadAlso)
             {
                 // The marks shift: the previous "last" becomes "before last", and the new last is

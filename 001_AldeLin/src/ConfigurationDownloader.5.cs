@@ -415,7 +415,7 @@ namespace AldeLin
 
             var globalScriptsPath = MNPlatform.Inst.FileHelper.GetGlobalScriptTemplatePath();
             var globalScriptsPathWithoutDoWork = MNPlatform.Inst.FileHelper.GetGlobalScriptTemplateWithoutDoWorkFilePath();
-            var globaloctpWithDoWork = MNPlatform.Inst.FileHelper.GetGlobalScriptTemplateDoWorkFilePath();
+            var globalScriptsPathWithDoWork = MNPlatform.Inst.FileHelper.GetGlobalScriptTemplateDoWorkFilePath();
 
             // Each global file is checked for existence first, so that a missing file is simply
             // skipped.
@@ -425,8 +425,8 @@ namespace AldeLin
             if(MNPlatform.Inst.SystemFileHelper.IsFileExists(globalScriptsPathWithoutDoWork))
                 MNPlatform.Inst.SystemFileHelper.DeleteFile(globalScriptsPathWithoutDoWork);
 
-            if(MNPlatform.Inst.SystemFileHelper.IsFileExists(globaloctpWithDoWork))
-                MNPlatform.Inst.SystemFileHelper.DeleteFile(globaloctpWithDoWork);
+            if(MNPlatform.Inst.SystemFileHelper.IsFileExists(globalScriptsPathWithDoWork))
+                MNPlatform.Inst.SystemFileHelper.DeleteFile(globalScriptsPathWithDoWork);
 
             _Cancellation.CallSoap(() =>
             {

@@ -408,11 +408,11 @@ namespace AldeLin
 
       _Cancellation.Check(); 
 
-		  DatabaseType activeLiveDbType;
+		  DatabaseType notActiveLiveDbType;
       // The new live database is built as the type that is not currently active, so the active
       // database stays in use until the switch after replay; the returned type is the one switched
       // to at the end.
-      DatabaseManagerCommon.GetActiveLiveDbType(out activeLiveDbType);
+      DatabaseManagerCommon.GetActiveLiveDbType(out notActiveLiveDbType);
       // Resetting the replay time makes the replay below start from the oldest pending change log
       // entry rather than from a previous run.
       SessionManager.Instance.BackupDatabaseManager.SaveSetting("ChangeLogLastReplayTime", 0);
@@ -423,7 +423,7 @@ namespace AldeLin
 
       // The using block disposes this manager after the copy, so the property is reassigned below
       // with a fresh manager before replaying into it.
-      using (NotActiveLiveDbManager = MNPlatform.Inst.CreateDatabaseManager(activeLiveDbType, null))
+      using (NotActiveLiveDbManager = MNPlatform.Inst.CreateDatabaseManager(notActiveLiveDbType, null))
       {
         SessionManager.Instance.BackupDatabaseManager.CopyTo(NotActiveLiveDbManager);
         Trace.LogInfo("SynchDown: backup db copied to not active live");
@@ -441,7 +441,7 @@ namespace AldeLin
 
       //Reopen not active Live db,
       //because threre was an error, during saving to the database with the not actice Live dbManager.
-      NotActiveLiveDbManager = MNPlatform.Inst.CreateDatabaseManager(activeLiveDbType, null);
+      NotActiveLiveDbManager = MNPlatform.Inst.CreateDatabaseManager(notActiveLiveDbType, null);
       //if there is anything inside ChangeLog, replay the changes
       bool holdingLock = false;
       try
@@ -453,7 +453,7 @@ namespace AldeLin
           List<UnifiedCardId> lastIdAccessCollection = new List<UnifiedCardId>();
           List<ChangeLogItem> changedLogs = new List<ChangeLogItem>();
 
-          bool replayDone, fled, uked;
+          bool replayDone, flowFiltersCopied, userKeySelectionsCopied;
           bool firstTime = true;
           bool firstTimeFlowFilter = true;
           bool firstTimeUserKeySelection = true;
@@ -463,8 +463,8 @@ namespace AldeLin
           do
           {
             replayDone = false;
-            fled = false;
-            uked = false;
+            flowFiltersCopied = false;
+            userKeySelectionsCopied = false;
             if (!firstTime)
             {
               // sleep 1 second because if we are replaying the last log, WE CAN BE CAPTURED BY A MUSTSYNCALL - sleeping here makes probability smaller!
@@ -489,18 +489,18 @@ namespace AldeLin
             Trace.LogInfo("SynchDown: ReplayChangeLogs finished " + (object)replayDone);
             if (!replayDone)
             {
-              fled = CopyChangedFlowFilters(NotActiveLiveDbManager, firstTimeFlowFilter, ref holdingLock);
+              flowFiltersCopied = CopyChangedFlowFilters(NotActiveLiveDbManager, firstTimeFlowFilter, ref holdingLock);
               firstTimeFlowFilter = false;
-              Trace.LogInfo("SynchDown: CopyChangedFlowFilters finished " + (object)fled);
-              if (!fled)
+              Trace.LogInfo("SynchDown: CopyChangedFlowFilters finished " + (object)flowFiltersCopied);
+              if (!flowFiltersCopied)
               {
-                uked = CopyChangedUserKeySelections(NotActiveLiveDbManager, firstTimeUserKeySelection, ref holdingLock);
+                userKeySelectionsCopied = CopyChangedUserKeySelections(NotActiveLiveDbManager, firstTimeUserKeySelection, ref holdingLock);
                 firstTimeUserKeySelection = false;
-                Trace.LogInfo("SynchDown: CopyChangedUserKeySelections finished " + (object)uked);
+                Trace.LogInfo("SynchDown: CopyChangedUserKeySelections finished " + (object)userKeySelectionsCopied);
               }
             }
           }
-          while (replayDone || fled || uked);
+          while (replayDone || flowFiltersCopied || userKeySelectionsCopied);
 
           // The last background sync error is carried over so it survives the switch to the new
           // database.
@@ -516,7 +516,7 @@ namespace AldeLin
 
         //After we got locks everywhere, we can switch the database manager to the updated db
         SessionManager.Instance.DatabaseManager.ChangeDbType(NotActiveLiveDbManager);
-        DatabaseManagerCommon.SetActiveLiveDbType(activeLiveDbType);
+        DatabaseManagerCommon.SetActiveLiveDbType(notActiveLiveDbType);
         
         // The flag is saved only after a successful switch, so an interrupted download does not
         // mark offline data as present.
@@ -524,7 +524,7 @@ namespace AldeLin
         {
           SessionManager.Instance.BackupDatabaseManager.SaveSetting("SETTINGS_OFFLINE_DATA_DOWNLOADED", true);
         }
-        Trace.LogInfo("SynchDown: db type changed to not active live: " + activeLiveDbType);
+        Trace.LogInfo("SynchDown: db type changed to not active live: " + notActiveLiveDbType);
       }
       finally
       {

@@ -64,13 +64,13 @@ namespace AldeLin.List
             var filters = new List<FilterCriteriaCommon>();
             // Option values are sent as indexes only for pages that are online and not cached for
             // offline use.
-            var isPageToCacheForOffline = !page.OfflineUsedInOnline && !page.IsOffline; 
+            var replaceOptionWithIndex = !page.OfflineUsedInOnline && !page.IsOffline; 
             if (predefinedFilters != null)
                 foreach (FilterCriteria filter in predefinedFilters)
-                    filters.Add(new FilterCriteriaCommon(filter.Field.Name, GetServerFilter(page, filter, isPageToCacheForOffline, true)));
+                    filters.Add(new FilterCriteriaCommon(filter.Field.Name, GetServerFilter(page, filter, replaceOptionWithIndex, true)));
             if (configuredFilters != null)
                 foreach (FilterCriteria filter in configuredFilters)
-                    filters.Add(new FilterCriteriaCommon(filter.Field.Name, GetServerFilter(page, filter, isPageToCacheForOffline, false)));
+                    filters.Add(new FilterCriteriaCommon(filter.Field.Name, GetServerFilter(page, filter, replaceOptionWithIndex, false)));
             return DownloadData(page, filters);
         }
 

@@ -296,9 +296,9 @@ namespace AldeLin.List
                 // In lookup lists, on platforms that show all items, or when at most 2 items came
                 // before, the view settings come before Refresh. Otherwise Refresh is placed
                 // first.
-                var portating = _Selectable || MNPlatform.Inst.PlatformBehavior.AllListToolbarItemVisible || items.Count <= 2;
-                AddPageToolbarItem(items, portating ? group : refreshItem);
-                AddPageToolbarItem(items, portating ? refreshItem : group);
+                var viewSettingsFirst = _Selectable || MNPlatform.Inst.PlatformBehavior.AllListToolbarItemVisible || items.Count <= 2;
+                AddPageToolbarItem(items, viewSettingsFirst ? group : refreshItem);
+                AddPageToolbarItem(items, viewSettingsFirst ? refreshItem : group);
 
                 return items;
             }
@@ -594,10 +594,10 @@ namespace AldeLin.List
         private IList<ListItemRow> CollectRows(IList<ListItem> items)
         {
             List<ListItemRow> listItemRows = new List<ListItemRow>();
-            IList<KeyValuePair<Field, bool>> tabletIsreadableMapping = null;
+            IList<KeyValuePair<Field, bool>> gridFieldReadability = null;
             if (MNPlatform.Inst.PlatformType == MNPlatformType.Portal)
             {
-                tabletIsreadableMapping = Page.FieldsForGridListItem;
+                gridFieldReadability = Page.FieldsForGridListItem;
             }
             int openedItemIndex = GetOpenedItemIndex();
             if (items != null)
@@ -630,7 +630,7 @@ namespace AldeLin.List
                         {
                             // Portal rows list the grid fields in configured order. A field marked
                             // unreadable keeps its value but shows empty text.
-                            foreach (KeyValuePair<Field, bool> listItemFieldInfo in tabletIsreadableMapping)
+                            foreach (KeyValuePair<Field, bool> listItemFieldInfo in gridFieldReadability)
                             {
                                 ListItemField field =
                                     listItem.Values.First(lif => lif.Field.Name == listItemFieldInfo.Key.Name);
@@ -864,17 +864,17 @@ namespace AldeLin.List
             // Only predefined criteria that are not plain filters go into new records. The own
             // filter is added only when it is configured ungrouped and no predefined criterion
             // already covers that field.
-            List<FilterCriteria> giftFilters = new List<FilterCriteria>(_Filter.PredefinedCopies.Where(pf => pf.Type == ListFilterType.Predefined && pf.FilterType != CriteriaFilterType.Filter).Cast<FilterCriteria>());
+            List<FilterCriteria> creationFilters = new List<FilterCriteria>(_Filter.PredefinedCopies.Where(pf => pf.Type == ListFilterType.Predefined && pf.FilterType != CriteriaFilterType.Filter).Cast<FilterCriteria>());
             if (_OwnFilterField != null && !_Filter.Predefined.Any(f => f.Field.Name == _OwnFilterField.Name))
             {
                 ListFilterCriteria ownFilter = _Filter.GetOwnInConfiguredNotGrouped(_OwnFilterField.Name);
                 if (ownFilter != null)
                 {
-                    giftFilters.Add(ownFilter);
+                    creationFilters.Add(ownFilter);
                 }
             }
 
-            return giftFilters;
+            return creationFilters;
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace AldeLin.Settings
         /// </summary>
         void SetResetDialogPrefButtonClicked(Action<object> resetDialogPrefButtonClicked);
 
-        void SetDeleteFlowFiltersButtonClicked(Action<object> deleteFlowFisltersButtonClicked);
+        void SetDeleteFlowFiltersButtonClicked(Action<object> deleteFlowFiltersButtonClicked);
 
 		void SetExportAppDataButtonClicked (Action exportAppDataButtonClicked);
 

@@ -51,7 +51,7 @@ namespace AldeLin.Settings
         private bool _OriUseYourLocationEnabled;
         private bool _OriDisableVirtualKeyboardEnabled;
         private int _OriPictureSizeWidth;
-        private int _OrPictureSizeHeight;
+        private int _OriPictureSizeHeight;
         private bool _OriCloseWindowOnEnterEscEnabled;
         private bool _OriBGSyncEnabled;
         private int _OriBGSyncInterval;
@@ -100,7 +100,7 @@ namespace AldeLin.Settings
                 _OriUseYourLocationEnabled = SessionManager.Instance.SettingsByLogin.LoadSettingBool("UseYourLocation", true),
                 _OriDisableVirtualKeyboardEnabled = SessionManager.Instance.SettingsByLogin.LoadSettingBool("DisableVirtualKeyboard", false),
                 _OriPictureSizeWidth = SessionManager.Instance.AppSettings.LoadSettingInt("SettingsPhotoSizeW", (int)480),
-                _OrPictureSizeHeight = SessionManager.Instance.AppSettings.LoadSettingInt("SettingsPhotoSizeH", (int)640),
+                _OriPictureSizeHeight = SessionManager.Instance.AppSettings.LoadSettingInt("SettingsPhotoSizeH", (int)640),
                 _OriCloseWindowOnEnterEscEnabled = SessionManager.Instance.SettingsByLogin.LoadSettingBool("CloseWindowOnEnterEsc", true),
                 _OriShortCutEnabled = SessionManager.Instance.SettingsByLogin.LoadSettingBool("ShortcutEnabled", false),
                 settParam

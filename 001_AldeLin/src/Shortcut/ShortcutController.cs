@@ -54,8 +54,8 @@ namespace AldeLin.Shortcut
             // Add Lists
             string currentName = null;
             List<ShortcutItem> lists = null;
-            List<ShortcutItem> cards = null;
-            List<ShortcutItem> cardFields = null;
+            List<ShortcutItem> cardShortcuts = null;
+            List<ShortcutItem> cardGlobalShortcuts = null;
             List<ShortcutItem> cardRealFields = null;
             List<ShortcutItem> syncLists = null;
 
@@ -99,16 +99,16 @@ namespace AldeLin.Shortcut
             if (_Type == ShortcutPageType.Card && _CardPage != null)
             {
                 currentName = _CardPage.LocalizedName;
-                cards = new List<ShortcutItem>();
-                cardFields = new List<ShortcutItem>();
+                cardShortcuts = new List<ShortcutItem>();
+                cardGlobalShortcuts = new List<ShortcutItem>();
                 // Get current card's editable fields
                 List<Field> toolbarFields = CardToolbarItemCollector.GetToolbarFields(_CardPage);
                 Dictionary<string, int?> crdFields = SessionManager.Instance.ShortcutSettingsManager.GetCardFields(_CardPage.Name, toolbarFields);
                 Dictionary<CardShortcut, int?> crdShortcuts = SessionManager.Instance.ShortcutSettingsManager.GetCards();
                 // The string-keyed overload gives CardField items named after the toolbar fields;
                 // the enum-keyed one gives Card items.
-                cards.AddRange(GetCardShortcut(_CardPage.Name, toolbarFields, crdFields));
-                cardFields.AddRange(GetCardShortcut(null, null, crdShortcuts));
+                cardShortcuts.AddRange(GetCardShortcut(_CardPage.Name, toolbarFields, crdFields));
+                cardGlobalShortcuts.AddRange(GetCardShortcut(null, null, crdShortcuts));
                 shouldHaveExpandableList = true;
             }
 
@@ -117,7 +117,7 @@ namespace AldeLin.Shortcut
             if (lists == null || syncLists != null)
                 lists = syncLists;
 
-            _View.Init(currentName, globals, lists, cards, cardFields, shouldHaveExpandableList);
+            _View.Init(currentName, globals, lists, cardShortcuts, cardGlobalShortcuts, shouldHaveExpandableList);
             _View.SetAddOrRemoveShortcutClicked(OnAddOrRemoveShortcutClicked);
         }
         /// <summary>

@@ -508,13 +508,13 @@ namespace AldeLin.Card.FieldValues
                 return true;
             }
 
-            FieldValueBase<T> zz = obj as FieldValueBase<T>;
-            if (zz == null)
+            FieldValueBase<T> other = obj as FieldValueBase<T>;
+            if (other == null)
             {
                 return false;
             }
 
-            return this == zz;
+            return this == other;
         }
 
         public virtual bool Equals(IFieldValue other)

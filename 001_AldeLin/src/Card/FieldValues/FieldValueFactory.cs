@@ -100,9 +100,9 @@ namespace AldeLin.Card.FieldValues
 
         public static DecimalFieldValue CreateDecimalValue(string realValue)
         {
-            DecimalFieldValue decutembin = new DecimalFieldValue();
-            decutembin.SetReal(realValue, false);
-            return decutembin;
+            DecimalFieldValue decimalValue = new DecimalFieldValue();
+            decimalValue.SetReal(realValue, false);
+            return decimalValue;
         }
     }
 }

@@ -18,7 +18,7 @@ namespace AldeLin.Controls.CheckList
         /// <summary>
         /// The bool argument controls whether the other items are deselected.
         /// </summary>
-        void CheckItem(string id, bool deselectOthsortviers);
+        void CheckItem(string id, bool deselectOthers);
         void SetRowFocus(int index);
     }
 }

@@ -83,7 +83,7 @@ namespace AldeLin.List.Sort
         }
       }
       // No stored selection for this page yet, so a new one is created with status New.
-      UserKeySelection uservT = new UserKeySelection()
+      UserKeySelection newSelection = new UserKeySelection()
       {
         Ascending = _View.Ascending,
         PageNo = _Page.ObjectID,
@@ -92,7 +92,7 @@ namespace AldeLin.List.Sort
         ModifiedTime = tickNow
       };
 
-      SessionManager.Instance.DatabaseManager.CreateUserKeySelection(uservT);
+      SessionManager.Instance.DatabaseManager.CreateUserKeySelection(newSelection);
     }
   }
 }

@@ -329,12 +329,12 @@ namespace AldeLin.ListAndCard.ActionProcessing
                             IsConnectedOffline = IsStartedInConnectedOfflineMode
                         }).Current.Card;
                     }
-                    catch (CardNotFoundException cncnfe)
+                    catch (CardNotFoundException cardNotFoundException)
                     {
                         // Failing to load the favourite's card is reported as the favourite being
                         // unreachable, so the caller can tell it apart from other not-found
                         // errors.
-                        if (card == null || cncnfe.DoesBelongToCard(card))
+                        if (card == null || cardNotFoundException.DoesBelongToCard(card))
                         {
                             throw new FavoriteCardNoReachableException(favorite.Id);
                         }
@@ -494,12 +494,12 @@ namespace AldeLin.ListAndCard.ActionProcessing
                         return;
                     }
                 }
-                catch (CardNotFoundException cncnfe)
+                catch (CardNotFoundException cardNotFoundException)
                 {
-                    Trace.LogError(cncnfe);
+                    Trace.LogError(cardNotFoundException);
                     // If the card itself is gone, it is closed, so that a stale card does not stay
                     // open, before the error is shown.
-                    if (cncnfe.DoesBelongToCard(cardPageInfo.Card))
+                    if (cardNotFoundException.DoesBelongToCard(cardPageInfo.Card))
                     {
                         new PageActionClose(InitParams).Close(cardPageIndex, true);
                         throw new Exception(Strings.ERROR_NO_CARD_IN_GETCARD);

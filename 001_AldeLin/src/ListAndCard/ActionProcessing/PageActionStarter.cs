@@ -1072,14 +1072,14 @@ namespace AldeLin.ListAndCard.ActionProcessing
 
         /// <summary>
         /// Clears the busy flag before calling the listener, so the listener and actionAfter may
-        /// start the next action. Requires a current action, because crr is used without a null
+        /// start the next action. Requires a current action, because currentAction is used without a null
         /// check.
         /// </summary>
         private void CallResultListener(Exception ex, Action actionAfter)
         {
-            var crr = _CurrentPageAction;
+            var currentAction = _CurrentPageAction;
             _CurrentPageAction = null;
-            _ResultListener.OnPageActionProcessed(ex, crr.PageInfosManager.AllPageInfos, crr.Result);
+            _ResultListener.OnPageActionProcessed(ex, currentAction.PageInfosManager.AllPageInfos, currentAction.Result);
             if (actionAfter != null)
             {
                 actionAfter();
