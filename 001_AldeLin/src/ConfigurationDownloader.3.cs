@@ -396,7 +396,7 @@ namespace AldeLin
 
             using (MemoryStream ms = new MemoryStream())
             {
-                MNPlatform.Inst.EncryptionHelper.EncryptAWSWithECB(new MemoryStream(bytesData), ms, __Key);
+                MNPlatform.Inst.EncryptionHelper.EncryptAESWithECB(new MemoryStream(bytesData), ms, __Key);
                 return Convert.ToBase64String(ms.ToArray());
             }
         }

@@ -6,7 +6,7 @@ namespace AldeLin.Utils {
     /// initialisation vector.
     /// </summary>
     public interface IEncryptionHelper {
-        void EncryptAWSWithECB(Stream inputStream, Stream outputStream, byte[] key);
+        void EncryptAESWithECB(Stream inputStream, Stream outputStream, byte[] key);
         void EncryptAES(Stream inputStream, Stream outputStream, byte[] iv, byte[] key);
         void DecryptAES(Stream inputStream, Stream outputStream, byte[] iv, byte[] key);
     }

@@ -5,7 +5,7 @@ namespace AldeLin.Utils
 {
     public class EncryptionHelper : IEncryptionHelper
     {
-        public void EncryptAWSWithECB(Stream inputStream, Stream outputStream, byte[] key)
+        public void EncryptAESWithECB(Stream inputStream, Stream outputStream, byte[] key)
         {
             RijndaelManaged rijndael = new RijndaelManaged();
             rijndael.Mode = CipherMode.ECB;
