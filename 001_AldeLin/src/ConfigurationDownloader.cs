@@ -62,9 +62,7 @@ namespace AldeLin
 
     public List<Page> Login(LoginInfo loginInfo)
     {
-      CurrentConnectionMode dummy1;
-      bool dummy2;
-      return Login(loginInfo, null, out dummy1, out dummy2);
+      return Login(loginInfo, null, out _, out _);
     }
 
     public List<Page> Login(LoginInfo loginInfo, out CurrentConnectionMode newConnectionMode, out bool isCancelledByUser)
@@ -486,17 +484,17 @@ namespace AldeLin
 
             replayDone = ReplayChangeLogs(NotActiveLiveDbManager, firstTime, lastIdAccessCollection, changedLogs, ref holdingLock);
             firstTime = false;
-            Trace.LogInfo("SynchDown: ReplayChangeLogs finished " + (object)replayDone);
+            Trace.LogInfo("SynchDown: ReplayChangeLogs finished " + replayDone);
             if (!replayDone)
             {
               flowFiltersCopied = CopyChangedFlowFilters(NotActiveLiveDbManager, firstTimeFlowFilter, ref holdingLock);
               firstTimeFlowFilter = false;
-              Trace.LogInfo("SynchDown: CopyChangedFlowFilters finished " + (object)flowFiltersCopied);
+              Trace.LogInfo("SynchDown: CopyChangedFlowFilters finished " + flowFiltersCopied);
               if (!flowFiltersCopied)
               {
                 userKeySelectionsCopied = CopyChangedUserKeySelections(NotActiveLiveDbManager, firstTimeUserKeySelection, ref holdingLock);
                 firstTimeUserKeySelection = false;
-                Trace.LogInfo("SynchDown: CopyChangedUserKeySelections finished " + (object)userKeySelectionsCopied);
+                Trace.LogInfo("SynchDown: CopyChangedUserKeySelections finished " + userKeySelectionsCopied);
               }
             }
           }

@@ -99,8 +99,8 @@ namespace AldeLin.Settings
                 _OriPlaySoundOnModificationEnabled = SessionManager.Instance.SettingsByLogin.LoadSettingBool("PlaySoundOnModification", false),
                 _OriUseYourLocationEnabled = SessionManager.Instance.SettingsByLogin.LoadSettingBool("UseYourLocation", true),
                 _OriDisableVirtualKeyboardEnabled = SessionManager.Instance.SettingsByLogin.LoadSettingBool("DisableVirtualKeyboard", false),
-                _OriPictureSizeWidth = SessionManager.Instance.AppSettings.LoadSettingInt("SettingsPhotoSizeW", (int)480),
-                _OriPictureSizeHeight = SessionManager.Instance.AppSettings.LoadSettingInt("SettingsPhotoSizeH", (int)640),
+                _OriPictureSizeWidth = SessionManager.Instance.AppSettings.LoadSettingInt("SettingsPhotoSizeW", 480),
+                _OriPictureSizeHeight = SessionManager.Instance.AppSettings.LoadSettingInt("SettingsPhotoSizeH", 640),
                 _OriCloseWindowOnEnterEscEnabled = SessionManager.Instance.SettingsByLogin.LoadSettingBool("CloseWindowOnEnterEsc", true),
                 _OriShortCutEnabled = SessionManager.Instance.SettingsByLogin.LoadSettingBool("ShortcutEnabled", false),
                 settParam

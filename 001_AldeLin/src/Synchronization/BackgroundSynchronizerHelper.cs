@@ -17,7 +17,7 @@ namespace AldeLin.Synchronization
 
             BackgroundSyncClientType bsct = SessionManager.Instance.GeneralSetting.BackgroundSyncClientType;
             if (bsct == BackgroundSyncClientType.OnByAutoOnlineOffline 
-                || (bsct == BackgroundSyncClientType.ByClient && (bool) SessionManager.Instance.SettingsByLogin.LoadSettingBool("BGSyncEnabled", false)))
+                || (bsct == BackgroundSyncClientType.ByClient && SessionManager.Instance.SettingsByLogin.LoadSettingBool("BGSyncEnabled", false)))
             {
                 // The per-login interval defaults to 5 when the user never saved one.
                 interval = SessionManager.Instance.SettingsByLogin.LoadSettingInt("BGSyncInterval", 5);

@@ -75,7 +75,7 @@ namespace AldeLin.List.Sort
         {
           // Direction is read from the view rather than from the ascending parameter.
           us.Ascending = _View.Ascending;
-          us.KeyNo = (int)checkedItems[0].Index;
+          us.KeyNo = checkedItems[0].Index;
           us.Status = status;
           us.ModifiedTime = status == UserKeySelection.State.Modified ? tickNow : default(long?);
           SessionManager.Instance.DatabaseManager.UpdateUserKeySelection(us);
@@ -87,7 +87,7 @@ namespace AldeLin.List.Sort
       {
         Ascending = _View.Ascending,
         PageNo = _Page.ObjectID,
-        KeyNo = (int)checkedItems[0].Index,
+        KeyNo = checkedItems[0].Index,
         Status = UserKeySelection.State.New,
         ModifiedTime = tickNow
       };

@@ -52,7 +52,7 @@ namespace AldeLin.WebService.Parser
                 tag_userPersMessagePartAlreadyDeleted = (string)soap.Element(XName.Get(TAG_USER_PERS_MESSAGE_PART_ALREADY_DELETED, NAMESPACE));
                 tag_userPersMessagePartOtherUserHasModified = (string)soap.Element(XName.Get(TAG_USER_PERS_MESSAGE_PART_OTHER_USER_HAS_MODIFIED, NAMESPACE));
 
-                // Check date format specific syntax errors. Date Formart check should always be performed, regardless clientcultures. (BUG 29618)
+                // Check date format specific syntax errors. Date Formart check should always be performed, regardless clientcultures.
                 // See "What’s New in Internet Explorer 8 > Enhanced Localization Support" in MSDN for further details.
                 // http://msdn.microsoft.com/en-us/library/cc288069(v=VS.85).aspx#NewFeat12
                 if (!string.IsNullOrEmpty(tag_userPersDateTimeFormat))
