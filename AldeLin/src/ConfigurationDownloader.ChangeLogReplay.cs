@@ -121,8 +121,8 @@ namespace AldeLin
                                     changeLog =>
                                     changeLog.IsStatusSynchronized &&
                                     (synchedChangeDownloadedChangedLogIds.ContainsKey(changeLog.Id) ||
-                                     (cards.ContainsKey(new UnifiedCardId(changeLog)) &&
-                                      cards[new UnifiedCardId(changeLog)].ServerCardState == ServerCardState.Deleted)) ||
+                                     (cards.TryGetValue(new UnifiedCardId(changeLog), out LoadedCards loaded) &&
+                                      loaded.ServerCardState == ServerCardState.Deleted)) ||
                                     changeLog.IsStatusDismissed))
                             {
                                 //replay locally all local changes

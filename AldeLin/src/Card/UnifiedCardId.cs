@@ -113,8 +113,7 @@ namespace AldeLin.Card
         public override int GetHashCode()
         {
             return PageName.GetHashCode()
-                   + (IsOffline ? (CardId == null ? 0 : CardId.Value) : 0)
-                   + (IsOffline ? 0 : Card.RemoveVersionFromKey(Key).GetHashCode());
+                   + (IsOffline ? (CardId == null ? 0 : CardId.Value) : Card.RemoveVersionFromKey(Key).GetHashCode());
         }
 
         /// <summary>

@@ -1266,7 +1266,7 @@ namespace AldeLin.ListAndCard.ActionProcessing
 
             // Before removal the filter is reset to the barcode-time state when one exists, so the
             // named fields are removed from that state too.
-            if (removedFieldNames.Count > 0 && parentPageInfo.FilterBeforeBarcoding != null)
+            if (removedFieldNames.Count > 0)
             {
                 parentPageInfo.ResetFilterToFilterBeforeBarcoding();
             }

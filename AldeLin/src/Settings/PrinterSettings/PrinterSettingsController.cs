@@ -229,7 +229,7 @@ namespace AldeLin.Settings.PrinterSettings
         }
         catch ( AlreadyExistsException )
         {
-          if ( _PrinterName != null && _OriginalPrinter != null )
+          if ( _PrinterName != null )
             SessionManager.Instance.PrinterManager.Add( _OriginalPrinter );
           MNPlatform.Inst.MessageBoxHelper.ShowError( Strings.PRINT_NAME_ALREADY_EXISTS );
           return false;
