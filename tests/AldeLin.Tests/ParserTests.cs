@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Xml.Linq;
 using AldeLin.List;
 using AldeLin.Model;
@@ -153,6 +155,29 @@ namespace AldeLin.Tests
                 var page = TestHost.Page("Customer_List", "List", 100, "No:Code*");
                 reply = Tuple.Create(200, "<not a reply");
                 Assert.IsType<InvalidSOAPException>(Record.Exception(() => new DataDownloader().DownloadData(page, null)));
+            }
+        }
+
+        [Fact]
+        public void ACallTheServerLeavesUnansweredTimesOutAndClosesItsConnection()
+        {
+            using (var host = new TestHost())
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                host.Login(((IPEndPoint)listener.LocalEndpoint).Port);
+                Exception error = null;
+                var call = new Thread(() => error = Record.Exception(() => SessionManager.Instance.SOAPCaller.CheckConnection(1)));
+                call.Start();
+                using (var socket = listener.AcceptSocket())
+                {
+                    socket.ReceiveTimeout = 10000;
+                    var buffer = new byte[65536];
+                    while (socket.Receive(buffer) > 0) { }   // the request, then the client's close
+                }
+                call.Join();
+                Assert.IsType<RequestTimeoutException>(error);
+                listener.Stop();
             }
         }
     }

@@ -75,7 +75,13 @@ namespace AldeLin.WebService.Caller
             ).Wait();
 
             if (!_Event.WaitOne(1))
+            {
+                // Aborting releases the connection and ends the pending callback at once; waiting
+                // for it to set the event keeps it from running once the helper is disposed.
+                _Request.Abort();
+                _Event.WaitOne(timeout * 1000);
                 _Exception = new RequestTimeoutException();
+            }
 
             if (_Exception != null)
             {
