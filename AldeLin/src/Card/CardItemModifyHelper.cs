@@ -50,7 +50,11 @@ namespace AldeLin.Card {
             // applying the selection. Both okAction and dialog are still null here and are only
             // read when the callback fires, so it must not fire before ShowModal below has
             // returned.
+            // Set when the completion callback applies the selection: closing the dialog after a
+            // selection, by that callback or by OK, reports no canceled edit.
+            bool isSelected = false;
             var controller = new ListController(view, (IProgressView)view, _CardItem.Relation.RelatedPage, null, -1, listItems, filter, filterHierarchyItem, onRelatedPage, new ParentInfo(null, _CardItem.Field.Name, _CardItem.Relation.No), setToEmpty ? string.Empty : _CardItem.ValueModified.GetReal(), _CardItem.Relation.RelatedPgCodeField.Index, _CardItem.Relation.RelatedPgDescField.Index, !_CardItem.Relation.RelatedPgCodeField.IsOption && !_CardItem.Relation.RelatedPgCodeField.IsBoolean, ListAndCard.ListAndCardControllerBase.FavoriteMenu.No, null, null, forceDownload, () => {
+                isSelected = true;
                 okAction();
                 dialog.CloseDialog();
             }, itemCaption);
@@ -71,7 +75,9 @@ namespace AldeLin.Card {
                                                    dialog = this.ShowModal(controller.GetTitle(), okAction, _CardItem.IsModified ? resetAction : null, controller, ModalDialogSize.FullHeight, onOk =>
                                                                                                                                                    {
                                                                                                                                                        controller.Destroy();
-                                                                                                                                                       _EditedListener.OnCardItemEditingCanceled(cardItem);
+                                                                                                                                                       if(!onOk && !isSelected) {
+                                                                                                                                                           _EditedListener.OnCardItemEditingCanceled(cardItem);
+                                                                                                                                                       }
                                                                                                                                                    }, false);
                                                });
         }
