@@ -186,9 +186,9 @@ namespace AldeLin.ListAndCard.ActionProcessing
             if (modRes == null) return;
             if (modRes.Others.Count == 0) return;
 
-            // A null lastIndex means every opened page from 1 to the last. In that case the bound
-            // is re-read on each pass, since closing a page changes the count.
-            for (int i = 1; i <= (lastIndex.HasValue ? lastIndex.Value : PageInfosManager.GetOpenedCount() - 1); i++)
+            // A null lastIndex means every opened page from 1 to the last. The bound is re-read on
+            // each pass and never passes the last opened page, since closing a page changes the count.
+            for (int i = 1; i <= (lastIndex.HasValue ? Math.Min(lastIndex.Value, PageInfosManager.GetOpenedCount() - 1) : PageInfosManager.GetOpenedCount() - 1); i++)
             {
                 var otherCardPageInfo = PageInfosManager.GetOpened(i);
 
