@@ -220,10 +220,10 @@ namespace AldeLin.ListAndCard.ActionProcessing
 
 
                         // After a merge the accumulated result is kept. Otherwise whichever result
-                        // is non-null wins, and a null script result clears an earlier one.
+                        // is non-null wins, and a null script result keeps an earlier one.
                         modRes2 = modRes;
                     }
-                    modRes = modRes2;
+                    modRes = modRes2 ?? modRes;
                 }
                 else if (ct == CloseCallType.CreateOnlineCallChangeLog)
                 {
