@@ -129,7 +129,7 @@ namespace AldeLin.State
                 SessionManager.Instance.LoginConfiguration.O365TenantID,
                 SessionManager.Instance.LoginConfiguration.O365AppID,
                 SessionManager.Instance.LoginConfiguration.O365RedirectUri,
-                SessionManager.Instance.LoginConfiguration.O365AppID,
+                SessionManager.Instance.LoginConfiguration.O365AppIDUri,
                 SessionManager.Instance.LoginConfiguration.O365PIN,
                 SessionManager.Instance.LoginConfiguration.O365UserID);
             // Dialog and message box state are included only when handlers are passed; the
