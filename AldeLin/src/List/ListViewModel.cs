@@ -282,7 +282,7 @@ namespace AldeLin.List
       }
       set
       {
-        _EmptyFocusedColor = value;
+        // The colour follows IsEmptyFocused alone, so the value is not kept.
       }
     }
     public MNColor EmptyFocusedTextColor
@@ -319,7 +319,7 @@ namespace AldeLin.List
       }
       set
       {
-        _EmptyFocusedColor = value;
+        // The colour follows IsEmptyFocused alone, so the value is not kept.
       }
     }
     /// <summary>
