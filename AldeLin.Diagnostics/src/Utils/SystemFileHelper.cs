@@ -30,15 +30,14 @@ namespace AldeLin.Utils
         }
 
         /// <summary>
-        /// Gets the names of the entries in the local folder that match the requested pattern.
+        /// Gets the names of the subdirectories of the local folder that match the requested pattern.
         /// </summary>
         /// <param name="pattern">the pattern</param>
         /// <returns>list of names</returns>
         public List<String> GetDirectories(string pattern)
         {
-            // Despite its name this lists files, not subdirectories, and only at the top level of
-            // the local folder.
-            return new DirectoryInfo(LocalFolder).GetFiles(pattern).Select(f => f.Name).ToList();
+            // Only the top level of the local folder is listed.
+            return new DirectoryInfo(LocalFolder).GetDirectories(pattern).Select(f => f.Name).ToList();
         }
 
         /// <summary>
